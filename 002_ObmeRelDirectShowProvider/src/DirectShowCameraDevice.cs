@@ -75,6 +75,15 @@ namespace ObmeRel.DirectShowProvider
         }
 
         /// <summary>
+        /// Grabs the handle's next frame into the channel planes that CopyImage writes into an image.
+        /// </summary>
+        public void AcquireImage()
+        {
+            chanelsInitialized = false;
+            InitializeChanels();
+        }
+
+        /// <summary>
         /// Rebuilds a three-channel Mat from the cached planes, merged in blue, green, red order.
         /// </summary>
         public void CopyImage(Mat mat)
@@ -89,11 +98,9 @@ namespace ObmeRel.DirectShowProvider
                 redMat = new Mat(mat.Height, mat.Width, DepthType.Cv8U, 1);
                 greenMat = new Mat(mat.Height, mat.Width, DepthType.Cv8U, 1);
                 blueMat = new Mat(mat.Height, mat.Width, DepthType.Cv8U, 1);
-                // Copies one byte less than the plane holds, so the last pixel of each channel Mat
-                // is not written from the plane.
-                global::System.Runtime.InteropServices.Marshal.Copy(redComponent, 0, redMat.DataPointer, redComponent.Length - 1);
-                global::System.Runtime.InteropServices.Marshal.Copy(greenComponent, 0, greenMat.DataPointer, greenComponent.Length - 1);
-                global::System.Runtime.InteropServices.Marshal.Copy(blueComponent, 0, blueMat.DataPointer, blueComponent.Length - 1);
+                global::System.Runtime.InteropServices.Marshal.Copy(redComponent, 0, redMat.DataPointer, redComponent.Length);
+                global::System.Runtime.InteropServices.Marshal.Copy(greenComponent, 0, greenMat.DataPointer, greenComponent.Length);
+                global::System.Runtime.InteropServices.Marshal.Copy(blueComponent, 0, blueMat.DataPointer, blueComponent.Length);
                 using (VectorOfMat vectorMat = new VectorOfMat(new Mat[] { blueMat, greenMat, redMat }))
                 {
                     CvInvoke.Merge(vectorMat, mat);
@@ -121,8 +128,8 @@ namespace ObmeRel.DirectShowProvider
         }
 
         /// <summary>
-        /// Splits the current frame into the channel planes once; after that the flag makes every
-        /// later call return without re-reading the frame.
+        /// Splits the current frame into the channel planes once per frame; the flag makes later
+        /// calls return without re-reading the frame until AcquireImage clears it.
         /// </summary>
         private void InitializeChanels()
         {

@@ -17,7 +17,7 @@ using ObmeRel.Camera.Providers.Empty;
 
 namespace ObmeRel.Engine.Service
 {
-    using Vision.System;
+    using ObmeRel.System;
 
 
     /// <summary>

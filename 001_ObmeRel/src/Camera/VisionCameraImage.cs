@@ -322,7 +322,7 @@ namespace ObmeRel.Camera
 			// not kept locked.
 			using (var mat = Image.FromFile(imageFile))
 			{
-				mat.Save(bitmapFile, ImageFormat.Bmp);
+				mat.Save(bitmapFile, global::System.Drawing.Imaging.ImageFormat.Bmp);
 			}
 
 			compatibleImageFile = bitmapFile;

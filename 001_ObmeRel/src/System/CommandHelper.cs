@@ -24,8 +24,8 @@ namespace ObmeRel.System
     {
         // Properties
         private readonly VisionSystem visionSystem;
-        private readonly Common.Core.Logging.ILogSource logSource;
-        private readonly Common.Core.Settings.ISettingsService settingsService;        
+        private readonly Ralvenia.Common.Core.Logging.ILogSource logSource;
+        private readonly Ralvenia.Common.Core.Settings.ISettingsService settingsService;        
         private readonly VisionServerRemote pvRemoteServer;       // Old style Remote vision server connection
         private readonly VisionServer pvCommServer;               // New style pvCommunication (async/await) vision server connection
         
@@ -42,7 +42,7 @@ namespace ObmeRel.System
 
         public Action<IVisionTool, string, string> PropertyUpdated { get; set; }
 
-        public CommandHelper(Common.Core.Logging.ILogService logService, Common.Core.Settings.ISettingsService settingsService, VisionSystem visionSystem, int instanceNumber)
+        public CommandHelper(Ralvenia.Common.Core.Logging.ILogService logService, Ralvenia.Common.Core.Settings.ISettingsService settingsService, VisionSystem visionSystem, int instanceNumber)
         {
             // Setup members
             this.logSource = logService.GetLogSource("CommandHelper");
@@ -129,7 +129,7 @@ namespace ObmeRel.System
         #endregion
 
         #region Command Handlers
-        private void InitializeCommandHandlers(Common.Core.Logging.ILogService logService)
+        private void InitializeCommandHandlers(Ralvenia.Common.Core.Logging.ILogService logService)
         {
             loadCommandHandlers.Add(new ImportProjectCommand(logService, visionSystem));
             loadCommandHandlers.Add(new LoadImageCommand(logService, visionSystem));

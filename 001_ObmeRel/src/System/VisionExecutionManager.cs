@@ -343,7 +343,7 @@ namespace ObmeRel.System
             // vision values.
             this.visionSystem.CameraManager.GetCamera(tool.CameraNumber);
 
-            foreach (var resultInfo in tool.Result.Results)
+            foreach (VisionResult resultInfo in tool.Result.Results)
             {
                 var xpos = resultInfo.Xpos;
                 var ypos = resultInfo.Ypos;

@@ -332,7 +332,7 @@ namespace ObmeRel.System
                 byte[] data;
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    imageToSend.Save(ms, ImageFormat.Jpeg);
+                    imageToSend.Save(ms, global::System.Drawing.Imaging.ImageFormat.Jpeg);
                     data = ms.ToArray();
                 }
 
@@ -414,7 +414,7 @@ namespace ObmeRel.System
             stringBuilder.AppendLineWithUniformEnding(string.Format("ExecutionTime {0}", visionTool.LastExecutionTime));
             stringBuilder.AppendLineWithUniformEnding("ResultCount " + StringUtils.ToString(result.Results.Count));
 
-            foreach (var index in result.Results)
+            foreach (Tools.Wrappers.VisionResult index in result.Results)
             {
                 var sDataLength = index.sData?.Length ?? 0;
 

@@ -81,8 +81,8 @@ namespace ObmeRel.Utils
             bool success = true;
             try
             {
-                System.Xml.Linq.XDocument document = System.Xml.Linq.XDocument.Load(parameterFilePath);
-                System.Xml.Linq.XElement node;
+                global::System.Xml.Linq.XDocument document = global::System.Xml.Linq.XDocument.Load(parameterFilePath);
+                global::System.Xml.Linq.XElement node;
 
                 node = document.Descendants("HOG_Parameters").Elements("context_percent").FirstOrDefault();
                 if (node != null)
@@ -128,21 +128,21 @@ namespace ObmeRel.Utils
         public void SaveParameters(string parameterFile)
         {
             // create XML document, insert parameters
-            System.Xml.Linq.XDocument document = new System.Xml.Linq.XDocument
+            global::System.Xml.Linq.XDocument document = new global::System.Xml.Linq.XDocument
                 (
-                    new System.Xml.Linq.XElement("Parameters",
-                        new System.Xml.Linq.XElement("HOG_Parameters",
-                            new System.Xml.Linq.XElement("context_percent", Common.Core.Util.StringUtils.ToString(ContextPercent)),
-                            new System.Xml.Linq.XElement("use_color", Common.Core.Util.StringUtils.ToString(UseColor)),
-                            new System.Xml.Linq.XElement("use_pca", Common.Core.Util.StringUtils.ToString(UsePCA)),
-                            new System.Xml.Linq.XElement("use_sift", Common.Core.Util.StringUtils.ToString(UseSift))),
-                        new System.Xml.Linq.XElement("Resize_and_Crop_Parameters",
-                            new System.Xml.Linq.XElement("camera_number", Common.Core.Util.StringUtils.ToString(CameraNumber)),
-                            new System.Xml.Linq.XElement("image_scale_percent", Common.Core.Util.StringUtils.ToString(ImageScalePercent)),
-                            new System.Xml.Linq.XElement("roi_x", Common.Core.Util.StringUtils.ToString(RoiX)),
-                            new System.Xml.Linq.XElement("roi_y", Common.Core.Util.StringUtils.ToString(RoiY)),
-                            new System.Xml.Linq.XElement("roi_height", Common.Core.Util.StringUtils.ToString(RoiHeight)),
-                            new System.Xml.Linq.XElement("roi_width", Common.Core.Util.StringUtils.ToString(RoiWidth))
+                    new global::System.Xml.Linq.XElement("Parameters",
+                        new global::System.Xml.Linq.XElement("HOG_Parameters",
+                            new global::System.Xml.Linq.XElement("context_percent", Ralvenia.Common.Core.Util.StringUtils.ToString(ContextPercent)),
+                            new global::System.Xml.Linq.XElement("use_color", Ralvenia.Common.Core.Util.StringUtils.ToString(UseColor)),
+                            new global::System.Xml.Linq.XElement("use_pca", Ralvenia.Common.Core.Util.StringUtils.ToString(UsePCA)),
+                            new global::System.Xml.Linq.XElement("use_sift", Ralvenia.Common.Core.Util.StringUtils.ToString(UseSift))),
+                        new global::System.Xml.Linq.XElement("Resize_and_Crop_Parameters",
+                            new global::System.Xml.Linq.XElement("camera_number", Ralvenia.Common.Core.Util.StringUtils.ToString(CameraNumber)),
+                            new global::System.Xml.Linq.XElement("image_scale_percent", Ralvenia.Common.Core.Util.StringUtils.ToString(ImageScalePercent)),
+                            new global::System.Xml.Linq.XElement("roi_x", Ralvenia.Common.Core.Util.StringUtils.ToString(RoiX)),
+                            new global::System.Xml.Linq.XElement("roi_y", Ralvenia.Common.Core.Util.StringUtils.ToString(RoiY)),
+                            new global::System.Xml.Linq.XElement("roi_height", Ralvenia.Common.Core.Util.StringUtils.ToString(RoiHeight)),
+                            new global::System.Xml.Linq.XElement("roi_width", Ralvenia.Common.Core.Util.StringUtils.ToString(RoiWidth))
                         )));
 
             document.Save(parameterFile);
@@ -176,12 +176,12 @@ namespace ObmeRel.Utils
             // The cell is never smaller than 4 pixels, so small crops still give a nonzero block
             // and stride.
             docCropDim = Math.Max(docCropDim, modWinSize);
-            var cellSize = new System.Drawing.Size(docCropDim, docCropDim);
-            var blockSize = new System.Drawing.Size(cellPerBlock * docCropDim, cellPerBlock * docCropDim);
+            var cellSize = new global::System.Drawing.Size(docCropDim, docCropDim);
+            var blockSize = new global::System.Drawing.Size(cellPerBlock * docCropDim, cellPerBlock * docCropDim);
             int blockDimension = cellPerBlock * docCropDim;
-            var blockStride = new System.Drawing.Size(blockDimension / 2, blockDimension / 2);
+            var blockStride = new global::System.Drawing.Size(blockDimension / 2, blockDimension / 2);
             // Height and width go into Size's width and height slots in swapped order.
-            var winSize = new System.Drawing.Size((int)(effectiveHeight), (int)(effectiveWidth));
+            var winSize = new global::System.Drawing.Size((int)(effectiveHeight), (int)(effectiveWidth));
 
             // Trimming makes (window - block) an exact multiple of the stride, so the blocks tile
             // the window evenly.

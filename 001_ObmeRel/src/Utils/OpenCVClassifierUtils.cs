@@ -18,7 +18,7 @@ namespace ObmeRel.Utils
         /// <summary>
         /// Builds a single-row matrix, one column per element.
         /// </summary>
-        public static Matrix<float> ToMatrix(float[] listing)
+        public static Matrix<float> ToMatrix(this float[] listing)
         {
             Matrix<float> matrix = new Matrix<float>(1, listing.Length);
 
@@ -54,7 +54,7 @@ namespace ObmeRel.Utils
         /// <summary>
         /// Reads only row 0; any other rows are ignored.
         /// </summary>
-        public static float[] To1DArray(Matrix<float> matrix)
+        public static float[] To1DArray(this Matrix<float> matrix)
         {
             float[] array = new float[matrix.Cols];
 
@@ -70,7 +70,7 @@ namespace ObmeRel.Utils
         /// Scales to unit L2 length. A zero matrix is returned unchanged to avoid dividing by zero;
         /// otherwise the result is a new matrix.
         /// </summary>
-        public static Matrix<float> Normalize(Matrix<float> matrix)
+        public static Matrix<float> Normalize(this Matrix<float> matrix)
         {
             double additionScaleFactor = CvInvoke.Norm(matrix, NormType.L2);
             if (additionScaleFactor != 0.0)
@@ -83,7 +83,7 @@ namespace ObmeRel.Utils
         /// Takes the per-column mean over rows. With zero rows the division gives NaN for every
         /// column.
         /// </summary>
-        public static float[] ComputeMeanDescriptor(Matrix<float> descriptors)
+        public static float[] ComputeMeanDescriptor(this Matrix<float> descriptors)
         {
             int numOfDescriptors = descriptors.Rows;
             int descriptorSize = descriptors.Cols;

@@ -16,11 +16,11 @@ namespace ObmeRel.Utils
         /// </summary>
         /// <param name="binaryMask">The binary mask (Mat object with Depth.U8 and one channel).</param>
         /// <returns>An array of Point objects representing the coordinates of non-zero pixels.</returns>
-        public static System.Drawing.PointF[] GetNonZeroCoordinates(Emgu.CV.Mat binaryMask)
+        public static global::System.Drawing.PointF[] GetNonZeroCoordinates(Emgu.CV.Mat binaryMask)
         {
             // An empty mask gives an empty array. Callers that take Min or Max over the result
             // then throw InvalidOperationException.
-            var coordinatesList = new List<System.Drawing.PointF>();
+            var coordinatesList = new List<global::System.Drawing.PointF>();
 
             using (var nonZeroCoords = new Emgu.CV.Mat())
             {
@@ -36,7 +36,7 @@ namespace ObmeRel.Utils
                     // rectangle, so both places must change together.
                     int y = (int)rawCoords.GetValue(i, 0, 0);
                     int x = (int)rawCoords.GetValue(i, 0, 1);
-                    coordinatesList.Add(new System.Drawing.PointF(x, y));
+                    coordinatesList.Add(new global::System.Drawing.PointF(x, y));
                 }
             }
 
@@ -46,7 +46,7 @@ namespace ObmeRel.Utils
         /// <summary>
         /// Crops an image to a square shape that fits non-zero pixels of a mask and returns the crop with the top-left corner coordinates.
         /// </summary>
-        public static void CropImageToSquare(Emgu.CV.Mat image, Emgu.CV.Mat mask, out Emgu.CV.Mat squaredImage, out System.Drawing.Point topLeft)
+        public static void CropImageToSquare(Emgu.CV.Mat image, Emgu.CV.Mat mask, out Emgu.CV.Mat squaredImage, out global::System.Drawing.Point topLeft)
         {
             CropImageToSquare(image, mask, -1, 1000000000, out squaredImage, out topLeft);
         }
@@ -54,7 +54,7 @@ namespace ObmeRel.Utils
         /// <summary>
         /// Crops an image to a square shape that fits non-zero pixels of a mask and returns the crop with the top-left corner coordinates.
         /// </summary>
-        public static void CropImageToSquare(Emgu.CV.Mat image, Emgu.CV.Mat mask, int minSize, out Emgu.CV.Mat squaredImage, out System.Drawing.Point topLeft)
+        public static void CropImageToSquare(Emgu.CV.Mat image, Emgu.CV.Mat mask, int minSize, out Emgu.CV.Mat squaredImage, out global::System.Drawing.Point topLeft)
         {
             CropImageToSquare(image, mask, minSize, 1000000000, out squaredImage, out topLeft);
         }
@@ -62,7 +62,7 @@ namespace ObmeRel.Utils
         /// <summary>
         /// Crops an image to a square shape that fits non-zero pixels of a mask, adjusts to a minimum and maximum size, and centers the cropped content in the resulting square image.
         /// </summary>
-        public static void CropImageToSquare(Emgu.CV.Mat image, Emgu.CV.Mat mask, int minSize, int maxSize, out Emgu.CV.Mat squaredImage, out System.Drawing.Point topLeft)
+        public static void CropImageToSquare(Emgu.CV.Mat image, Emgu.CV.Mat mask, int minSize, int maxSize, out Emgu.CV.Mat squaredImage, out global::System.Drawing.Point topLeft)
         {
             // Apply mask to the image
             Emgu.CV.Mat maskedImage = new Emgu.CV.Mat();
@@ -77,7 +77,7 @@ namespace ObmeRel.Utils
             try
             {
                 // Get the non-zero coordinates from the mask
-                System.Drawing.PointF[] nonZeroCoords = GetNonZeroCoordinates(mask);
+                global::System.Drawing.PointF[] nonZeroCoords = GetNonZeroCoordinates(mask);
 
                 // Calculate the bounding box around non-zero pixels
                 int minX = (int)nonZeroCoords.Min(point => point.X);
@@ -133,7 +133,7 @@ namespace ObmeRel.Utils
                 cropped.CopyTo(roiMat);
 
                 // Return both the cropped image and the top-left coordinate of the bounding box
-                topLeft = new System.Drawing.Point(minY- leftOffset, minX- topOffset); // Return the original bounding box coordinates
+                topLeft = new global::System.Drawing.Point(minY- leftOffset, minX- topOffset); // Return the original bounding box coordinates
             }
             finally
             {
@@ -319,7 +319,7 @@ namespace ObmeRel.Utils
         /// </summary>
         /// <param name="mask">A binary mask where non-zero areas represent the object.</param>
         /// <returns>The geometric center as a Point (X, Y).</returns>
-        public static System.Drawing.Point FindGeometricCenter(Emgu.CV.Mat mask)
+        public static global::System.Drawing.Point FindGeometricCenter(Emgu.CV.Mat mask)
         {
 
             int centerX, centerY;
@@ -332,7 +332,7 @@ namespace ObmeRel.Utils
             }
 
             // Calculate the center of mass from moments
-            return new System.Drawing.Point(centerX, centerY);
+            return new global::System.Drawing.Point(centerX, centerY);
         }
 
         // Function to fill the entire rectangle (minimum area around contour)
@@ -350,7 +350,7 @@ namespace ObmeRel.Utils
 
                 // Get the four corners of the minimum area rectangle
                 PointF[] rectPointsF = rotatedRect.GetVertices();
-                System.Drawing.Point[] rectPoints = Array.ConvertAll(rectPointsF, System.Drawing.Point.Round);
+                global::System.Drawing.Point[] rectPoints = Array.ConvertAll(rectPointsF, global::System.Drawing.Point.Round);
 
                 // Create an output mask (initialized to 0)
                 Emgu.CV.Mat filledMask = new Emgu.CV.Mat(binaryMask.Size, Emgu.CV.CvEnum.DepthType.Cv8U, 1);
@@ -577,8 +577,8 @@ namespace ObmeRel.Utils
                                 Emgu.CV.Structure.RotatedRect rotatedRect = Emgu.CV.CvInvoke.MinAreaRect(filteredContours);
 
                                 // Get the four corners of the minimum area rectangle
-                                System.Drawing.PointF[] rectPointsF = rotatedRect.GetVertices();
-                                System.Drawing.Point[] rectPoints = Array.ConvertAll(rectPointsF, System.Drawing.Point.Round);
+                                global::System.Drawing.PointF[] rectPointsF = rotatedRect.GetVertices();
+                                global::System.Drawing.Point[] rectPoints = Array.ConvertAll(rectPointsF, global::System.Drawing.Point.Round);
 
                                 // Convert the rectangle points to Emgu.CV format
                                 using (var rectVector = new Emgu.CV.Util.VectorOfPoint(rectPoints))
@@ -589,7 +589,7 @@ namespace ObmeRel.Utils
                             }
                         }
                     }
-                    catch (System.Exception ex)
+                    catch (global::System.Exception ex)
                     {
                         Console.WriteLine("Error processing mask: " + ex.Message);
                     }
@@ -628,7 +628,7 @@ namespace ObmeRel.Utils
             Emgu.CV.Mat destination = new Emgu.CV.Mat();
 
             // Resize using linear interpolation
-            Emgu.CV.CvInvoke.Resize(source, destination, new System.Drawing.Size(newWidth, newHeight), 0, 0, Emgu.CV.CvEnum.Inter.Linear);
+            Emgu.CV.CvInvoke.Resize(source, destination, new global::System.Drawing.Size(newWidth, newHeight), 0, 0, Emgu.CV.CvEnum.Inter.Linear);
 
             // Binarize to ensure values are either 0 or 255
             if (binaryMask)
@@ -1092,10 +1092,10 @@ namespace ObmeRel.Utils
                 CvInvoke.CopyMakeBorder(mask, bordered, border_margin, border_margin, border_margin, border_margin, Emgu.CV.CvEnum.BorderType.Constant, new Emgu.CV.Structure.MCvScalar(0));
 
                 // Apply the morphological operation with a kernel of the given shape
-                kernel = CvInvoke.GetStructuringElement(shape, new Size(kernelSize, kernelSize), new System.Drawing.Point(-1, -1));
+                kernel = CvInvoke.GetStructuringElement(shape, new Size(kernelSize, kernelSize), new global::System.Drawing.Point(-1, -1));
                 processed = new Emgu.CV.Mat();
 
-                CvInvoke.MorphologyEx(bordered, processed, operation, kernel, new System.Drawing.Point(-1, -1), 1, Emgu.CV.CvEnum.BorderType.Constant, new Emgu.CV.Structure.MCvScalar(0));
+                CvInvoke.MorphologyEx(bordered, processed, operation, kernel, new global::System.Drawing.Point(-1, -1), 1, Emgu.CV.CvEnum.BorderType.Constant, new Emgu.CV.Structure.MCvScalar(0));
 
                 Rectangle roi = new Rectangle(border_margin, border_margin, mask.Cols, mask.Rows); // x, y, width, height
                 // result is a view into processed, and processed is disposed below. The returned
@@ -1125,7 +1125,7 @@ namespace ObmeRel.Utils
             return destination;
         }
 
-        public static Emgu.CV.Mat RotateImage(Emgu.CV.Mat image, double angle, System.Drawing.Point rotationCenter, Emgu.CV.CvEnum.Inter interpolation, Emgu.CV.CvEnum.BorderType borderMode, Emgu.CV.Structure.MCvScalar borderValue)
+        public static Emgu.CV.Mat RotateImage(Emgu.CV.Mat image, double angle, global::System.Drawing.Point rotationCenter, Emgu.CV.CvEnum.Inter interpolation, Emgu.CV.CvEnum.BorderType borderMode, Emgu.CV.Structure.MCvScalar borderValue)
         {
            
             int rows = image.Rows;
@@ -1154,9 +1154,9 @@ namespace ObmeRel.Utils
         /// stays inside the image. It returns false if the clamped range is empty or the best
         /// normalised score is below scoreThreshold.
         /// </summary>
-        public static bool FindTemplateOffset(Emgu.CV.Mat largeImageColor, Emgu.CV.Mat templateColor, double scoreThreshold, Rectangle offsetRange, out System.Drawing.Point center)
+        public static bool FindTemplateOffset(Emgu.CV.Mat largeImageColor, Emgu.CV.Mat templateColor, double scoreThreshold, Rectangle offsetRange, out global::System.Drawing.Point center)
         {
-            center = System.Drawing.Point.Empty;
+            center = global::System.Drawing.Point.Empty;
             Emgu.CV.Mat largeImage = new Emgu.CV.Mat();
             Emgu.CV.Mat template = new Emgu.CV.Mat();
             Emgu.CV.Mat roiBox = null;
@@ -1168,7 +1168,7 @@ namespace ObmeRel.Utils
 
                 if (largeImage.IsEmpty || template.IsEmpty)
                 {
-                    throw new System.IO.FileNotFoundException("One or both images not found.");
+                    throw new global::System.IO.FileNotFoundException("One or both images not found.");
                 }
 
                 int templateWidth = template.Width;
@@ -1199,7 +1199,7 @@ namespace ObmeRel.Utils
 
                 // Find maximum and minimum values and their locations
                 double minVal = 0.0, maxVal = 0.0;
-                System.Drawing.Point minLoc = System.Drawing.Point.Empty, maxLoc = System.Drawing.Point.Empty;
+                global::System.Drawing.Point minLoc = global::System.Drawing.Point.Empty, maxLoc = global::System.Drawing.Point.Empty;
                 CvInvoke.MinMaxLoc(result, ref minVal, ref maxVal, ref minLoc, ref maxLoc);
 
                 if (maxVal < scoreThreshold)
@@ -1208,7 +1208,7 @@ namespace ObmeRel.Utils
                 }
 
                 // Translate maxLoc back to coordinates in the uncropped image
-                System.Drawing.Point bestMatchTopLeftInFullImage = new System.Drawing.Point(maxLoc.X + minX, maxLoc.Y + minY);
+                global::System.Drawing.Point bestMatchTopLeftInFullImage = new global::System.Drawing.Point(maxLoc.X + minX, maxLoc.Y + minY);
                 center = bestMatchTopLeftInFullImage;
 
                 return true;
@@ -1587,9 +1587,9 @@ namespace ObmeRel.Utils
 
 
 
-            Emgu.CV.Mat structuringElement = CvInvoke.GetStructuringElement(Emgu.CV.CvEnum.ElementShape.Rectangle, kernelSize, new System.Drawing.Point(-1, -1));
+            Emgu.CV.Mat structuringElement = CvInvoke.GetStructuringElement(Emgu.CV.CvEnum.ElementShape.Rectangle, kernelSize, new global::System.Drawing.Point(-1, -1));
             Emgu.CV.Mat dilatedBorder = new Emgu.CV.Mat();
-            CvInvoke.MorphologyEx(intersection, dilatedBorder, Emgu.CV.CvEnum.MorphOp.Close, structuringElement, new System.Drawing.Point(-1, -1), 1, Emgu.CV.CvEnum.BorderType.Reflect101, new Emgu.CV.Structure.MCvScalar(0));
+            CvInvoke.MorphologyEx(intersection, dilatedBorder, Emgu.CV.CvEnum.MorphOp.Close, structuringElement, new global::System.Drawing.Point(-1, -1), 1, Emgu.CV.CvEnum.BorderType.Reflect101, new Emgu.CV.Structure.MCvScalar(0));
             Emgu.CV.Mat maskOfImage = new Emgu.CV.Mat();
             CvInvoke.BitwiseOr(mask0, dilatedBorder, maskOfImage);
             return maskOfImage;

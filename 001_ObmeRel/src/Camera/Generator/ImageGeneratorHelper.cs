@@ -4,6 +4,7 @@ using Emgu.CV.CvEnum;
 using ObmeRel.Camera.Extraction;
 using ObmeRel.Tools;
 using ObmeRel.Tools.Wrappers;
+using PixelWindow = ObmeRel.Tools.Wrappers.PixelWindowColor;
 
 namespace ObmeRel.Camera.Generator
 {
@@ -197,8 +198,8 @@ namespace ObmeRel.Camera.Generator
             using (var image = this.visionCameraImage.ExtractGrayscaleMatImage(centerX, centerY, width, height, out var _, out var _))
             {
                 // NONE gives a binary threshold where pixels above the threshold become 255 and
-                // the rest become 0. Any other pixel mode gives a Canny edge image.
-                if ((vw.PixelMode == VsResultType.NONE))
+                // the rest become 0. Any other ShowResults gives a Canny edge image.
+                if ((vw.ShowResults == VsResultType.NONE))
                 {
                     Emgu.CV.CvInvoke.Threshold(image, output, threshold, 255, ThresholdType.Binary);
                 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ralvenia.Common.Communication.Protocols.PVComm;
-using Ralvenia.Common.Communication.Protocols.PVComm.VisionServer;
+using static Ralvenia.Common.Communication.Protocols.PVComm.VisionServer;
 using Ralvenia.Common.Core.Logging;
 using Ralvenia.Common.Core.Util;
 using ObmeRel.Processes;

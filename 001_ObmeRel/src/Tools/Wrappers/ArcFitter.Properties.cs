@@ -427,7 +427,7 @@ namespace ObmeRel.Tools.Wrappers
         [Category("4. Inspection Settings"), DefaultValue(0)]
         public string InspectActual
         {
-            get { return Common.Core.Util.StringUtils.ToString(sIns[(int)sInspect.oInsActual]); }
+            get { return Ralvenia.Common.Core.Util.StringUtils.ToString(sIns[(int)sInspect.oInsActual]); }
         }
 
     }

@@ -655,7 +655,7 @@ namespace ObmeRel.Tools.Wrappers
         /// <param name="visionSystem">The vision system instance.</param>
         /// <param name="logService">The log service to be used for logging.</param>
         /// <param name="cameraNumber">The camera number (index) to use with this tool.</param>
-        public override void InitializeHandles(VisionSystem visionSystem, Common.Core.Logging.ILogService logService, int cameraNumber)
+        public override void InitializeHandles(VisionSystem visionSystem, Ralvenia.Common.Core.Logging.ILogService logService, int cameraNumber)
         {
             base.InitializeHandles(visionSystem, logService, cameraNumber);
 

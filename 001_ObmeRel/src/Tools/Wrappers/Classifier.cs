@@ -214,7 +214,7 @@ namespace ObmeRel.Tools.Wrappers
         /// Runs at most once until ClearLinks resets IsComplete, so repeated calls in the same
         /// cycle keep the first results.
         /// </summary>
-        public int Doit(ObmeRel.OperationMode oMode, ObmeRel.ReturnMode rMode, bool isRemote)
+        public int Doit(OperationMode oMode, ReturnMode rMode, bool isRemote)
         {
             // If it's already completed don't run again
             if (IsComplete)

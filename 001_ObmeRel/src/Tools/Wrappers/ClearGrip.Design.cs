@@ -1,4 +1,3 @@
-using Ralvenia.Common.Core.Enums;
 using Ralvenia.Common.Core.Util;
 using ObmeRel.Camera;
 using ObmeRel.System;

@@ -3,21 +3,14 @@ using System.Collections;
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using ImageUtils;
 using Emgu.CV;
 using ObmeRel;
-using XMLUtils;
-using Ralvenia.Core.Analysis;
-using Ralvenia.Common.Core.Type;
 using Ralvenia.Common.Core.Util;
-using Ralvenia.Common.Communication.Models;
-using Ralvenia.Common.Communication.Attributes;
 using ObmeRel.Utils;
 using ObmeRel.Tools.Models;
 using ObmeRel.Tools.Attributes;
 using ObmeRel.System;
 using ObmeRel.Camera;
-using Ralvenia.Common.Core.ExtensionMethods;
 
 namespace ObmeRel.Tools.Wrappers
 {
@@ -128,7 +121,7 @@ namespace ObmeRel.Tools.Wrappers
             set { oIsComplete = value; }
         }
         [Browsable(false)]
-        public Ralvenia.Common.Communication.Models.ResultObject Result
+        public ResultObject Result
         {
             get { return oResult; }
             set { oResult = value; }
@@ -688,7 +681,7 @@ namespace ObmeRel.Tools.Wrappers
             }
             return 0;
         }
-        public override void InitializeHandles(VisionSystem visionSystem, Common.Core.Logging.ILogService logService, int cameraNumber)
+        public override void InitializeHandles(VisionSystem visionSystem, Ralvenia.Common.Core.Logging.ILogService logService, int cameraNumber)
         {
             base.InitializeHandles(visionSystem, logService, cameraNumber);
             // initialize the tool result

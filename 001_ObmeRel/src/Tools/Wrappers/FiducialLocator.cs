@@ -2,7 +2,6 @@ using Emgu.CV;
 using Emgu.CV.Aruco;
 using Emgu.CV.Util;
 using Ralvenia.Common.Core.Util;
-using Ralvenia.Communication;
 using ObmeRel.Annotation;
 using System;
 using System.ComponentModel;
@@ -341,7 +340,7 @@ namespace ObmeRel.Tools.Wrappers
                 return 0;
             }
 
-            GetLocationsToExecute(oMode, isRemote, relativeVisionTool, out double[] xPos, out double[] yPos, out double[] angle, out int[] resultIndex, out int[] objectID, out bool isRelativeToOtherTool);
+            GetLocationsToExecute(oMode, isRemote, relativeVisionTool, out double[] xPos, out double[] yPos, out double[] angle, out int[] objectID, out int[] resultIndex, out bool isRelativeToOtherTool);
 
             for (int location = 0; location < xPos.Length; location++)
             {
@@ -605,7 +604,7 @@ namespace ObmeRel.Tools.Wrappers
             return 0;
         }
 
-        public override void InitializeHandles(Vision.System.VisionSystem visionSystem, Common.Core.Logging.ILogService logService, int cameraNumber)
+        public override void InitializeHandles(ObmeRel.System.VisionSystem visionSystem, Ralvenia.Common.Core.Logging.ILogService logService, int cameraNumber)
         {
             base.InitializeHandles(visionSystem, logService, cameraNumber);
             Result.Results = new global::System.Collections.ArrayList();

@@ -633,7 +633,7 @@ namespace ObmeRel.Tools.Wrappers
         /// the final angles.
         /// </summary>
         public override void InitializeHandles(ObmeRel.System.VisionSystem visionSystem,
-            Common.Core.Logging.ILogService logService, int cameraNumber)
+            Ralvenia.Common.Core.Logging.ILogService logService, int cameraNumber)
         {
             base.InitializeHandles(visionSystem, logService, cameraNumber);
             Result.Results = new ArrayList();

@@ -11,7 +11,6 @@ using System.Drawing.Imaging;
 using System.Collections.Generic;
 using ObmeRel.Tools.Wrappers.Serialization;
 using Ralvenia.Common.Core.Util;
-using Ralvenia.Common.Communication.Serial;
 using Ralvenia.Common.Communication.Protocols.PVComm;
 using Ralvenia.Common.Core.Logging;
 using ObmeRel.Shared;
@@ -464,7 +463,7 @@ namespace ObmeRel.Tools.Wrappers
 
                     // ResultOnNotFound has no setter. Its slot is refreshed from the system-wide
                     // constant on every run.
-                    this.iOpr[(int)iOperate.oResultOnNotFound] = Vision.Utils.VisionConstants.vsResultOnNotFound.ConvertToInteger();
+                    this.iOpr[(int)iOperate.oResultOnNotFound] = ObmeRel.Utils.VisionConstants.vsResultOnNotFound.ConvertToInteger();
 
 
                     // An untrained tool returns its last flags without searching. Before a search,

@@ -1,5 +1,4 @@
 using Emgu.Util;
-using Ralvenia.Communication;
 using ObmeRel;
 using System;
 using System.ComponentModel;
@@ -280,7 +279,7 @@ namespace ObmeRel.Tools.Wrappers
             return 0;
         }
 
-        public override void InitializeHandles(Vision.System.VisionSystem visionSystem, Common.Core.Logging.ILogService logService, int cameraNumber)
+        public override void InitializeHandles(ObmeRel.System.VisionSystem visionSystem, Ralvenia.Common.Core.Logging.ILogService logService, int cameraNumber)
         {
             base.InitializeHandles(visionSystem, logService, cameraNumber);
             Result.Results = new global::System.Collections.ArrayList();

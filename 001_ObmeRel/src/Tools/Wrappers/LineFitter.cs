@@ -5,7 +5,6 @@ using System;
 using System.Collections;
 using System.ComponentModel;
 using System.Drawing;
-using Ralvenia.Core.RalveniaUtils;
 using ObmeRel.System;
 
 namespace ObmeRel.Tools.Wrappers

@@ -487,7 +487,7 @@ namespace ObmeRel.Tools.Wrappers
 			int[] objectIDs;
 			bool isRelative;
 
-			GetLocationsToExecute(oMode, isRemote, relativeVisionTool, out angles, out x, out y, out objectIDs, out objectIndices, out isRelative);
+			GetLocationsToExecute(oMode, isRemote, relativeVisionTool, out x, out y, out angles, out objectIDs, out objectIndices, out isRelative);
 
 			for (int i = 0; i < angles.Length; i++)
 			{

@@ -361,9 +361,9 @@ namespace ObmeRel.Tools.Wrappers
 
         private void GetLocationsToExecute(OperationMode oMode, bool isRemote, out double[] x, out double[] y, out double[] angle)
         {
-            var listX = new System.Collections.Generic.List<double>();
-            var listY = new System.Collections.Generic.List<double>();
-            var listAngle = new System.Collections.Generic.List<double>();
+            var listX = new global::System.Collections.Generic.List<double>();
+            var listY = new global::System.Collections.Generic.List<double>();
+            var listAngle = new global::System.Collections.Generic.List<double>();
 
             if (this.relativeVisionTool != null)
             {

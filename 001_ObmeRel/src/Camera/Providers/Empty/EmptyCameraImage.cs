@@ -8,7 +8,7 @@ namespace ObmeRel.Camera.Providers.Empty
 	class EmptyCameraImage : VisionCameraImage
 	{
 		// The dimensions of this image are arbitrary and should be irrelevant since no image provider methods will attempt anything with it anyways.
-		internal EmptyCameraImage(Vision.System.VisionSystem visionSystem, CameraDevice camera, Vis4Handles vis4Handles, long sharedImageBuffer) :
+		internal EmptyCameraImage(ObmeRel.System.VisionSystem visionSystem, CameraDevice camera, Vis4Handles vis4Handles, long sharedImageBuffer) :
 			base(visionSystem)
 		{
 			Camera = camera;

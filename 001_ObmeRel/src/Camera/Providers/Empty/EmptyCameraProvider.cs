@@ -3,9 +3,9 @@ namespace ObmeRel.Camera.Providers.Empty
 	public class EmptyCameraProvider : CameraProviderBase
 	{
 		private readonly Vis4Handles vis4Handles;
-		private readonly Vision.System.VisionSystem visionSystem;
+		private readonly ObmeRel.System.VisionSystem visionSystem;
 
-		public EmptyCameraProvider(Vis4Handles vis4Handles, Vision.System.VisionSystem visionSystem)
+		public EmptyCameraProvider(Vis4Handles vis4Handles, ObmeRel.System.VisionSystem visionSystem)
 		{
 			Name = "Empty";
 			this.vis4Handles = vis4Handles;

@@ -3,10 +3,10 @@ namespace ObmeRel.Camera.Providers.Emulation
 	public class EmulationCameraDevice : CameraDevice
 	{
 		private readonly Vis4Handles vis4Handles;
-		private readonly Vision.System.VisionSystem visionSystem;
+		private readonly ObmeRel.System.VisionSystem visionSystem;
 
 		public EmulationCameraDevice(Vis4Handles vis4Handles,
-			Vision.System.VisionSystem visionSystem,
+			ObmeRel.System.VisionSystem visionSystem,
 			CameraInformation cameraInformation) :
 			base(visionSystem, cameraInformation)
 		{

@@ -9,7 +9,7 @@ namespace ObmeRel.Camera.Providers.Emulation
 		/// <summary>
 		/// Both CamImages wrap the same shared buffer handle.
 		/// </summary>
-		internal EmulationCameraImage(Vision.System.VisionSystem visionSystem, CameraDevice camera, Vis4Handles vis4Handles, long sharedImageBuffer) :
+		internal EmulationCameraImage(ObmeRel.System.VisionSystem visionSystem, CameraDevice camera, Vis4Handles vis4Handles, long sharedImageBuffer) :
 			base(visionSystem)
 		{
 			Camera = camera;

@@ -6,12 +6,12 @@ namespace ObmeRel.Camera.Providers.Emulation
 	public class EmulationCameraProvider : CameraProviderBase
 	{
 		private readonly Vis4Handles vis4Handles;
-		private readonly Vision.System.VisionSystem visionSystem;
+		private readonly ObmeRel.System.VisionSystem visionSystem;
 		private readonly int cameraCount;
 		private readonly int frameWidth;
 		private readonly int frameHeight;
 
-		public EmulationCameraProvider(Vis4Handles vis4Handles, Vision.System.VisionSystem visionSystem, int cameraCount, int frameWidth, int frameHeight)
+		public EmulationCameraProvider(Vis4Handles vis4Handles, ObmeRel.System.VisionSystem visionSystem, int cameraCount, int frameWidth, int frameHeight)
 		{
 			Name = "Emulation";
 			this.vis4Handles = vis4Handles;
@@ -39,7 +39,7 @@ namespace ObmeRel.Camera.Providers.Emulation
 			// example "Emulation Camera 1".
 			for (int i = 0; i < cameraCount; ++i)
 			{
-				var displayName = "Emulation Camera " + Common.Core.Util.StringUtils.ToString(i + 1);
+				var displayName = "Emulation Camera " + Ralvenia.Common.Core.Util.StringUtils.ToString(i + 1);
 				var resourceName = displayName;
 				var cameraInformation = new CameraInformation(this, displayName, resourceName);
 				var resolution = new CameraResolution(frameWidth, frameHeight);

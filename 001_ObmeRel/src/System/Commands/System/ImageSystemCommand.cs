@@ -2,7 +2,7 @@ using Ralvenia.Common.Communication.Protocols;
 using Ralvenia.Common.Core.Logging;
 using ObmeRel.Camera;
 using ObmeRel.System.Helpers;
-using static Ralvenia.Common.Communication.Protocols.PVComm;
+using Ralvenia.Common.Communication.Protocols.PVComm;
 
 
 namespace ObmeRel.System.Commands.System

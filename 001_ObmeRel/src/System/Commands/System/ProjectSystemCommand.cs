@@ -6,7 +6,7 @@ using Ralvenia.Common.Core.Logging;
 using Ralvenia.Common.Core.Util;
 using ObmeRel.Tools;
 using ObmeRel.Tools.Wrappers;
-using static Ralvenia.Common.Communication.Protocols.PVComm;
+using Ralvenia.Common.Communication.Protocols.PVComm;
 
 
 namespace ObmeRel.System.Commands.System

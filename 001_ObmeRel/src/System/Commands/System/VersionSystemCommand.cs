@@ -1,5 +1,5 @@
 using System.Reflection;
-using Ralvenia.Common.Communication.Protocols;
+using Ralvenia.Common.Communication.Protocols.PVComm;
 using Ralvenia.Common.Core.Logging;
 using Ralvenia.Common.Core.Util;
 
@@ -35,23 +35,23 @@ namespace ObmeRel.System.Commands.System
             return description;
         }
 
-        protected override PVComm.ErrorCodes OnProcessGet(string property, ref string value)
+        protected override ErrorCodes OnProcessGet(string property, ref string value)
         {
-            PVComm.ErrorCodes error = PVComm.ErrorCodes.SystemCommandNotFound;
+            ErrorCodes error = ErrorCodes.SystemCommandNotFound;
 
             switch (property)
             {
                 case "protocolversion":
                     {
                         value = StringUtils.ToString(4);
-                        error = PVComm.ErrorCodes.Success;
+                        error = ErrorCodes.Success;
                         break;
                     }
 
                 case "engineversion":
                     {
                         value = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                        error = PVComm.ErrorCodes.Success;
+                        error = ErrorCodes.Success;
                         break;
                     }
             }
