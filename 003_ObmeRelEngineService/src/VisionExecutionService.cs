@@ -13,6 +13,7 @@ using Ralvenia.Common.Core.Logging;
 using Ralvenia.Common.Core.Util;
 using ObmeRel.Camera.Providers;
 using ObmeRel.Camera.Providers.Empty;
+using ObmeRel.Camera.Providers.Emulation;
 
 
 namespace ObmeRel.Engine.Service
@@ -128,6 +129,8 @@ namespace ObmeRel.Engine.Service
             // Set before provider discovery so cameras without a matching provider fall back to
             // the empty provider.
             visionSystem.CameraManager.MissingCameraProvider = new EmptyCameraProvider(handles, visionSystem);
+            // One emulated 640x480 camera, so the engine has a working camera without hardware.
+            visionSystem.CameraManager.AddProvider(new EmulationCameraProvider(handles, visionSystem, 1, 640, 480));
             var assemblyDir = FileUtils.GetAssemblyDirectory(Assembly.GetExecutingAssembly());
             var providerDiscovery = new CameraProviderDiscoverer(logService, handles, visionSystem, assemblyDir);
             providerDiscovery.Initialize();

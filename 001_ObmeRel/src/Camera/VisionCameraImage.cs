@@ -318,11 +318,11 @@ namespace ObmeRel.Camera
 
 			var bitmapFile = FileUtils.GetTempFile(".bmp");
 
-			// System.Drawing decodes the JPEG here; the using disposes it so the source file is
-			// not kept locked.
-			using (var mat = Image.FromFile(imageFile))
+			// OpenCV decodes the JPEG here: under Mono, System.Drawing's JPEG codec fails once
+			// OpenCV's native library (with its own libjpeg) is loaded.
+			using (var mat = CvInvoke.Imread(imageFile, ImreadModes.Color))
 			{
-				mat.Save(bitmapFile, global::System.Drawing.Imaging.ImageFormat.Bmp);
+				CvInvoke.Imwrite(bitmapFile, mat);
 			}
 
 			compatibleImageFile = bitmapFile;

@@ -53,9 +53,9 @@ namespace ObmeRel.System
 
             foreach (var projectDirectory in DirectoryNet.EnumerateDirectories(visionSystem.ProjectDirectory))
             {
-                // Strips the project directory prefix and any leading backslash. For example,
-                // "C:\Root\Projects\LineA" with prefix "C:\Root\Projects" gives "LineA".
-                var projName = projectDirectory.Substring(visionSystem.ProjectDirectory.Length).TrimStart('\\');
+                // Strips the project directory prefix and any leading separator (either slash).
+                // For example, "C:\Root\Projects\LineA" with prefix "C:\Root\Projects" gives "LineA".
+                var projName = projectDirectory.Substring(visionSystem.ProjectDirectory.Length).TrimStart('\\', '/');
                 projects.Add(projName, projectDirectory);
             }
 

@@ -330,10 +330,16 @@ namespace ObmeRel.System
             try
             {
                 byte[] data;
+                // OpenCV encodes the JPEG: under Mono, System.Drawing's JPEG codec fails once
+                // OpenCV's native library (with its own libjpeg) is loaded.
                 using (MemoryStream ms = new MemoryStream())
+                using (var mat = new Emgu.CV.Mat())
+                using (var jpeg = new Emgu.CV.Util.VectorOfByte())
                 {
-                    imageToSend.Save(ms, global::System.Drawing.Imaging.ImageFormat.Jpeg);
-                    data = ms.ToArray();
+                    imageToSend.Save(ms, global::System.Drawing.Imaging.ImageFormat.Bmp);
+                    Emgu.CV.CvInvoke.Imdecode(ms.ToArray(), Emgu.CV.CvEnum.ImreadModes.Color, mat);
+                    Emgu.CV.CvInvoke.Imencode(".jpg", mat, jpeg);
+                    data = jpeg.ToArray();
                 }
 
                 var lba = new LargeByteArray(data);

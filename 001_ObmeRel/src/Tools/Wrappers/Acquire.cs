@@ -7,8 +7,6 @@ using System.IO;
 using Ralvenia.Common.Core.Logging;
 using Ralvenia.Common.Core.Util;
 using ObmeRel.Camera;
-using ObmeRel.Tools.PropertyFilters;
-using ObmeRel.Tools.Range;
 
 namespace ObmeRel.Tools.Wrappers
 {

@@ -1,6 +1,5 @@
 using ObmeRel.Camera;
 using ObmeRel.System;
-using ObmeRel.ViewModels.Tools;
 
 namespace ObmeRel.Tools.Wrappers
 {

@@ -1,7 +1,5 @@
 using ObmeRel.Camera;
-using ObmeRel.Control;
 using ObmeRel.System;
-using ObmeRel.Utilities.Utility;
 
 namespace ObmeRel.Tools.Wrappers
 {

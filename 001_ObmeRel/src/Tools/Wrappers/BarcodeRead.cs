@@ -1,10 +1,7 @@
 using Emgu.CV;
 using Ralvenia.Common.Core.Logging;
 using ObmeRel.Camera;
-using ObmeRel.Control;
 using ObmeRel.System;
-using ObmeRel.Utilities;
-using ObmeRel.Utilities.Utility;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using Emgu.CV.ML;
 using Emgu.CV.ML.MlEnum;
 using Emgu.CV.Util;
 using ObmeRel.Utils;
-using ObmeRel.ViewModels.Tools;
 using System;
 using System.Collections;
 using System.Collections.Generic;

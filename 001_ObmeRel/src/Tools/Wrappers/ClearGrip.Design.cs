@@ -1,8 +1,6 @@
 using Ralvenia.Common.Core.Util;
 using ObmeRel.Camera;
 using ObmeRel.System;
-using ObmeRel.Util;
-using ObmeRel.Vision;
 using System;
 namespace ObmeRel.Tools.Wrappers
 {

@@ -7,7 +7,6 @@ using ObmeRel.Camera;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using ObmeRel.System;
-using ObmeRel.Util;
 
 namespace ObmeRel.Tools.Wrappers
 {

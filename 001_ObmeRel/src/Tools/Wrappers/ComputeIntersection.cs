@@ -7,8 +7,6 @@ using Emgu.CV;
 using ObmeRel;
 using Ralvenia.Common.Core.Util;
 using ObmeRel.Utils;
-using ObmeRel.Tools.Models;
-using ObmeRel.Tools.Attributes;
 using ObmeRel.System;
 using ObmeRel.Camera;
 

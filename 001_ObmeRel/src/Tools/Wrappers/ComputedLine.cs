@@ -8,7 +8,6 @@ using System.Collections;
 using System.ComponentModel;
 using System.Runtime.Remoting;
 using Ralvenia.Common.Core.Logging;
-using ObmeRel.Tools.Wrappers.Interfaces;
 
 
 namespace ObmeRel.Tools.Wrappers

@@ -12,7 +12,6 @@ using Ralvenia.Common.Core.Logging;
 using Ralvenia.Common.Core.Util;
 using ObmeRel.System;
 using ObmeRel.Camera;
-using ObmeRel.Tools.Operation;
 
 namespace ObmeRel.Tools.Wrappers
 {
@@ -300,7 +299,8 @@ namespace ObmeRel.Tools.Wrappers
             // results as its locations. Results have already been cleared, so it reports nothing.
             if (relativeVisionTool == this) { return ExitCode.OK; }
 
-            using (Mat color = this.CameraImage.ImageHandleMat)
+            // The camera image's own Mat: it stays alive for later tools and runs.
+            Mat color = this.CameraImage.ImageHandleMat;
             using (Mat gray = new Mat())
             {
                 // Edge processing works on one gray channel, so the camera image is converted from

@@ -2,7 +2,6 @@ using Emgu.CV;
 using Emgu.CV.Aruco;
 using Emgu.CV.Util;
 using Ralvenia.Common.Core.Util;
-using ObmeRel.Annotation;
 using System;
 using System.ComponentModel;
 using System.Drawing;

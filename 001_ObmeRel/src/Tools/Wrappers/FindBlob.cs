@@ -8,14 +8,9 @@ using Ralvenia.Common.Core.Util;
 using Ralvenia.Common.Core.Logging;
 using Ralvenia.Common.Communication.Protocols.PVComm;
 using ObmeRel.Camera;
-using ObmeRel.PatternMatch;
-using ObmeRel.PropertyBuilders;
 using ObmeRel.Tools.Wrappers.Serialization;
 using ObmeRel.Utils;
-using ObmeRel.Devices.Cameras;
-using ObmeRel.LifeCycle;
 using ObmeRel.System;
-using ObmeRel.Logging;
 #pragma warning disable 162
 namespace ObmeRel.Tools.Wrappers
 {

@@ -1,7 +1,6 @@
 using ObmeRel;
 using Ralvenia.Common.Core.Util;
 using ObmeRel.Camera;
-using ObmeRel.Tools.Parameters;
 using ObmeRel.Utils;
 using System;
 using System.Collections;
@@ -23,7 +22,7 @@ namespace ObmeRel.Tools.Wrappers
         /// Indexed by LineIndex.LEFT and LineIndex.RIGHT, which the code also uses as 0 and 1.
         /// InitializeHandles must fill both slots before any property setter or Doit touches them.
         /// </summary>
-        private LineFitter[] lineFitter = new LineFitter[2];
+        private ObmeRel.LineFitter[] lineFitter = new ObmeRel.LineFitter[2];
         private bool oIsComplete;
         private int oLastResult;
         private ResultObject oResult = new ResultObject();
@@ -638,22 +637,22 @@ namespace ObmeRel.Tools.Wrappers
             base.InitializeHandles(visionSystem, logService, cameraNumber);
             Result.Results = new ArrayList();
             CamImage pImage = CameraImage.ImageHandle;
-            lineFitter = new LineFitter[2];
+            lineFitter = new ObmeRel.LineFitter[2];
             for (int i = 0; i < lineFitter.Length; i++)
             {
-                lineFitter[i] = new LineFitter(pImage.oCamImage);
+                lineFitter[i] = new ObmeRel.LineFitter(pImage.oCamImage);
                 lineFitter[i].tToolRect.dCenter[0] = XPos;
                 lineFitter[i].tToolRect.dCenter[1] = YPos;
                 lineFitter[i].tToolRect.dWidth = Height;
                 lineFitter[i].tToolRect.dHeight = Width;
                 lineFitter[i].tToolRect.dAngle = Angle;
-                lineFitter[i].sBiasFilter = (LineFitter.BiasFilter)iOpr[(int)iOperate.oBiasFilter];
+                lineFitter[i].sBiasFilter = (ObmeRel.LineFitter.BiasFilter)iOpr[(int)iOperate.oBiasFilter];
                 lineFitter[i].sMaxEdgePoints = (short)iOpr[(int)iOperate.oMaxEdgePoints];
                 lineFitter[i].sMaxIterations = (short)iOpr[(int)iOperate.oMaxIterations];
                 lineFitter[i].dSigmaFilter = sOpr[(int)sOperate.oSigmaFilter];
                 lineFitter[i].dMinFilterDist = sOpr[(int)sOperate.oMinFilterDist];
                 lineFitter[i].sThresh = (short)iOpr[(int)iOperate.oEdgeThresh];
-                lineFitter[i].sUseWhichEdges = (LineFitter.UseWhichEdges)iOpr[(int)iOperate.oWhichEdge];
+                lineFitter[i].sUseWhichEdges = (ObmeRel.LineFitter.UseWhichEdges)iOpr[(int)iOperate.oWhichEdge];
                 lineFitter[i].eDisplayMode = (DisplayMode)iOpr[(int)iOperate.oDisplayPoints];
             }
         }
@@ -762,11 +761,11 @@ namespace ObmeRel.Tools.Wrappers
         }
 
         [Description("Tool operating mode"), Category("3. Operation"), DefaultValue(0)]
-        public LineFitter.UseWhichEdges EdgeMode
+        public ObmeRel.LineFitter.UseWhichEdges EdgeMode
         {
             get
             {
-                return (LineFitter.UseWhichEdges)iOpr[(int)iOperate.oWhichEdge];
+                return (ObmeRel.LineFitter.UseWhichEdges)iOpr[(int)iOperate.oWhichEdge];
             }
 
             set
@@ -854,11 +853,11 @@ namespace ObmeRel.Tools.Wrappers
         }
 
         [Description("Tool Min filter distance"), Category("3A. Advanced Operation"), DefaultValue(0)]
-        public LineFitter.BiasFilter BiasFilter
+        public ObmeRel.LineFitter.BiasFilter BiasFilter
         {
             get
             {
-                return (LineFitter.BiasFilter)iOpr[(int)iOperate.oBiasFilter];
+                return (ObmeRel.LineFitter.BiasFilter)iOpr[(int)iOperate.oBiasFilter];
             }
 
             set

@@ -13,7 +13,6 @@ using ObmeRel.Tools.Wrappers.Serialization;
 using Ralvenia.Common.Core.Util;
 using Ralvenia.Common.Communication.Protocols.PVComm;
 using Ralvenia.Common.Core.Logging;
-using ObmeRel.Shared;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Diagnostics.Eventing.Reader;

@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using System.ComponentModel;
 using System.Collections;
 using System.Linq;
-using ObmeRel.Tools.Classes;
 using ObmeRel.Utils;
 
 namespace ObmeRel.Tools.Wrappers

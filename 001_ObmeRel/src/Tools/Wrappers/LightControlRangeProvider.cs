@@ -1,5 +1,3 @@
-using ObmeRel.Control;
-using ObmeRel.Utilities.Utility;
 
 namespace ObmeRel.Tools.Wrappers
 {

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using ObmeRel;
-using ObmeRel.Defines;
 using ObmeRel.Tools;
 using ObmeRel.Utils;
 using Ralvenia.Common.Core.Logging;

@@ -13,10 +13,7 @@ using Ralvenia.Common.Core.Logging;
 using Ralvenia.Common.Core.Util;
 using Ralvenia.Common.Communication.Protocols.PVComm;
 using ObmeRel.Camera;
-using ObmeRel.Tools.Base;
-using ObmeRel.Tools.Base.Base;
 using ObmeRel.Utils;
-using ObmeRel.VisionDisplay;
 
 namespace ObmeRel.Tools.Wrappers
 {

@@ -68,6 +68,56 @@ namespace ObmeRel.Tools.Wrappers
         Violet = 2,
         Red = 3,
         Black = 4,
-        White = 5
+        White = 5,
+        None = 6,
+        Green = 7
+    }
+
+    /// <summary>
+    /// FiducialLocator's sData slots; the rectangle is the marker's first and third corner.
+    /// </summary>
+    public enum FiducialLocatorResult
+    {
+        AverageWhite = FiducialLocator.specialData_WhiteIntensity,
+        AverageBlack = FiducialLocator.specialData_BlackIntensity,
+        RectLeftX = FiducialLocator.specialData_Corner1X,
+        RectTopY = FiducialLocator.specialData_Corner1Y,
+        RectRightX = FiducialLocator.specialData_Corner3X,
+        RectBottomY = FiducialLocator.specialData_Corner3Y
+    }
+
+    /// <summary>
+    /// SharpnessDetector's sData slot.
+    /// </summary>
+    public enum SharpnessDetectorResult
+    {
+        Sharpness = SharpnessDetector.specialData_Sharpness
+    }
+
+    /// <summary>
+    /// FindMid's two line fitters.
+    /// </summary>
+    public enum LineIndex
+    {
+        LEFT = 0,
+        RIGHT = 1
+    }
+
+    /// <summary>
+    /// Classifier's prediction; the values are the training labels.
+    /// </summary>
+    public enum DetectionResult
+    {
+        NotFound = 0,
+        Found = 1
+    }
+
+    /// <summary>
+    /// Bits of Classifier's result display mask.
+    /// </summary>
+    public enum ResultsToDisplay
+    {
+        Rotation = 0,
+        ReferenceLine = 1
     }
 }

@@ -115,7 +115,8 @@ namespace Ralvenia.Common.Communication.Protocols.PVComm
             {
                 case "GET" when PropertyQuery != null:
                 case "SET" when PropertyQuery != null:
-                    var value = verb == "SET" ? tail : string.Empty;
+                    // The value carries the SET argument, or the GET arguments (e.g. a camera number).
+                    var value = tail;
                     var status = (int)ErrorCodes.UNKNOWN_COMMAND;
                     PropertyQuery(verb == "SET" ? PropertyAccess.SET : PropertyAccess.GET, name, ref value, ref status);
                     // A reply is one line, so line breaks in the value are sent as spaces.

@@ -571,8 +571,8 @@ namespace ObmeRel.System.Commands.ObjectFinder
                                         OnLogImage(templateName, rotatedImageCoarse, $"rotatedImageCoarse_{angle}");
                                     }
 
-                                    var currentHogValuesAnd = OpenCVObjectFinderUtils.ComputeHogFeatures(rotatedImageCoarse, hog, andOperation: true);
-                                    var currentHogValuesOr = OpenCVObjectFinderUtils.ComputeHogFeatures(rotatedImageCoarse, hog, andOperation: false);
+                                    var currentHogValuesAnd = OpenCVObjectFinderUtils.ComputeHogFeatures(rotatedImageCoarse, hog, useColor: true);
+                                    var currentHogValuesOr = OpenCVObjectFinderUtils.ComputeHogFeatures(rotatedImageCoarse, hog, useColor: false);
 
                                     rotatedHogsCoarseAnd.Add(currentHogValuesAnd);
                                     rotatedHogsCoarseOr.Add(currentHogValuesOr);
@@ -638,7 +638,7 @@ namespace ObmeRel.System.Commands.ObjectFinder
             hsvArray = null;
 
             bool coarseSizeFiltering = true;
-            OpenCVObjectFinderUtils.GetObjectMasks(colorImage, threshold1, threshold2, minSamples, sizeM, withDescriptions: false,
+            OpenCVObjectFinderUtils.GetObjectMasks(colorImage, threshold1, threshold2, minSamples, sizeM, breakUpLargeBlobs: false,
                 new global::System.Collections.Generic.List<ObjectFinderTemplate>(), -1,
                 coarseSizeFiltering,
                 this.CheckForCancel,

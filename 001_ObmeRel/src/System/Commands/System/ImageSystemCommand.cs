@@ -1,7 +1,6 @@
 using Ralvenia.Common.Communication.Protocols;
 using Ralvenia.Common.Core.Logging;
 using ObmeRel.Camera;
-using ObmeRel.System.Helpers;
 using Ralvenia.Common.Communication.Protocols.PVComm;
 
 
