@@ -334,10 +334,10 @@ namespace ObmeRel.Tools.Wrappers
             {
                 // The image argument is passed as null here and is not read inside
                 // GetStartAndEndPoints; the returned start and end are already in pixel
-                // coordinates.
+                // coordinates (y up), so y is flipped to the top-down Mat rows for sampling.
                 GetStartAndEndPoints(source, x,y,angle, out GplTransform start, out GplTransform end);
 
-                lineIterator = LineIterator.SampleLine(grayImage, new Point((int)start.X,(int)start.Y) , new Point((int)end.X, (int)end.Y));
+                lineIterator = LineIterator.SampleLine(grayImage, new Point((int)start.X, (int)(grayImage.Rows - start.Y)) , new Point((int)end.X, (int)(grayImage.Rows - end.Y)));
 
                 switch (DesiredAlg)
                 {
@@ -359,10 +359,10 @@ namespace ObmeRel.Tools.Wrappers
                 {
                     Array grayValues = source.GetData(true);
                     double sPixDist = 0.0;
-                    // Spacing along the line in tool units per sample: a 50-unit Length over 200
-                    // samples gives 0.25 per sample, so sample i sits at i * 0.25 from the start.
-                    // With no samples the spacing stays 0 and the loop below never runs.
-                    if (grayValues.Length > 0) { sPixDist = this.Length / grayValues.Length; }
+                    // Spacing along the line in pixels per sample: the samples run from the start
+                    // pixel to the end pixel, so a 200-pixel line gives 201 samples 1 apart and
+                    // sample i sits at i from the start. With fewer than two samples it stays 0.
+                    if (grayValues.Length > 1) { sPixDist = GplTransform.DistanceBetween(start, end) / (grayValues.Length - 1); }
                     GplVector p0 = new GplVector(start.X, start.Y, start.Z);
                     GplVector p1 = new GplVector(end.X, end.Y, end.Z);
                     GplVector p2 = new GplVector(start.X, start.Y + 100, start.Z);
