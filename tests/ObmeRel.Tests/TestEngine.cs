@@ -30,10 +30,10 @@ namespace ObmeRelTests
         private static readonly int InstanceSpan = int.TryParse(Environment.GetEnvironmentVariable("OBMEREL_TEST_INSTANCE_SPAN"), out var s) ? s : 90;
         private static int counter = -1;
 
-        public TestEngine(int cameraCount = 1, int frameWidth = 640, int frameHeight = 480, Action<ObmeRel.System.VisionSystem, Vis4Handles> addProviders = null)
+        public TestEngine(int cameraCount = 1, int frameWidth = 640, int frameHeight = 480, Action<ObmeRel.System.VisionSystem, Vis4Handles> addProviders = null, string root = null)
         {
             Instance = InstanceBase + Interlocked.Increment(ref counter) % InstanceSpan;
-            Root = Path.Combine(Path.GetTempPath(), "obmerel-test-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            Root = root ?? Path.Combine(Path.GetTempPath(), "obmerel-test-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(Root);
             LogService = new LogService();
             var storage = new LicenseStorageServiceWindows();

@@ -797,8 +797,9 @@ namespace ObmeRel.Camera
 		private IImageExtractor OnThresholdImage(int threshold, bool invert, IVisionTool visionTool)
 		{
 			// The frame is re-acquired before every threshold pass so each operation works on
-			// current data.
-			AcquireImageInternal();
+			// current data; a camera that cannot acquire keeps its loaded image.
+			if (Camera.CanAcquire)
+				AcquireImageInternal();
 			
 			PrepareBufferForThreshold(visionTool);
 
@@ -807,7 +808,8 @@ namespace ObmeRel.Camera
 
 		private IImageExtractor OnEdgeThresholdImage(int threshold, IVisionTool visionTool)
 		{
-			AcquireImageInternal();
+			if (Camera.CanAcquire)
+				AcquireImageInternal();
 
 			PrepareBufferForThreshold(visionTool);
 

@@ -248,18 +248,17 @@ namespace ObmeRel.System
                 // Get all of the results for the process
                 VisionServer.PvResults totalNum = new VisionServer.PvResults();
                 totalNum.Status = (int)this.processHelper.GetNumResults(process, toolName, totalNum);
-                // Index from the count query is used as the highest result index, not as a count.
-                // For example, Index 3 gives an array of 4 entries, indexes 0 through 3.
+                // Index from the count query is the number of results; result indexes start at 1.
                 var numEntries = totalNum.Index;
 
                 // Get all of the results
-                Results = new VisionServer.PvResults[numEntries + 1];
+                Results = new VisionServer.PvResults[numEntries];
                 for (int ii = 0; ii < Results.Length; ii++)
                 {
                     Results[ii] = new VisionServer.PvResults();
                     // The status each GetResults call returns is dropped, so a failing entry keeps
                     // whatever that call put into its PvResults.
-                    this.processHelper.GetResults(process, toolName, ii, Results[ii]);
+                    this.processHelper.GetResults(process, toolName, ii + 1, Results[ii]);
                 }
 
                 logSource.DebugLog($"Get All Results Status: {totalNum.Status}");

@@ -36,9 +36,14 @@ namespace ObmeRel.Camera.Extraction
         /// <returns></returns>
         public Bitmap GetBitmap()
         {
-            // Image.FromFile keeps the file open while the image exists. The as-cast gives null if
-            // the loaded image is not a Bitmap.
-            return (Image.FromFile(this.fileName) as Bitmap);
+            // OpenCV decodes the file (under Mono, System.Drawing's JPEG codec fails once OpenCV's
+            // native library is loaded); the bitmap is built from its BMP encoding.
+            using (var mat = Emgu.CV.CvInvoke.Imread(this.fileName, Emgu.CV.CvEnum.ImreadModes.Color))
+            using (var bmp = new Emgu.CV.Util.VectorOfByte())
+            {
+                Emgu.CV.CvInvoke.Imencode(".bmp", mat, bmp);
+                return new Bitmap(new global::System.IO.MemoryStream(bmp.ToArray()));
+            }
         }
     }
 }

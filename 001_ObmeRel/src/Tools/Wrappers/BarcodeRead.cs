@@ -483,7 +483,8 @@ namespace ObmeRel.Tools.Wrappers
 						// Two result points come from one-dimensional codes at both ends of a scan
 						// line; their midpoint is the code centre. For example, points at 10 and
 						// 50 in x give 30, and a patch origin of 200 gives pixel 230 before
-						// conversion to millimetres.
+						// conversion to millimetres. The patch rows run down from its top row y2,
+						// so the row is turned into the image's y, which runs up.
 						if (result2.ResultPoints.Length == 2)
 						{
 							float num3 = (result2.ResultPoints[0].X + result2.ResultPoints[1].X) / 2f;
@@ -491,7 +492,7 @@ namespace ObmeRel.Tools.Wrappers
 							double[] array3 = new double[2]
 							{
 								(double)num3 + x2,
-								(double)num4 + y2
+								HardwareCamera.Information.FrameHeight - 1 - ((double)num4 + y2)
 							};
 							double[] array4 = new double[2];
 							CameraImage.ImageHandle.PixelToMM(array3, ref array4);

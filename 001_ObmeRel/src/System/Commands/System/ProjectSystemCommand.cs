@@ -549,7 +549,8 @@ namespace ObmeRel.System.Commands.System
                 return ErrorCodes.VisionToolResultIndexOutOfRange;
             }
 
-            visionTool.Result.ResultSelect = resultIndex;
+            // ResultSelect is 1-based, the index here 0-based.
+            visionTool.Result.ResultSelect = resultIndex + 1;
             VisionResult result = (VisionResult)visionTool.Result.Results[resultIndex];
             value = string.Format("{0} {1} {2}", StringUtils.ToString(result.Xpos), StringUtils.ToString(result.Ypos), StringUtils.ToString(result.vsToolAngle));
             return ErrorCodes.Success;

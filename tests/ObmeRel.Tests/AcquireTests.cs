@@ -1,0 +1,320 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using ObmeRel.Camera;
+using ObmeRel.Camera.Extraction;
+using ObmeRel.Camera.Providers;
+using ObmeRel.Tools.Wrappers;
+using OpenCvSharp;
+using Ralvenia.Common.Core.Logging;
+using Xunit;
+
+namespace ObmeRelTests
+{
+    /// <summary>Acquire (Emulation and DirectShow stand-in cameras), the DirectShow provider, ComputedLine, FixedFrame and the image extractors.</summary>
+    public class AcquireTests
+    {
+        [Fact]
+        public void AcquirePlaysAnImageFileIntoTheCameraAndTheMonitoringStreamAndClearsIt()
+        {
+            using (var engine = new TestEngine())
+            {
+                var file = engine.LoadImage(g => g.FillRectangle(Brushes.Black, 200, 100, 40, 40));
+                var image = engine.System.CameraManager.GetCamera(1).PrimaryImage;
+                var acquire = engine.CreateTool<Acquire>();
+                acquire.AcquireMode = Acquire.AcquireModeEnum.CLEAR_BUFFER;
+                engine.Run(acquire);
+                Assert.Equal(0, Gray(image, 400, 300));
+
+                var images = Path.Combine(engine.System.GetProjectDirectory(), "Images");
+                Directory.CreateDirectory(images);
+                File.Copy(file, Path.Combine(images, "demoimage_00001.bmp"));
+                acquire.AcquireExtension = Acquire.AcquireExt.BMP;
+                acquire.AcquireMode = Acquire.AcquireModeEnum.PLAY_FROM_DISK;
+                using (var monitor = new TcpClient("127.0.0.1", 5300 + engine.Instance) { ReceiveTimeout = 10000 })
+                {
+                    // Images go out only once the data server has taken the client on.
+                    for (var i = 0; i < 100 && monitor.Available == 0; i++)
+                    {
+                        engine.Run(acquire);
+                        Thread.Sleep(50);
+                    }
+
+                    var (name, jpeg) = ReadBlob(monitor.GetStream());
+                    while (name != "Primary Image [1]")
+                    {
+                        (name, jpeg) = ReadBlob(monitor.GetStream());
+                    }
+
+                    using (var sent = Cv2.ImDecode(jpeg, ImreadModes.Grayscale))
+                    {
+                        Assert.InRange(sent.At<byte>(120, 220), 0, 30);
+                        Assert.InRange(sent.At<byte>(300, 400), 225, 255);
+                    }
+                }
+
+                Assert.Equal(0, Gray(image, 220, 120));
+                Assert.Equal(255, Gray(image, 400, 300));
+            }
+        }
+
+        [Fact]
+        public void DirectShowProviderJoinsThroughTheDiscovererAndAnswersTheCameraCommands()
+        {
+            using (var engine = DirectShowEngine())
+            {
+                Assert.Equal("0 Success 2", engine.Send("GET system.cameracount"));
+                Assert.Equal("0 Success Stand-in Camera", engine.Send("GET system.cameraname 2"));
+                Assert.Equal("0 Success DirectShow", engine.Send("GET system.cameratype 2"));
+                Assert.Equal("0 Success 640x480 1280x720 320x240", engine.Send("GET system.cameraresolutions 2"));
+                Assert.Equal("0 Success 2", engine.Send("GET camerascan.count"));
+                Assert.Equal("0 Success Stand-in Camera", engine.Send("GET camerascan.name 2"));
+
+                // The stand-in's frame: red 64, green rising down the rows, blue rising along x.
+                var file = Path.Combine(engine.Root, "frame.bmp");
+                Assert.StartsWith("0 Success", engine.Send("SET system.cameraacquire 2"));
+                Assert.StartsWith("0 Success", engine.Send("SET system.saveimage 2 " + file));
+                using (var saved = new Bitmap(file))
+                using (var extracted = new ImageExtractorDefault(engine.System.CameraManager.GetCamera(2).PrimaryImage).GetBitmap())
+                {
+                    foreach (var bitmap in new[] { saved, extracted })
+                    {
+                        Assert.Equal(Color.FromArgb(64, 0, 127), bitmap.GetPixel(640, 0));
+                        Assert.Equal(Color.FromArgb(64, 254, 0), bitmap.GetPixel(0, 719));
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void AcquireGrabsANewStandInFrameOnEachRun()
+        {
+            using (var engine = DirectShowEngine())
+            {
+                var acquire = engine.CreateTool<Acquire>(2);
+                var image = engine.System.CameraManager.GetCamera(2).PrimaryImage;
+                engine.Run(acquire);
+                var first = SquareLeft(image);
+                engine.Run(acquire);
+                Assert.Equal(first + 8, SquareLeft(image));
+            }
+        }
+
+        [Fact]
+        public void AcquireReadsAndSetsTheStandInCameraProperties()
+        {
+            using (var engine = DirectShowEngine())
+            {
+                var camera = engine.System.CameraManager.GetCamera(2);
+                var acquire = engine.CreateTool<Acquire>(2, "Grab");
+                Assert.Equal("0 Success 128", engine.Send("GET Grab.brightness"));
+                // Values beyond the device's range are clamped.
+                engine.Send("SET Grab.brightness 300");
+                engine.Send("SET Grab.exposure auto");
+                engine.Send("SET Grab.hue -500");
+                Assert.Equal(new[] { "255", "Auto", "-180" }, new[] { "brightness", "exposure", "hue" }.Select(p => engine.Query("Grab." + p).Value));
+                var properties = engine.Send("GET system.toolproperties Grab").Split(' ');
+                Assert.Contains("brightness", properties);
+                Assert.DoesNotContain("focus", properties);
+                Assert.Contains("MinValue[0] MaxValue[15] CanAutoSet[True]", engine.Send("GET system.toolpropertyinfo Grab Exposure"));
+
+                engine.Run(acquire);
+                Assert.Equal(255, camera.Brightness.Value);
+                Assert.Equal(-180, camera.Hue.Value);
+                Assert.True(camera.Exposure.IsAuto);
+
+                // A value changed on the device is taken into the tool by aqu_settings_apply.
+                camera.Gain.Value = 40;
+                Assert.StartsWith("0 Success", engine.Send("SET system.aqu_settings_apply Grab"));
+                Assert.Equal("0 Success 40", engine.Send("GET Grab.gain"));
+            }
+        }
+
+        [Fact]
+        public void ComputedLineRunsThroughTheResultsOfTwoTools()
+        {
+            using (var engine = new TestEngine())
+            {
+                // Squares centred at world (149.5, 99.5) and (349.5, 299.5).
+                engine.LoadImage(g =>
+                {
+                    g.FillRectangle(Brushes.Black, 140, 370, 20, 20);
+                    g.FillRectangle(Brushes.Black, 340, 170, 20, 20);
+                });
+                Blob(engine, "A", 150, 100);
+                Blob(engine, "B", 350, 300);
+                var line = engine.CreateTool<ComputedLine>();
+                line.SourcePoint1Name = "A";
+                line.SourcePoint2Name = "B";
+                line.InspectType = ComputedLine.CLInspectType.RESULT_ANGLE;
+                line.InspectMin = 40;
+                line.InspectMax = 50;
+                engine.Run(line);
+
+                var result = Assert.Single(line.Result.Results.Cast<VisionResult>());
+                Assert.Equal(new[] { 149.5, 99.5, 45 }, new[] { result.Xpos, result.Ypos, result.Theta }.Select(v => System.Math.Round(v, 1)));
+                Assert.Equal(new[] { 149.5f, 99.5f, 349.5f, 299.5f }, result.sData.Select(v => (float)System.Math.Round(v, 1)));
+                Assert.Equal("Pass", line.InspectPassed);
+            }
+        }
+
+        [Fact]
+        public void ComputedLineWithoutTwoPointsGivesNoLine()
+        {
+            using (var engine = new TestEngine())
+            {
+                engine.LoadImage(g => g.FillRectangle(Brushes.Black, 140, 370, 20, 20));
+                Blob(engine, "A", 150, 100);
+                Blob(engine, "Empty", 400, 300);
+                var line = engine.CreateTool<ComputedLine>(name: "Line");
+                // An unknown name and the line itself are not taken as sources.
+                foreach (var source in new[] { "NoSuchTool", "Line", "Empty" })
+                {
+                    line.SourcePoint1Name = "A";
+                    line.SourcePoint2Name = source;
+                    engine.Run(line);
+                    Assert.Equal(source == "Empty" ? "Empty" : string.Empty, line.SourcePoint2Name);
+                    Assert.Empty(line.Result.Results);
+                }
+            }
+        }
+
+        [Fact]
+        public void FixedFrameGridPlacesTheToolsRelativeToIt()
+        {
+            using (var engine = new TestEngine())
+            {
+                // Squares centred at world (199.5, 199.5) and (199.5, 349.5).
+                engine.LoadImage(g =>
+                {
+                    g.FillRectangle(Brushes.Black, 190, 270, 20, 20);
+                    g.FillRectangle(Brushes.Black, 190, 120, 20, 20);
+                });
+                var frame = engine.CreateTool<FixedFrame>(name: "Frame");
+                frame.XPos = 200;
+                frame.YPos = 150;
+                frame.Angle = 90;
+                frame.FramePatternXIndex = 2;
+                frame.FramePatternXPitch = 150;
+                // 50 along the frame's x axis, which points up the image.
+                var blob = Blob(engine, "Blob", 50, 0);
+                blob.RelativeToolName = "Frame";
+                engine.Run(blob);
+
+                Assert.Equal(new[] { 200.0, 150, 200, 300 }, frame.Result.Results.Cast<VisionResult>().SelectMany(r => new[] { r.Xpos, r.Ypos }).Select(v => System.Math.Round(v, 1)));
+                Assert.Equal(new[] { 199.5, 199.5, 199.5, 349.5 }, blob.Result.Results.Cast<VisionResult>().SelectMany(r => new[] { r.Xpos, r.Ypos }).Select(v => System.Math.Round(v, 1)));
+            }
+        }
+
+        [Fact]
+        public void FixedFrameDoesNotFollowItself()
+        {
+            using (var engine = new TestEngine())
+            {
+                var frame = engine.CreateTool<FixedFrame>(name: "Frame");
+                frame.XPos = 100;
+                frame.YPos = 50;
+                frame.RelativeToolName = "Frame";
+                engine.Run(frame);
+
+                Assert.Equal(string.Empty, frame.RelativeToolName);
+                var result = Assert.Single(frame.Result.Results.Cast<VisionResult>());
+                Assert.Equal(new[] { 100.0, 50 }, new[] { result.Xpos, result.Ypos });
+            }
+        }
+
+        [Fact]
+        public void ImageExtractorsGiveTheBitmapsOfTheImageAFileAndAnEdgePreview()
+        {
+            using (var engine = new TestEngine())
+            {
+                // The extractors as the image operations and commands hand them to the monitoring clients.
+                var handed = new List<IImageExtractor>();
+                engine.System.ExecutionManager.CameraImageUpdated = handed.Add;
+                var file = engine.LoadImage(g => g.FillRectangle(Brushes.Red, 200, 100, 40, 40));
+                engine.CreateTool<PointFinder>(name: "Points");
+                Assert.StartsWith("0 Success", engine.Send("SET system.loadimage 1 " + file));
+                Assert.StartsWith("0 Success", engine.Send("SET objectfinderengine.addimage Part"));
+                Assert.StartsWith("0 Success", engine.Send("SET objectfinderengine.showtrainingimage Part"));
+                Assert.StartsWith("0 Success", engine.Send("SET camcal.threshimage 1 100 false Points"));
+                handed.Add(new ImageExtractorGrayscale(engine.System.CameraManager.GetCamera(1).PrimaryImage));
+                Assert.Equal(new[] { typeof(ImageExtractorDefault), typeof(ImageExtractorFile), typeof(ImageExtractorMat), typeof(ImageExtractorGrayscale) }, handed.Select(e => e.GetType()));
+
+                var bitmaps = handed.Select(e => e.GetBitmap()).ToArray();
+                // The training sample is a JPEG, so its colours are near the drawn ones.
+                foreach (var colour in bitmaps.Take(2))
+                {
+                    var (square, background) = (colour.GetPixel(220, 120), colour.GetPixel(220, 300));
+                    Assert.All(new[] { 255 - square.R, square.G, square.B, 255 - background.G, 255 - background.B }, d => Assert.InRange(d, 0, 8));
+                }
+
+                // The preview leaves out a margin of 2 pixels: the square's left edge, column 199, is 197 there.
+                Assert.Equal(new byte[] { 255, 0, 0 }, new[] { bitmaps[2].GetPixel(197, 118).R, bitmaps[2].GetPixel(217, 118).R, bitmaps[2].GetPixel(300, 300).R });
+                Assert.Equal(new byte[] { 76, 255 }, new[] { bitmaps[3].GetPixel(220, 120).R, bitmaps[3].GetPixel(220, 300).R });
+                foreach (var bitmap in bitmaps)
+                {
+                    bitmap.Dispose();
+                }
+            }
+        }
+
+        private static TestEngine DirectShowEngine()
+        {
+            // The service loads the provider from Providers/ beside its exe, built into 003's output folder.
+            var tests = new DirectoryInfo(Path.GetDirectoryName(typeof(AcquireTests).Assembly.Location));
+            var service = Path.Combine(tests.Parent.Parent.Parent.Parent.Parent.FullName, "003_ObmeRelEngineService", "bin", tests.Parent.Name, tests.Name);
+            return new TestEngine(addProviders: (system, handles) => new CameraProviderDiscoverer(new LogService(), handles, system, service).Initialize());
+        }
+
+        private static FindBlob Blob(TestEngine engine, string name, float x, float y)
+        {
+            var blob = engine.CreateTool<FindBlob>(name: name);
+            blob.XPos = x;
+            blob.YPos = y;
+            blob.Width = 60;
+            blob.Height = 60;
+            return blob;
+        }
+
+        private static int Gray(VisionCameraImage image, int x, int row)
+        {
+            using (var bitmap = new ImageExtractorDefault(image, true).GetBitmap())
+            {
+                return bitmap.GetPixel(x, row).R;
+            }
+        }
+
+        /// <summary>The first column of the stand-in's white square in the middle row.</summary>
+        private static int SquareLeft(VisionCameraImage image)
+        {
+            using (var bitmap = new ImageExtractorDefault(image).GetBitmap())
+            {
+                return Enumerable.Range(0, bitmap.Width).First(x => bitmap.GetPixel(x, 360) == Color.FromArgb(255, 255, 255));
+            }
+        }
+
+        /// <summary>One blob of the monitoring stream: a line "name length", then the bytes.</summary>
+        private static (string Name, byte[] Data) ReadBlob(Stream stream)
+        {
+            var header = new StringBuilder();
+            for (int c; (c = stream.ReadByte()) >= 0 && c != '\n';)
+            {
+                header.Append((char)c);
+            }
+
+            var line = header.ToString().TrimEnd('\r');
+            var split = line.LastIndexOf(' ');
+            var data = new byte[int.Parse(line.Substring(split + 1))];
+            for (var read = 0; read < data.Length;)
+            {
+                read += stream.Read(data, read, data.Length - read);
+            }
+
+            return (line.Substring(0, split), data);
+        }
+    }
+}
