@@ -164,9 +164,12 @@ namespace Emgu.CV.ML
         public bool Train(IInputArray samples, DataLayoutType layoutType, IInputArray responses) =>
             svm.Train(samples.CvMat, (OpenCv.ML.SampleTypes)layoutType, responses.CvMat);
 
-        /// <summary>Predicts the first sample; <paramref name="results"/> (if given) gets one row per sample.</summary>
-        public float Predict(IInputArray samples, IOutputArray results = null) =>
-            svm.Predict(samples.CvMat, CvConvert.Optional(results));
+        /// <summary>
+        /// Predicts the first sample; <paramref name="results"/> (if given) gets one row per sample:
+        /// the class label, or with flags 1 (raw output) the signed distance to the margin.
+        /// </summary>
+        public float Predict(IInputArray samples, IOutputArray results = null, int flags = 0) =>
+            svm.Predict(samples.CvMat, CvConvert.Optional(results), (OpenCv.ML.StatModel.Flags)flags);
 
         public void Save(string fileName) => svm.Save(fileName);
 

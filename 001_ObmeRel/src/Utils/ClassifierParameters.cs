@@ -232,6 +232,8 @@ namespace ObmeRel.Utils
             double roiWidth = RoiWidth;
             double roiHeight = RoiHeight;
             image.ConvertToPixel(roiX, roiY, out roiCenterXPix, out roiCenterYPix);
+            // Pixel y counts up from the bottom row; crop rows count down from the top.
+            roiCenterYPix = frameHeight - 1 - roiCenterYPix;
 
             double topLeftX = roiX - (roiWidth / 2);
             // Adding half the height gives the top edge, so in world units y grows upward.

@@ -55,12 +55,14 @@ namespace Ralvenia.Common.Core.Util
         public static float ConvertToSingle(this string value) => (float)ConvertToDouble(value);
     }
 
-    /// <summary>File helpers that create missing target folders and ignore missing files on delete.</summary>
+    /// <summary>File helpers that create missing target folders and ignore missing files on copy and delete.</summary>
     public static class FileUtils
     {
-        /// <summary>Copies a file, overwriting the target.</summary>
+        /// <summary>Copies a file, overwriting the target; a missing source (an optional file) is skipped.</summary>
         public static void CopyFile(string source, string destination)
         {
+            if (!File.Exists(source))
+                return;
             CreateParent(destination);
             File.Copy(source, destination, true);
         }

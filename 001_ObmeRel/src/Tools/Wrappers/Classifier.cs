@@ -454,18 +454,19 @@ namespace ObmeRel.Tools.Wrappers
                 using (Mat result = new Mat())
                 {
                     // When the model was trained on projected data, features are projected with
-                    // the stored mean and eigenvectors before prediction.
+                    // the stored mean and eigenvectors before prediction. Flag 1 (raw output) asks
+                    // for the signed distance instead of the class label.
                     if (parameters.UsePCA)
                     {
                         using (Mat newM = new Mat())
                         {
                             CvInvoke.PCAProject(featuresmatrix, pcaMean, pcaEigenvectors, newM);
-                            svm.Predict(newM, result);
+                            svm.Predict(newM, result, 1);
                         }
                     }
                     else
                     {
-                        svm.Predict(featuresmatrix, result);
+                        svm.Predict(featuresmatrix, result, 1);
                     }
 
                     // The first output value is taken as a signed distance. For example, -0.5

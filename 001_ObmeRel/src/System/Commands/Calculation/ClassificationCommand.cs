@@ -488,12 +488,12 @@ namespace ObmeRel.System.Commands.Calculation
             {
                 // The sampling geometry is derived from the camera's current image size, so the
                 // live camera resolution should match the stored samples.
-                this.parameters.CalculateSamplingParameters(camera.PrimaryImage, out int roiXOffset, out int roiYOffset, out int roiHeight, out int roiWidth, out int yResize, out int xResize, out int cropRowLimit, out int cropColumnLimit);
+                this.parameters.CalculateSamplingParameters(camera.PrimaryImage, out int yResize, out int xResize, out int roiHeight, out int roiWidth, out int rowCropStart, out int rowCropEnd, out int columnCropStart, out int columnCropEnd);
 
-                // The crop window runs from the limit to twice the limit on each axis, e.g.
-                // cropRowLimit 20 keeps rows 20 to 39.
-                var postiveSampleFiles = this.GenerateTrainingImages(yResize, xResize, cropRowLimit, cropRowLimit * 2, cropColumnLimit, cropColumnLimit * 2, positiveWorkingFolder, positiveImageFolder);
-                var negativeSampleFiles = this.GenerateTrainingImages(yResize, xResize, cropRowLimit, cropRowLimit * 2, cropColumnLimit, cropColumnLimit * 2, negativeWorkingFolder, negativeImageFolder);
+                // The crop window is the ROI with its context in the frame resized by the scale
+                // percentage.
+                var postiveSampleFiles = this.GenerateTrainingImages(yResize, xResize, rowCropStart, rowCropEnd, columnCropStart, columnCropEnd, positiveWorkingFolder, positiveImageFolder);
+                var negativeSampleFiles = this.GenerateTrainingImages(yResize, xResize, rowCropStart, rowCropEnd, columnCropStart, columnCropEnd, negativeWorkingFolder, negativeImageFolder);
 
                 this.parameters.GenerateDescriptor(camera.PrimaryImage, out hogDescriptor);
 

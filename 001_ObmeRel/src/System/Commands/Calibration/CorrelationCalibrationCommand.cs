@@ -60,9 +60,9 @@ namespace ObmeRel.System.Commands.Calibration
         protected override ErrorCodes OnProcessSet(string property, ref string value)
         {
             ErrorCodes result = GetCamera(ref value, out var camera, out int cameraNumber);
-            if (result != ErrorCodes.Success || camera == null)
+            if (result != ErrorCodes.Success)
             {
-                return result != ErrorCodes.Success ? result : ErrorCodes.CameraNotAssigned;
+                return result;
             }
 
             if (!pointPairs.TryGetValue(cameraNumber, out var pairs))
@@ -96,9 +96,9 @@ namespace ObmeRel.System.Commands.Calibration
         protected override ErrorCodes OnProcessGet(string property, ref string value)
         {
             ErrorCodes result = GetCamera(ref value, out var camera);
-            if (result != ErrorCodes.Success || camera == null)
+            if (result != ErrorCodes.Success)
             {
-                return result != ErrorCodes.Success ? result : ErrorCodes.CameraNotAssigned;
+                return result;
             }
 
             if (property != "transform" && property != "visiontorobot")
