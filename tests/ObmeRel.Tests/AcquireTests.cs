@@ -44,10 +44,10 @@ namespace ObmeRelTests
                         Thread.Sleep(50);
                     }
 
-                    var (name, jpeg) = ReadBlob(monitor.GetStream());
+                    var (name, jpeg) = TestEngine.ReadBlob(monitor.GetStream());
                     while (name != "Primary Image [1]")
                     {
-                        (name, jpeg) = ReadBlob(monitor.GetStream());
+                        (name, jpeg) = TestEngine.ReadBlob(monitor.GetStream());
                     }
 
                     using (var sent = Cv2.ImDecode(jpeg, ImreadModes.Grayscale))
@@ -65,7 +65,7 @@ namespace ObmeRelTests
         [Fact]
         public void DirectShowProviderJoinsThroughTheDiscovererAndAnswersTheCameraCommands()
         {
-            using (var engine = DirectShowEngine())
+            using (var engine = TestEngine.WithStandInCamera())
             {
                 Assert.Equal("0 Success 2", engine.Send("GET system.cameracount"));
                 Assert.Equal("0 Success Stand-in Camera", engine.Send("GET system.cameraname 2"));
@@ -93,7 +93,7 @@ namespace ObmeRelTests
         [Fact]
         public void AcquireGrabsANewStandInFrameOnEachRun()
         {
-            using (var engine = DirectShowEngine())
+            using (var engine = TestEngine.WithStandInCamera())
             {
                 var acquire = engine.CreateTool<Acquire>(2);
                 var image = engine.System.CameraManager.GetCamera(2).PrimaryImage;
@@ -107,7 +107,7 @@ namespace ObmeRelTests
         [Fact]
         public void AcquireReadsAndSetsTheStandInCameraProperties()
         {
-            using (var engine = DirectShowEngine())
+            using (var engine = TestEngine.WithStandInCamera())
             {
                 var camera = engine.System.CameraManager.GetCamera(2);
                 var acquire = engine.CreateTool<Acquire>(2, "Grab");
@@ -262,14 +262,6 @@ namespace ObmeRelTests
             }
         }
 
-        private static TestEngine DirectShowEngine()
-        {
-            // The service loads the provider from Providers/ beside its exe, built into 003's output folder.
-            var tests = new DirectoryInfo(Path.GetDirectoryName(typeof(AcquireTests).Assembly.Location));
-            var service = Path.Combine(tests.Parent.Parent.Parent.Parent.Parent.FullName, "003_ObmeRelEngineService", "bin", tests.Parent.Name, tests.Name);
-            return new TestEngine(addProviders: (system, handles) => new CameraProviderDiscoverer(new LogService(), handles, system, service).Initialize());
-        }
-
         private static FindBlob Blob(TestEngine engine, string name, float x, float y)
         {
             var blob = engine.CreateTool<FindBlob>(name: name);
@@ -295,26 +287,6 @@ namespace ObmeRelTests
             {
                 return Enumerable.Range(0, bitmap.Width).First(x => bitmap.GetPixel(x, 360) == Color.FromArgb(255, 255, 255));
             }
-        }
-
-        /// <summary>One blob of the monitoring stream: a line "name length", then the bytes.</summary>
-        private static (string Name, byte[] Data) ReadBlob(Stream stream)
-        {
-            var header = new StringBuilder();
-            for (int c; (c = stream.ReadByte()) >= 0 && c != '\n';)
-            {
-                header.Append((char)c);
-            }
-
-            var line = header.ToString().TrimEnd('\r');
-            var split = line.LastIndexOf(' ');
-            var data = new byte[int.Parse(line.Substring(split + 1))];
-            for (var read = 0; read < data.Length;)
-            {
-                read += stream.Read(data, read, data.Length - read);
-            }
-
-            return (line.Substring(0, split), data);
         }
     }
 }

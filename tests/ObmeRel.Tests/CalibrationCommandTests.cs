@@ -36,13 +36,13 @@ namespace ObmeRelTests
 
                 var (status, value) = engine.Query("camcal.pixeltomm 1 300 260");
                 Assert.Equal(0, status);
-                var a = Numbers(value);
-                var back = Numbers(engine.Query("camcal.mmtopixel 1 " + Text(a[0]) + " " + Text(a[1])).Value);
+                var a = TestEngine.Numbers(value);
+                var back = TestEngine.Numbers(engine.Query("camcal.mmtopixel 1 " + Text(a[0]) + " " + Text(a[1])).Value);
                 Assert.Equal(300, back[0], 3);
                 Assert.Equal(260, back[1], 3);
 
-                var toMM = Numbers(engine.Query("camcal.pixeltommtrans 1").Value);
-                var toPixel = Numbers(engine.Query("camcal.mmtopixeltrans 1").Value);
+                var toMM = TestEngine.Numbers(engine.Query("camcal.pixeltommtrans 1").Value);
+                var toPixel = TestEngine.Numbers(engine.Query("camcal.mmtopixeltrans 1").Value);
                 Assert.Equal(a[0], toMM[0] * 300 + toMM[1] * 260 + toMM[2], 3);
                 Assert.Equal(a[1], toMM[3] * 300 + toMM[4] * 260 + toMM[5], 3);
                 Assert.Equal(300, toPixel[0] * a[0] + toPixel[1] * a[1] + toPixel[2], 3);
@@ -100,10 +100,10 @@ namespace ObmeRelTests
                 Assert.Equal((0, "4"), engine.Query("correlation.addpoint", pair(80, 350)));
                 Assert.Equal(0, engine.Query("correlation.calibrate", "1").Status);
 
-                var robot = Numbers(engine.Query("correlation.visiontorobot 1 200 50").Value);
+                var robot = TestEngine.Numbers(engine.Query("correlation.visiontorobot 1 200 50").Value);
                 Assert.Equal(0.5 * 200 - 0.2 * 50 + 10, robot[0], 6);
                 Assert.Equal(0.2 * 200 + 0.5 * 50 - 5, robot[1], 6);
-                var matrix = Numbers(engine.Query("correlation.transform 1").Value);
+                var matrix = TestEngine.Numbers(engine.Query("correlation.transform 1").Value);
                 Assert.Equal(new[] { 0.5, -0.2, 10, 0.2, 0.5, -5, 0, 0, 1 }, matrix.Select(m => Math.Round(m, 6)));
 
                 var file = engine.System.CameraManager.GetCamera(1).DefaultVisionToRobotCalibrationFile;
@@ -197,8 +197,5 @@ namespace ObmeRelTests
         }
 
         private static string Text(double value) => value.ToString("R", CultureInfo.InvariantCulture);
-
-        private static double[] Numbers(string value) =>
-            value.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
     }
 }

@@ -36,7 +36,7 @@ namespace ObmeRelTests
                 blob.ResultSort = FindBlob.ResultSortType.SORT_MAX_AREA;
                 engine.Run(blob);
 
-                var r = Results(blob);
+                var r = TestEngine.Results(blob);
                 Assert.Equal(3, r.Length);
                 AssertAt(r[0], 129.5, 349.5);
                 Assert.Equal(3200, r[0].sData[(int)FindBlob.ResultIndex.iBlobArea]);
@@ -50,7 +50,7 @@ namespace ObmeRelTests
 
                 blob.XPos = 2000; // a region outside the image finds nothing
                 engine.Run(blob);
-                Assert.Empty(Results(blob));
+                Assert.Empty(TestEngine.Results(blob));
             }
         }
 
@@ -65,14 +65,14 @@ namespace ObmeRelTests
                 var line = engine.CreateTool<ObmeRel.Tools.Wrappers.LineFitter>();
                 engine.Run(line);
 
-                var r = Assert.Single(Results(line));
+                var r = Assert.Single(TestEngine.Results(line));
                 AssertAt(r, 320, 240);
                 Assert.Equal(10, r.Theta, 0);
                 Assert.True(r.sData[(int)ObmeRel.Tools.Wrappers.LineFitter.ResultIndex.iNumEdgesUsed] > 100);
 
                 line.YPos = 100; // no edge in the region
                 engine.Run(line);
-                Assert.Empty(Results(line));
+                Assert.Empty(TestEngine.Results(line));
             }
         }
 
@@ -86,14 +86,14 @@ namespace ObmeRelTests
                 mid.EdgeMode = ObmeRel.LineFitter.UseWhichEdges.LIGHT;
                 engine.Run(mid);
 
-                var r = Assert.Single(Results(mid));
+                var r = Assert.Single(TestEngine.Results(mid));
                 AssertAt(r, 319.5, 240);
                 Assert.Equal(90, (r.Theta % 180 + 180) % 180, 0);
                 Assert.Equal(40, r.sData[(int)FindMid.ResultIndex.sLineThickness], 0);
 
                 mid.XPos = 500; // no edges in the region
                 engine.Run(mid);
-                Assert.Empty(Results(mid));
+                Assert.Empty(TestEngine.Results(mid));
             }
         }
 
@@ -109,13 +109,13 @@ namespace ObmeRelTests
                 arc.Radius = 50;
                 engine.Run(arc);
 
-                var r = Assert.Single(Results(arc));
+                var r = Assert.Single(TestEngine.Results(arc));
                 AssertAt(r, 249.5, 279.5);
                 Assert.Equal(50, r.sData[(int)ObmeRel.Tools.Wrappers.ArcFitter.ResultIndex.sRadiusFound], 0);
 
                 arc.XPos = 500; // nothing round there
                 engine.Run(arc);
-                Assert.Empty(Results(arc));
+                Assert.Empty(TestEngine.Results(arc));
             }
         }
 
@@ -142,7 +142,7 @@ namespace ObmeRelTests
                 SetRegion(finder, 320, 240, 640, 480);
                 engine.Run(finder);
 
-                var r = Results(finder).OrderBy(x => x.Theta).ToArray();
+                var r = TestEngine.Results(finder).OrderBy(x => x.Theta).ToArray();
                 Assert.Equal(2, r.Length);
                 AssertAt(r[0], 449.5, 359.5);
                 Assert.Equal(0, r[0].Theta, 0);
@@ -152,7 +152,7 @@ namespace ObmeRelTests
 
                 engine.LoadImage(g => { }); // nothing to find
                 engine.Run(finder);
-                Assert.Empty(Results(finder));
+                Assert.Empty(TestEngine.Results(finder));
             }
         }
 
@@ -207,13 +207,13 @@ namespace ObmeRelTests
                 {
                     recorder.GrayMode = mode;
                     engine.Run(recorder);
-                    var r = Assert.Single(Results(recorder));
+                    var r = Assert.Single(TestEngine.Results(recorder));
                     Assert.Equal((0, grey), (r.ObjectErrorCode, r.sData[0]));
                 }
 
                 recorder.XPos = 2000; // a region outside the image
                 engine.Run(recorder);
-                Assert.Equal(-4015, Assert.Single(Results(recorder)).ObjectErrorCode);
+                Assert.Equal(-4015, Assert.Single(TestEngine.Results(recorder)).ObjectErrorCode);
             }
         }
 
@@ -235,7 +235,7 @@ namespace ObmeRelTests
                 finder.SquarePitch = 20;
                 engine.Run(finder);
 
-                var r = Assert.Single(Results(finder));
+                var r = Assert.Single(TestEngine.Results(finder));
                 Assert.Equal(0, r.ObjectErrorCode);
                 Assert.Equal(100, r.sData[2]);
                 var image = engine.System.CameraManager.GetCamera(1).PrimaryImage;
@@ -245,7 +245,7 @@ namespace ObmeRelTests
 
                 engine.LoadImage(g => { }); // no target
                 engine.Run(finder);
-                Assert.Equal(-4024, Assert.Single(Results(finder)).ObjectErrorCode);
+                Assert.Equal(-4024, Assert.Single(TestEngine.Results(finder)).ObjectErrorCode);
             }
         }
 
@@ -275,18 +275,18 @@ namespace ObmeRelTests
                 engine.Run(cross);
                 engine.Run(foot);
 
-                var corners = Results(cross);
+                var corners = TestEngine.Results(cross);
                 Assert.Equal(2, corners.Length);
                 AssertAt(corners[0], 99.5, 379.5);
                 AssertAt(corners[1], 399.5, 199.5);
-                var feet = Results(foot);
+                var feet = TestEngine.Results(foot);
                 Assert.Equal(2, feet.Length);
                 AssertAt(feet[0], 129.5, 379.5);
                 AssertAt(feet[1], 429.5, 199.5);
 
                 cross.SourceLine2Name = "missing"; // no second line
                 engine.Run(cross);
-                Assert.Empty(Results(cross));
+                Assert.Empty(TestEngine.Results(cross));
             }
         }
 
@@ -307,7 +307,7 @@ namespace ObmeRelTests
                 reader.FindAll = true;
                 engine.Run(reader);
 
-                var r = Results(reader);
+                var r = TestEngine.Results(reader);
                 Assert.Equal(new[] { "ABC-123", "XYZ-789" }, r.Select(x => x.vsStringData));
                 Assert.InRange(r[0].Xpos, 153, 166);
                 Assert.InRange(r[0].Ypos, 339, 399);
@@ -316,7 +316,7 @@ namespace ObmeRelTests
 
                 engine.LoadImage(g => { }); // nothing to read
                 engine.Run(reader);
-                Assert.Empty(Results(reader));
+                Assert.Empty(TestEngine.Results(reader));
             }
         }
 
@@ -329,11 +329,9 @@ namespace ObmeRelTests
                 light.Brightness = 50;
                 Assert.Equal(0, engine.Query("system.runtool", light.Name).Status);
                 Assert.True(light.IsComplete);
-                Assert.Empty(Results(light));
+                Assert.Empty(TestEngine.Results(light));
             }
         }
-
-        private static VisionResult[] Results(IVisionTool tool) => tool.Result.Results.Cast<VisionResult>().ToArray();
 
         private static void AssertAt(VisionResult result, double x, double y)
         {

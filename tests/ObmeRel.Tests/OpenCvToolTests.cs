@@ -15,12 +15,10 @@ namespace ObmeRelTests
     /// </summary>
     public class OpenCvToolTests
     {
-        private static VisionResult[] Results(IVisionTool tool) => tool.Result.Results.Cast<VisionResult>().ToArray();
-
         private static VisionResult RunSingle(TestEngine engine, IVisionTool tool)
         {
             engine.Run(tool);
-            return Assert.Single(Results(tool));
+            return Assert.Single(TestEngine.Results(tool));
         }
 
         [Fact]
@@ -60,7 +58,7 @@ namespace ObmeRelTests
                 // A region placed off the image is skipped without a result.
                 locator.XPos = -200;
                 engine.Run(locator);
-                Assert.Empty(Results(locator));
+                Assert.Empty(TestEngine.Results(locator));
             }
         }
 
@@ -81,7 +79,7 @@ namespace ObmeRelTests
                 edges.ResultMode = EdgeFinder.ResultModeType.RESULT_PASSTHRU_SOURCE;
                 engine.Run(edges);
 
-                var points = Results(edges);
+                var points = TestEngine.Results(edges);
                 Assert.Equal(2, points.Length);
                 // Threshold 20 is crossed 0.92 of the way from column 279 (255) to 280 (0), and
                 // 0.08 of the way from column 359 (0) to 360 (255).
@@ -111,7 +109,7 @@ namespace ObmeRelTests
                 // A region without edges gives no point.
                 finder.YPos = 200;
                 engine.Run(finder);
-                Assert.Empty(Results(finder));
+                Assert.Empty(TestEngine.Results(finder));
             }
         }
 

@@ -121,8 +121,8 @@ namespace ObmeRelTests
                     var blobs = new Dictionary<string, byte[]>();
                     while (!blobs.ContainsKey("ProjectLoaded"))
                     {
-                        var item = ReadBlob(stream);
-                        blobs[item.Key] = item.Value;
+                        var item = TestEngine.ReadBlob(stream);
+                        blobs[item.Name] = item.Data;
                     }
 
                     using (var image = OpenCvSharp.Cv2.ImDecode(blobs["Primary Image [1]"], OpenCvSharp.ImreadModes.Grayscale))
@@ -202,8 +202,7 @@ namespace ObmeRelTests
         {
             var process = new VisionProcess { Name = name };
             process.VisionTools.AddRange(tools);
-            var processes = (List<VisionProcess>)typeof(VisionSystem).GetField("processes", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(engine.System);
-            processes.Add(process);
+            engine.Processes.Add(process);
         }
 
         /// <summary>The reply line a results request gives for one result.</summary>
@@ -248,34 +247,10 @@ namespace ObmeRelTests
 
         private static void WaitForClient(TestEngine engine) => WaitForClient(engine.System, "visionNotifyHelper", "visionDataServer");
 
-        /// <summary>Reads one blob of the data stream: the line "name length", then the bytes.</summary>
-        private static KeyValuePair<string, byte[]> ReadBlob(Stream stream)
-        {
-            var header = new List<byte>();
-            int b;
-            while ((b = stream.ReadByte()) != '\n')
-            {
-                Assert.NotEqual(-1, b);
-                header.Add((byte)b);
-            }
-
-            var text = Encoding.UTF8.GetString(header.ToArray()).TrimEnd('\r');
-            var space = text.LastIndexOf(' ');
-            var data = new byte[int.Parse(text.Substring(space + 1))];
-            for (var read = 0; read < data.Length;)
-            {
-                var n = stream.Read(data, read, data.Length - read);
-                Assert.NotEqual(0, n);
-                read += n;
-            }
-
-            return new KeyValuePair<string, byte[]>(text.Substring(0, space), data);
-        }
-
         private static KeyValuePair<string, string> ReadText(Stream stream)
         {
-            var blob = ReadBlob(stream);
-            return new KeyValuePair<string, string>(blob.Key, Encoding.UTF8.GetString(blob.Value));
+            var blob = TestEngine.ReadBlob(stream);
+            return new KeyValuePair<string, string>(blob.Name, Encoding.UTF8.GetString(blob.Data));
         }
     }
 }

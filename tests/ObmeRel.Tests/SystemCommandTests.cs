@@ -25,7 +25,7 @@ namespace ObmeRelTests
         [Fact]
         public void CameraQueriesDescribeTheCameras()
         {
-            using (var engine = WithStandInCamera())
+            using (var engine = TestEngine.WithStandInCamera())
             {
                 Assert.Equal("2", Get(engine, "system.cameracount"));
                 Assert.Equal("Emulation Camera 1", Get(engine, "system.cameraname 1"));
@@ -46,7 +46,7 @@ namespace ObmeRelTests
         [Fact]
         public void CameraAliasIsKeptPerCameraAndAcquireTakesAPicture()
         {
-            using (var engine = WithStandInCamera())
+            using (var engine = TestEngine.WithStandInCamera())
             {
                 Assert.Equal(ErrorCodes.Success, Status(engine, "system.cameraalias", "2 Left side"));
                 Assert.Equal("Left side", Get(engine, "system.cameraalias 2"));
@@ -123,7 +123,7 @@ namespace ObmeRelTests
             using (var engine = new TestEngine())
             {
                 var blob = engine.CreateTool<FindBlob>(1, "Blob1");
-                Processes(engine).Add(new VisionProcess { Name = "P1", VisionTools = { blob } });
+                engine.Processes.Add(new VisionProcess { Name = "P1", VisionTools = { blob } });
                 SaveAs(engine, "Line1");
                 var directory = Path.Combine(engine.System.ProjectDirectory, "Line1");
                 Assert.True(File.Exists(Path.Combine(directory, "Blob1.tool")) && File.Exists(Path.Combine(directory, "P1.process")));
@@ -145,7 +145,7 @@ namespace ObmeRelTests
                 Behind(engine, helper =>
                 {
                     Invoke(helper, "LoadVisionTools", directory);
-                    Processes(engine).AddRange(((Dictionary<VisionProcess, string>)Invoke(helper, "GetAvailableProcesses", directory)).Keys);
+                    engine.Processes.AddRange(((Dictionary<VisionProcess, string>)Invoke(helper, "GetAvailableProcesses", directory)).Keys);
                 });
                 Assert.Equal("77", Get(engine, "Blob1.threshold"));
                 Assert.Equal("Blob1", Get(engine, "system.listprocess P1"));
@@ -190,7 +190,7 @@ namespace ObmeRelTests
             using (var engine = new TestEngine())
             {
                 var blob = engine.CreateTool<FindBlob>(1, "Blob1");
-                Processes(engine).Add(new VisionProcess { Name = "P1", VisionTools = { blob } });
+                engine.Processes.Add(new VisionProcess { Name = "P1", VisionTools = { blob } });
                 var expected = new[]
                 {
                     ("createtool FindBlob 1 Blob2", ErrorCodes.VISIONLIB_NO_LICENSE),
@@ -227,7 +227,7 @@ namespace ObmeRelTests
                 engine.CreateTool<FindBlob>(1, "Blob1");
                 engine.CreateTool<FindBlob>(1, "Blob2");
                 // CreateProcess's work after its check.
-                Processes(engine).Add(new VisionProcess { Name = "P1" });
+                engine.Processes.Add(new VisionProcess { Name = "P1" });
                 Assert.Equal(string.Empty, Get(engine, "system.listprocess P1"));
                 // Unknown names are skipped.
                 Assert.Equal(ErrorCodes.Success, Status(engine, "system.updateprocess", "P1 Blob2 Blob3 Blob1"));
@@ -262,7 +262,7 @@ namespace ObmeRelTests
         [Fact]
         public void SerializeCommandsDescribeToolTypesAndProperties()
         {
-            using (var engine = WithStandInCamera())
+            using (var engine = TestEngine.WithStandInCamera())
             {
                 var types = Get(engine, "system.tooltypes").Split(' ');
                 Assert.Equal(21, types.Length);
@@ -325,7 +325,7 @@ namespace ObmeRelTests
         [Fact]
         public void AcquisitionSettingsCommandsKeepLevelsAndApplyTheCameraValues()
         {
-            using (var engine = WithStandInCamera())
+            using (var engine = TestEngine.WithStandInCamera())
             {
                 Assert.Equal("100", Get(engine, "system.aqu_settings_gain_level"));
                 Assert.Equal(ErrorCodes.Success, Status(engine, "system.aqu_settings_gain_level", "50"));
@@ -372,14 +372,6 @@ namespace ObmeRelTests
             }
         }
 
-        /// <summary>An engine with the service's camera providers (the DirectShow stand-in becomes camera 2).</summary>
-        private static TestEngine WithStandInCamera()
-        {
-            var testDirectory = Path.GetDirectoryName(typeof(SystemCommandTests).Assembly.Location);
-            var serviceDirectory = Path.GetFullPath(Path.Combine(testDirectory, "..", "..", "..", "..", "..", "003_ObmeRelEngineService", "bin", new DirectoryInfo(testDirectory).Parent.Name, "net48"));
-            return new TestEngine(addProviders: (system, handles) => new CameraProviderDiscoverer(new LogService(), handles, system, serviceDirectory).Initialize());
-        }
-
         private static string Get(TestEngine engine, string query)
         {
             var reply = engine.Query(query);
@@ -405,9 +397,6 @@ namespace ObmeRelTests
                 return new Bitmap(bitmap);
             }
         }
-
-        private static List<VisionProcess> Processes(TestEngine engine) =>
-            (List<VisionProcess>)typeof(VisionSystem).GetField("processes", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine.System);
 
         /// <summary>Project work as VisionSystem runs it after its check: on the execution thread.</summary>
         private static void Behind(TestEngine engine, Action<ProjectHelper> work)

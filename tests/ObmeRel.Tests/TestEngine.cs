@@ -1,14 +1,20 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using System.Threading;
 using ObmeRel.Camera.Providers;
 using ObmeRel.Camera.Providers.Empty;
 using ObmeRel.Camera.Providers.Emulation;
+using ObmeRel.Processes;
 using ObmeRel.Tools;
+using ObmeRel.Tools.Wrappers;
 using Ralvenia.Common.Core.License;
 using Ralvenia.Common.Core.License.Encoding;
 using Ralvenia.Common.Core.License.Network;
@@ -119,6 +125,44 @@ namespace ObmeRelTests
             var reply = Send(value == null ? "GET " + name : "SET " + name + " " + value, remote);
             var parts = reply.Split(new[] { ' ' }, 3);
             return (int.Parse(parts[0]), parts.Length > 2 ? parts[2] : string.Empty);
+        }
+
+        /// <summary>An engine with the service's camera providers: the DirectShow stand-in from 003's Providers/ becomes camera 2.</summary>
+        public static TestEngine WithStandInCamera()
+        {
+            var testDirectory = Path.GetDirectoryName(typeof(TestEngine).Assembly.Location);
+            var serviceDirectory = Path.GetFullPath(Path.Combine(testDirectory, "..", "..", "..", "..", "..", "003_ObmeRelEngineService", "bin", new DirectoryInfo(testDirectory).Parent.Name, "net48"));
+            return new TestEngine(addProviders: (system, handles) => new CameraProviderDiscoverer(new LogService(), handles, system, serviceDirectory).Initialize());
+        }
+
+        public static VisionResult[] Results(IVisionTool tool) => tool.Result.Results.Cast<VisionResult>().ToArray();
+
+        public static double[] Numbers(string value) =>
+            value.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+
+        /// <summary>The list the licence-checked AddProcess adds to.</summary>
+        public List<VisionProcess> Processes =>
+            (List<VisionProcess>)typeof(ObmeRel.System.VisionSystem).GetField("processes", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(System);
+
+        /// <summary>One blob of the monitoring stream: a line "name length", then the bytes.</summary>
+        public static (string Name, byte[] Data) ReadBlob(Stream stream)
+        {
+            var header = new List<byte>();
+            for (int c; (c = stream.ReadByte()) != '\n';)
+            {
+                if (c < 0) throw new EndOfStreamException();
+                header.Add((byte)c);
+            }
+
+            var line = Encoding.UTF8.GetString(header.ToArray()).TrimEnd('\r');
+            var split = line.LastIndexOf(' ');
+            var data = new byte[int.Parse(line.Substring(split + 1))];
+            for (int read = 0, n; read < data.Length; read += n)
+            {
+                if ((n = stream.Read(data, read, data.Length - read)) == 0) throw new EndOfStreamException();
+            }
+
+            return (line.Substring(0, split), data);
         }
 
         public void Dispose()

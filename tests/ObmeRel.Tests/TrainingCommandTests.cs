@@ -27,7 +27,7 @@ namespace ObmeRelTests
                 Assert.Equal(0, engine.Query("objectfinderengine.addimage", "Part").Status);
                 Assert.Equal((0, "1"), engine.Query("objectfinderengine.trainstart Part"));
                 Assert.Equal("0", WaitForTraining(engine, "objectfinderengine"));
-                var origin = Numbers(engine.Query("objectfinderengine.template_origin").Value);
+                var origin = TestEngine.Numbers(engine.Query("objectfinderengine.template_origin").Value);
                 Assert.InRange(origin[0], 585, 615);
                 Assert.InRange(origin[1], 284, 314);
 
@@ -54,7 +54,7 @@ namespace ObmeRelTests
                         Thread.Sleep(50);
                     }
 
-                    var (name, jpeg) = ReadBlob(monitor.GetStream());
+                    var (name, jpeg) = TestEngine.ReadBlob(monitor.GetStream());
                     Assert.Equal("Primary Image [1]", name);
                     using (var shown = Cv2.ImDecode(jpeg, ImreadModes.Grayscale))
                         Assert.Equal(new[] { 70, 190 }, new int[] { shown.At<byte>(300, 600), shown.At<byte>(20, 20) }.Select(v => (v + 5) / 10 * 10));
@@ -167,29 +167,6 @@ namespace ObmeRelTests
             }
 
             return status;
-        }
-
-        private static double[] Numbers(string value) =>
-            value.Split(' ').Select(v => double.Parse(v, global::System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-
-        /// <summary>One blob of the monitoring stream: a line "name length", then the bytes.</summary>
-        private static (string Name, byte[] Data) ReadBlob(Stream stream)
-        {
-            var header = new StringBuilder();
-            for (int c; (c = stream.ReadByte()) != '\n';)
-            {
-                header.Append((char)c);
-            }
-
-            var line = header.ToString().TrimEnd('\r');
-            var split = line.LastIndexOf(' ');
-            var data = new byte[int.Parse(line.Substring(split + 1))];
-            for (var read = 0; read < data.Length;)
-            {
-                read += stream.Read(data, read, data.Length - read);
-            }
-
-            return (line.Substring(0, split), data);
         }
     }
 }
