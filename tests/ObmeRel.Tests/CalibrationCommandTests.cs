@@ -109,6 +109,24 @@ namespace ObmeRelTests
                 var file = engine.System.CameraManager.GetCamera(1).DefaultVisionToRobotCalibrationFile;
                 Assert.Equal(engine.System.CalibrationsDirectory, Path.GetDirectoryName(file));
                 Assert.True(File.Exists(file));
+
+                // Results get x, y through the matrix and its rotation added to the angle, also after a restart.
+                Action<TestEngine> results = e =>
+                {
+                    e.LoadImage(g => g.FillRectangle(Brushes.Black, 260, 200, 40, 40));
+                    var blob = e.CreateTool<FindBlob>();
+                    e.Run(blob);
+                    var r = Assert.Single(TestEngine.Results(blob));
+                    Assert.Equal(0.5 * r.Xpos - 0.2 * r.Ypos + 10, r.RobXPos, 6);
+                    Assert.Equal(0.2 * r.Xpos + 0.5 * r.Ypos - 5, r.RobYPos, 6);
+                    Assert.Equal(r.Theta + Math.Atan2(0.2, 0.5) * 180 / Math.PI, r.RobRollPos, 6);
+                };
+                results(engine);
+                using (var restarted = new TestEngine(root: engine.Root))
+                {
+                    Assert.Equal(engine.Query("correlation.transform 1"), restarted.Query("correlation.transform 1"));
+                    results(restarted);
+                }
             }
         }
 

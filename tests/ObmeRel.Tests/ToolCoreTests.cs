@@ -45,7 +45,7 @@ namespace ObmeRelTests
             using (var engine = new TestEngine())
             {
                 var blob = engine.CreateTool<FindBlob>();
-                var (background, color) = (blob.Background, blob.ObjectColor);
+                var (background, color, threshold) = (blob.Background, blob.ObjectColor, blob.Threshold);
                 // Unknown, read-only, Browsable(false) and SerializationVisibility(false) names.
                 foreach (var name in new[] { "NoSuchProperty", "ResultOnNotFound", "Background", "AutoThresh" })
                 {
@@ -55,9 +55,12 @@ namespace ObmeRelTests
                     Assert.Equal(ErrorCodes.UnknownCommandOrProperty, blob.PropertyQuery(PropertyAccess.SET, name, ref value));
                 }
 
-                string grey = "GREY_OBJECT";
+                string grey = "GREY_OBJECT", abc = "abc";
                 Assert.Equal(ErrorCodes.InvalidParameter, blob.PropertyQuery(PropertyAccess.SET, "ObjectColor", ref grey));
-                Assert.Equal((background, color), (blob.Background, blob.ObjectColor));
+                // Text that is no number, for a number and for a bool.
+                Assert.Equal(ErrorCodes.InvalidParameter, blob.PropertyQuery(PropertyAccess.SET, "Threshold", ref abc));
+                Assert.Equal(ErrorCodes.InvalidParameter, blob.PropertyQuery(PropertyAccess.SET, "IgnoreClipped", ref abc));
+                Assert.Equal((background, color, threshold), (blob.Background, blob.ObjectColor, blob.Threshold));
             }
         }
 

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using ObmeRel.Camera;
 using ObmeRel.Camera.Extraction;
 using ObmeRel.Processes;
+using ObmeRel.System.Commands.Calibration;
 using ObmeRel.Tools;
 using ObmeRel.Tools.Wrappers;
 using ObmeRel.Utils;
@@ -339,9 +341,10 @@ namespace ObmeRel.System
             if (tool.Result == null)
                 return;
 
-            // The return value is not used; the robot coordinates are copied straight from the
-            // vision values.
-            this.visionSystem.CameraManager.GetCamera(tool.CameraNumber);
+            // Through the camera's vision to robot transform where it has one, otherwise copies of
+            // the vision values.
+            var file = this.visionSystem.CameraManager.GetCamera(tool.CameraNumber)?.DefaultVisionToRobotCalibrationFile;
+            var matrix = File.Exists(file) ? CorrelationCalibrationCommand.LoadTransform(file) : null;
 
             foreach (VisionResult resultInfo in tool.Result.Results)
             {
@@ -350,13 +353,13 @@ namespace ObmeRel.System
                 const double zpos = 0;
                 var theta = resultInfo.Theta;
 
-                resultInfo.RobXPos = xpos;
-                resultInfo.RobYPos = ypos;
+                resultInfo.RobXPos = matrix == null ? xpos : matrix[0, 0] * xpos + matrix[0, 1] * ypos + matrix[0, 2];
+                resultInfo.RobYPos = matrix == null ? ypos : matrix[1, 0] * xpos + matrix[1, 1] * ypos + matrix[1, 2];
                 resultInfo.RobZPos = zpos;
 
                 resultInfo.RobYawPos = 0;
                 resultInfo.RobPitchPos = 0;
-                resultInfo.RobRollPos = theta;
+                resultInfo.RobRollPos = matrix == null ? theta : theta + Math.Atan2(matrix[1, 0], matrix[0, 0]) * 180 / Math.PI;
             }
         }
 

@@ -8,6 +8,7 @@ using Ralvenia.Common.Core.Util;
 using ObmeRel.Camera;
 using ObmeRel.Camera.Extraction;
 using ObmeRel.Processes;
+using ObmeRel.System.Commands.Calibration;
 using ObmeRel.Tools;
 using System;
 using System.Collections.Generic;
@@ -123,6 +124,13 @@ namespace ObmeRel.System
         try
         {
           this.cameraManager.Initialize();
+          // Cameras calibrated before take up the vision to robot transform saved for their number.
+          foreach (CameraDevice camera in this.cameraManager.Cameras)
+          {
+            string file = CorrelationCalibrationCommand.GetCalibrationFile(this, this.cameraManager.GetCameraNumber(camera));
+            if (File.Exists(file))
+              camera.DefaultVisionToRobotCalibrationFile = file;
+          }
         }
         finally
         {

@@ -139,11 +139,13 @@ namespace ObmeRel.Tools
             }
         }
 
-        /// <summary>Parses ToText's form (enums also by number, names in any case).</summary>
+        /// <summary>Parses ToText's form (enums also by number, names in any case); throws for numbers and bools given text that is no number.</summary>
         public static object FromText(string text, Type type)
         {
             if (type == typeof(string)) return text;
             if (type.IsEnum) return Enum.Parse(type, text.Trim(), true);
+            if ((type == typeof(int) || type == typeof(float) || type == typeof(double) || (type == typeof(bool) && !bool.TryParse(text.Trim(), out _)))
+                && !double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _)) throw new FormatException(text);
             if (type == typeof(bool)) return text.ConvertToBoolean();
             if (type == typeof(int)) return text.ConvertToInteger();
             if (type == typeof(float)) return text.ConvertToSingle();

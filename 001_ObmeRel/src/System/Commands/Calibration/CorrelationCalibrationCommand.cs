@@ -168,7 +168,7 @@ namespace ObmeRel.System.Commands.Calibration
 
             var matrix = new double[,] { { rowX[0], rowX[1], rowX[2] }, { rowY[0], rowY[1], rowY[2] }, { 0, 0, 1 } };
 
-            var file = Path.Combine(VisionSystem.CalibrationsDirectory, "Camera" + StringUtils.ToString(cameraNumber) + "VisionToRobot.cal");
+            var file = GetCalibrationFile(VisionSystem, cameraNumber);
             Directory.CreateDirectory(VisionSystem.CalibrationsDirectory);
             var container = new SerializationContainer(CalibrationContainerName);
             for (int i = 0; i < 3; i++)
@@ -186,7 +186,13 @@ namespace ObmeRel.System.Commands.Calibration
             return ErrorCodes.Success;
         }
 
-        private static double[,] LoadTransform(string file)
+        /// <summary>The file the camera number's transform is saved in; a camera in that slot takes it up again at start.</summary>
+        internal static string GetCalibrationFile(VisionSystem visionSystem, int cameraNumber)
+        {
+            return Path.Combine(visionSystem.CalibrationsDirectory, "Camera" + StringUtils.ToString(cameraNumber) + "VisionToRobot.cal");
+        }
+
+        internal static double[,] LoadTransform(string file)
         {
             var container = Serializer.FromString(File.ReadAllText(file));
             var matrix = new double[3, 3];
