@@ -214,6 +214,26 @@ namespace ObmeRelTests
                 recorder.XPos = 2000; // a region outside the image
                 engine.Run(recorder);
                 Assert.Equal(-4015, Assert.Single(TestEngine.Results(recorder)).ObjectErrorCode);
+
+                // Relative to a blob finder, each square is recorded where it lies (a recording entry, then the position entry).
+                engine.LoadImage(g =>
+                {
+                    g.FillRectangle(Brushes.Black, 100, 100, 40, 40);
+                    g.FillRectangle(Brushes.Black, 400, 300, 40, 40);
+                });
+                var blob = engine.CreateTool<FindBlob>();
+                SetRegion(blob, 320, 240, 640, 480);
+                recorder.RelativeToolName = blob.Name;
+                SetRegion(recorder, 0, 0, 10, 10);
+                engine.Run(recorder);
+                var blobs = TestEngine.Results(blob);
+                var recordings = TestEngine.Results(recorder).Where((x, i) => i % 2 == 0).ToArray();
+                Assert.Equal(2, recordings.Length);
+                for (int i = 0; i < 2; i++)
+                {
+                    AssertAt(recordings[i], blobs[i].Xpos, blobs[i].Ypos);
+                    Assert.Equal((0, 0f), (recordings[i].ObjectErrorCode, recordings[i].sData[0]));
+                }
             }
         }
 

@@ -197,6 +197,29 @@ namespace ObmeRelTests
                 // A region without edges scores 0 rather than dividing by no comparisons.
                 detector.XPos = 80;
                 Assert.Equal(0, RunSingle(engine, detector).sData[0]);
+
+                // Relative to a blob finder: one score at each square, turned by the square's angle.
+                engine.LoadImage(g =>
+                {
+                    g.FillRectangle(Brushes.Black, 100, 100, 40, 40);
+                    g.FillRectangle(Brushes.Black, 400, 300, 40, 40);
+                });
+                var blob = engine.CreateTool<FindBlob>();
+                blob.Width = 640;
+                blob.Height = 480;
+                blob.OffsetAngle = 30;
+                detector.RelativeToolName = blob.Name;
+                detector.XPos = detector.YPos = 0;
+                engine.Run(detector);
+                var blobs = TestEngine.Results(blob);
+                var scores = TestEngine.Results(detector);
+                Assert.Equal(2, scores.Length);
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.Equal(blobs[i].Xpos, scores[i].Xpos, 3);
+                    Assert.Equal(blobs[i].Theta, scores[i].vsToolAngle, 3);
+                    Assert.True(scores[i].sData[0] > 0);
+                }
             }
         }
 

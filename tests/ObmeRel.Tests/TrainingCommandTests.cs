@@ -104,6 +104,8 @@ namespace ObmeRelTests
 
                 var tool = engine.CreateTool<Classifier>();
                 tool.ModelName = "M2";
+                tool.XPos = 160; // on the training region
+                tool.YPos = 360;
                 engine.LoadImage(g => DrawCircle(g, 2, 2));
                 engine.Run(tool);
                 var positive = Assert.Single(tool.Result.Results.Cast<VisionResult>());
@@ -113,6 +115,19 @@ namespace ObmeRelTests
                 Assert.Equal((float)DetectionResult.Found, positive.sData[0]);
                 Assert.Equal((float)DetectionResult.NotFound, negative.sData[0]);
                 Assert.Equal(new[] { 160.0, 360.0 }, new[] { positive.Xpos, positive.Ypos });
+
+                // Relative to a blob finder, each part is classified where it lies: the cross on the region, the circle at (460, 160).
+                engine.LoadImage(g => { DrawCross(g, 0, 0); DrawCircle(g, 300, 200); });
+                var blob = engine.CreateTool<FindBlob>();
+                blob.Width = 640;
+                blob.Height = 480;
+                tool.RelativeToolName = blob.Name;
+                tool.XPos = tool.YPos = 0;
+                engine.Run(tool);
+                var parts = tool.Result.Results.Cast<VisionResult>().OrderBy(r => r.Xpos).ToArray();
+                Assert.Equal(new[] { (float)DetectionResult.NotFound, (float)DetectionResult.Found }, parts.Select(r => r.sData[0]));
+                Assert.InRange(parts[1].Xpos, 455, 465);
+                Assert.InRange(parts[1].Ypos, 155, 165);
                 tool.ModelName = "M";
                 Assert.Throws<ApplicationException>(() => engine.Run(tool));
 

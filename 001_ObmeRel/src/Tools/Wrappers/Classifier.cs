@@ -346,17 +346,17 @@ namespace ObmeRel.Tools.Wrappers
         }
 
         /// <summary>
-        /// Classifies the training ROI taken from the parameters, not the tool's own XPos/YPos. The
-        /// ROI is adjusted in place by the bounds check, and nothing is added when it falls outside
-        /// the image.
+        /// Classifies an ROI of the training size centred on the given location. The ROI is
+        /// adjusted in place by the bounds check, and nothing is added when it falls outside the
+        /// image.
         /// </summary>
         private void DoItInternal(int objectId, int resultIndex, double x, double y, double angle)
         {
             Mat mat = null;
             try
             {
-                double roiX = parameters.RoiX;
-                double roiY = parameters.RoiY;
+                double roiX = x;
+                double roiY = y;
                 double roiWidth = parameters.RoiWidth;
                 double roiHeight = parameters.RoiHeight;
 

@@ -850,15 +850,15 @@ namespace ObmeRel.Tools.Wrappers
             {
                 // init tools inspection properties 
                 vbVsToolRect tRect;
-                // The rectangle uses XPos and YPos directly and has no angle. Positions found
-                // through a relative tool do not reach this measurement.
+                // The rectangle is centred where Doit placed pixelWindow (XPos and YPos, or the
+                // position found through a relative tool) and has no angle.
                 tRect = new vbVsToolRect() { dCenter = new double[2] };
                 int dataCounter = 0;
 
 
 
-                tRect.dCenter[0] = XPos;
-                tRect.dCenter[1] = YPos;
+                tRect.dCenter[0] = pixelWindow.tToolRect.dCenter[0];
+                tRect.dCenter[1] = pixelWindow.tToolRect.dCenter[1];
                 tRect.dWidth = Width;
                 tRect.dHeight = Height;
 
@@ -999,8 +999,8 @@ namespace ObmeRel.Tools.Wrappers
 
                 Array.Resize(ref vsResGridPoints.sData, dataCounter + 1);
 
-                vsResGridPoints.Xpos = XPos;
-                vsResGridPoints.Ypos = YPos;
+                vsResGridPoints.Xpos = tRect.dCenter[0];
+                vsResGridPoints.Ypos = tRect.dCenter[1];
                 vsResGridPoints.Theta = Angle;
                 vsResGridPoints.ObjectErrorCode = iRet;
 

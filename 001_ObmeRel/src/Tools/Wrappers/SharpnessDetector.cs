@@ -367,9 +367,9 @@ namespace ObmeRel.Tools.Wrappers
 
             if (this.relativeVisionTool != null)
             {
-                // The relative tool is run before its results are read; it is asked to return one
-                // result, but all ResultCount entries are still walked.
-                this.relativeVisionTool.Doit(oMode, ReturnMode.VsReturnOne, isRemote);
+                // The relative tool is run before its results are read; edit mode asks for the
+                // best match only, otherwise for all results.
+                this.relativeVisionTool.Doit(oMode, oMode == OperationMode.VsEditMode ? ReturnMode.VsReturnOne : ReturnMode.VsReturnAll, isRemote);
 
                 for (int locIndex = 0; locIndex < this.relativeVisionTool.Result.ResultCount; locIndex++)
                 {
@@ -384,9 +384,8 @@ namespace ObmeRel.Tools.Wrappers
                         PointF world = CoordinateUtils.vsGetWorldPosition(this.relativeVisionTool, this.XPos, this.YPos);
                         listX.Add(world.X);
                         listY.Add(world.Y);
-                        // The tool's own angle is added to the found object's angle; here Angle is
-                        // always 0, so the found angle is used as is.
-                        listAngle.Add(this.relativeVisionTool.Angle + this.Angle);
+                        // The tool's own angle is added to the found object's angle.
+                        listAngle.Add(this.relativeVisionTool.Result.ResultSelected.Theta + this.Angle);
                     }
                 }
             }
