@@ -158,6 +158,7 @@ namespace ObmeRelTests
                 var result = Assert.Single(line.Result.Results.Cast<VisionResult>());
                 Assert.Equal(new[] { 149.5, 99.5, 45 }, new[] { result.Xpos, result.Ypos, result.Theta }.Select(v => System.Math.Round(v, 1)));
                 Assert.Equal(new[] { 149.5f, 99.5f, 349.5f, 299.5f }, result.sData.Select(v => (float)System.Math.Round(v, 1)));
+                Assert.Equal(45, result.InspectActual, 1);
                 Assert.Equal("Pass", line.InspectPassed);
             }
         }

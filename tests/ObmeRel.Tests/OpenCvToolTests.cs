@@ -55,6 +55,14 @@ namespace ObmeRelTests
                 Assert.InRange(result.sData[FiducialLocator.specialData_WhiteIntensity], 200, 255);
                 Assert.InRange(result.sData[FiducialLocator.specialData_BlackIntensity], 0, 50);
 
+                // The same marker turned by 135 degrees (counterclockwise on screen) about its centre.
+                using (var bitmap = new Bitmap(new MemoryStream(marker.ImEncode(".bmp"))))
+                {
+                    engine.LoadImage(g => { g.TranslateTransform(320, 240); g.RotateTransform(-135); g.DrawImageUnscaled(bitmap, -80, -80); });
+                }
+
+                Assert.InRange(RunSingle(engine, locator).Theta, 134, 136);
+
                 // A region placed off the image is skipped without a result.
                 locator.XPos = -200;
                 engine.Run(locator);
@@ -86,6 +94,16 @@ namespace ObmeRelTests
                 Assert.Equal(279.92, points[0].Xpos, 2);
                 Assert.Equal(359.08, points[1].Xpos, 2);
                 Assert.All(points, p => Assert.Equal(390, p.Ypos, 3));
+
+                // Along Y (Angle 90) the line from y 310 to 470 crosses the bar's lower and upper edges.
+                edges.Angle = 90;
+                edges.Length = 160;
+                engine.Run(edges);
+                points = TestEngine.Results(edges);
+                Assert.Equal(2, points.Length);
+                Assert.All(points, p => Assert.Equal(320, p.Xpos, 3));
+                Assert.InRange(points[0].Ypos, 340, 341);
+                Assert.InRange(points[1].Ypos, 439, 441);
             }
         }
 

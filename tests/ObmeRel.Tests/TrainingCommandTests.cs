@@ -63,11 +63,24 @@ namespace ObmeRelTests
                 engine.LoadImage(g => { DrawPart(g, 300, 300, 30); DrawPart(g, 880, 290, -60, false); });
                 var tool = engine.CreateTool<ObjectFinder>();
                 tool.Template1Name = "Part";
+                tool.Width = 1200;
+                tool.Height = 600;
                 engine.Run(tool);
                 var found = tool.Result.Results.Cast<VisionResult>().OrderBy(r => r.Xpos).ToArray();
                 Assert.Equal(2, found.Length);
                 AssertPartAt(found[0], 300, 599 - 300, 30);
                 AssertPartAt(found[1], 880, 599 - 290, -60);
+
+                // The region keeps the parts centred in it: one around the left part, none on the empty strip between them.
+                tool.Width = 100;
+                tool.Height = 200;
+                tool.XPos = 300;
+                tool.YPos = 299;
+                engine.Run(tool);
+                AssertPartAt(Assert.Single(TestEngine.Results(tool)), 300, 599 - 300, 30);
+                tool.XPos = 600;
+                engine.Run(tool);
+                Assert.Empty(tool.Result.Results);
             }
         }
 

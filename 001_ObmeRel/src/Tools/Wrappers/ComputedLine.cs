@@ -479,14 +479,12 @@ namespace ObmeRel.Tools.Wrappers
                         // The inspection runs after the offset is applied, so the angle limits are
                         // checked against the angle including OffsetAngle, not the raw angle
                         // between the two points.
-                        thisResult.InspectActual = sIns[(int)sInspect.oInsActual];
                     }
                     else
                     {
                         thisResult.Xpos = X1;
                         thisResult.Ypos = Y1;
                         thisResult.Theta = Angle;
-                        thisResult.InspectActual = sIns[(int)sInspect.oInsActual];
                     }
 
                     thisResult.sData = new float[4];
@@ -503,6 +501,7 @@ namespace ObmeRel.Tools.Wrappers
 
                     // Do the inspection testing.
                     InspectionTest(ref thisResult);
+                    thisResult.InspectActual = sIns[(int)sInspect.oInsActual];
 
                     // InspectionTest may set InspectStatus on the result itself, but this line
                     // overwrites it with the status kept in iIns, so the stored status is the one

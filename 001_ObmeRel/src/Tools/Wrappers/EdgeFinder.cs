@@ -365,10 +365,10 @@ namespace ObmeRel.Tools.Wrappers
                     if (grayValues.Length > 1) { sPixDist = GplTransform.DistanceBetween(start, end) / (grayValues.Length - 1); }
                     GplVector p0 = new GplVector(start.X, start.Y, start.Z);
                     GplVector p1 = new GplVector(end.X, end.Y, end.Z);
-                    GplVector p2 = new GplVector(start.X, start.Y + 100, start.Z);
+                    GplVector p2 = new GplVector(start.X - (end.Y - start.Y), start.Y + (end.X - start.X), start.Z);
                     // p2 only fixes the plane of the frame, so it must not lie on the line through
-                    // p0 and p1; a line running exactly along Y would make the three points
-                    // collinear.
+                    // p0 and p1; it is taken a quarter turn off the line at p0, whatever its
+                    // direction.
                     GplTransform frm = new GplTransform(p0, p1, p2);
                     double gLevel = 0;
                     double gMin = double.MaxValue;
@@ -409,7 +409,7 @@ namespace ObmeRel.Tools.Wrappers
                         {
                             double x1 = t.X;
                             // The processor reports each edge as a distance along the line in X;
-                            // the frame built from start, end and a point offset 100 in Y maps
+                            // the frame built from start, end and a point off the line maps
                             // that distance back into image coordinates.
                             GplTransform t1 = frm * new GplTransform(x1, 0, 0);
                             t.X = t1.X;

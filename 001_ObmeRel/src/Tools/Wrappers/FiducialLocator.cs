@@ -560,11 +560,9 @@ namespace ObmeRel.Tools.Wrappers
 
         private double CalculateAngle(double x1, double y1, double x2, double y2)
         {
-            // A vertical edge returns 90 directly to avoid dividing by zero.
-            if (x2 == x1) return 90;
-            // Atan covers only -90 to 90 degrees, so edges pointing left give the same angle as
-            // edges pointing right; negatives are moved up, for example -30 becomes 330.
-            var angle = Math.Atan((y2 - y1) / (x2 - x1)) * (180.0 / Math.PI);
+            // Atan2 gives the edge's direction over the full circle; negatives are moved up, for
+            // example -30 becomes 330.
+            var angle = Math.Atan2(y2 - y1, x2 - x1) * (180.0 / Math.PI);
             if (angle < 0)
             {
                 angle += 360;

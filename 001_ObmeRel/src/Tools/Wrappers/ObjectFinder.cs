@@ -593,10 +593,9 @@ namespace ObmeRel.Tools.Wrappers
 
             try
             {
-                // x and y are the region centre. xc is its left edge, and yc lies half a height
-                // above the centre.
+                // x and y are the region centre. xc is its left edge, and yc its lower edge.
                 double xc = x - (Width/2.0);
-                double yc = y + (Height/2.0);
+                double yc = y - (Height/2.0);
                 RectangleF inspectionRegion = new RectangleF((float)(xc), (float)(yc), Width, Height);
 
                 double origin_x = HardwareCamera.Information.FrameWidth/2.0;
@@ -721,7 +720,7 @@ namespace ObmeRel.Tools.Wrappers
                             double coarseLocationX = (templateInfo.Template.Center.X + tlcX) / templateInfo.Template.CoarseImageReductionRatio;
                             double coarseLocationY = (templateInfo.Template.Center.Y + tlcY) / templateInfo.Template.CoarseImageReductionRatio;
 
-                            if (!inspectionRegion.Contains((float)coarseLocationX, (float)coarseLocationY))
+                            if (inspectionRegion.Contains((float)(extractedOriginX + coarseLocationX), (float)(extractedOriginY + colorImage.Height - coarseLocationY)))
                             {
                                 if (bestTemplate == null)
                                 {
