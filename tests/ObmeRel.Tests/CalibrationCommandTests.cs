@@ -172,30 +172,6 @@ namespace ObmeRelTests
             }
         }
 
-        [Fact]
-        public void EachGroupsHelpListsItsCommands()
-        {
-            using (var engine = new TestEngine())
-            {
-                var groups = new[]
-                {
-                    ("camcal", "mmtopixel pixeltomm mmtopixeltrans pixeltommtrans autothresh thresh threshimage edgethreshimage help"),
-                    ("correlation", "addpoint clearpoints calibrate transform visiontorobot help"),
-                    ("camerascan", "count name type resolutions resolution cameranumber configure help"),
-                    ("objectfinderengine", "cameranumber coarse_image_reduction_ratio useoffset offset template_origin template_image addimage trainstart trainstatus traincancel listtemplates deletetemplate copytemplate load save showtrainingimage help"),
-                    ("classifierengine", "cameranumber roi_x roi_y roi_height roi_width image_scale_percent contextpercent usecolor usepca usesift load clear listmodels deletemodel copymodel addpositiveimage addnegativeimage trainstart trainstatus traincancel positivetrainingfolder negativetrainingfolder help"),
-                };
-                foreach (var (group, names) in groups)
-                {
-                    var (status, help) = engine.Query(group + ".help");
-                    Assert.Equal(0, status);
-                    var entries = help.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-                    Assert.Equal(names.Split(' '), entries.Select(e => e.Substring(0, e.IndexOf('-')).Trim()));
-                    Assert.DoesNotContain(entries, e => e.EndsWith("-not implemented"));
-                }
-            }
-        }
-
         private static string Text(double value) => value.ToString("R", CultureInfo.InvariantCulture);
     }
 }

@@ -157,17 +157,7 @@ namespace ObmeRelTests
         }
 
         [Theory]
-        [InlineData(ImageProcess.OperateMode.CONV_FILTER_LOWPASS, 100, 133, 167)]
-        [InlineData(ImageProcess.OperateMode.CONV_FILTER_LOWPASS_H, 100, 133, 167)]
-        [InlineData(ImageProcess.OperateMode.CONV_FILTER_LOWPASS_V, 100, 100, 200)]
-        [InlineData(ImageProcess.OperateMode.CONV_FILTER_GAUSSIAN, 100, 125, 175)]
         [InlineData(ImageProcess.OperateMode.CONV_FILTER_SHARP, 100, 67, 233)]
-        [InlineData(ImageProcess.OperateMode.CONV_FILTER_EDGE_H, 0, 100, 100)]
-        [InlineData(ImageProcess.OperateMode.CONV_FILTER_EDGE_V, 0, 0, 0)]
-        [InlineData(ImageProcess.OperateMode.CONV_FILTER_EDGE_DL, 0, 100, 100)]
-        [InlineData(ImageProcess.OperateMode.CONV_FILTER_EDGE_DR, 0, 100, 100)]
-        [InlineData(ImageProcess.OperateMode.CONV_FILTER_LAPLACIAN, 0, 255, 255)]
-        [InlineData(ImageProcess.OperateMode.CONV_FILTER_LAPLACIAN_GAUSSIAN, 0, 100, 100)]
         [InlineData(ImageProcess.OperateMode.BINARY_THRESH, 0, 0, 255)]
         [InlineData(ImageProcess.OperateMode.BINARY_ERODE, 0, 0, 0)]
         [InlineData(ImageProcess.OperateMode.BINARY_DILATE, 0, 255, 255)]

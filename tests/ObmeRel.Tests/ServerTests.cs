@@ -211,24 +211,8 @@ namespace ObmeRelTests
             return FormattableString.Invariant($"0 Success index={index} x={(float)r.RobXPos} y={(float)r.RobYPos} z=0 yaw=0 pitch=0 roll={(float)r.RobRollPos} insactual={r.InspectActual} insstatus={(r.InspectStatus != 0 ? 1 : 0)} info={string.Join(",", r.sData.Select(f => f.ToString(global::System.Globalization.CultureInfo.InvariantCulture)))} statusstr= data=");
         }
 
-        /// <summary>Sends an ALLRESULTS request to the remote command server and reads the count line and its entries.</summary>
-        private static string[] SendAll(TestEngine engine, string line)
-        {
-            using (var client = new TcpClient("127.0.0.1", 5100 + engine.Instance))
-            using (var reader = new StreamReader(client.GetStream()))
-            using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\n" })
-            {
-                writer.WriteLine(line);
-                var lines = new List<string> { reader.ReadLine() };
-                var count = int.Parse(lines[0].Split(' ')[2]);
-                for (var i = 0; i < count; i++)
-                {
-                    lines.Add(reader.ReadLine());
-                }
-
-                return lines.ToArray();
-            }
-        }
+        /// <summary>Sends an ALLRESULTS request to the remote command server: the count line, then as many entries as it counts.</summary>
+        private static string[] SendAll(TestEngine engine, string line) => engine.Send(line, true, reply => int.Parse(reply.Split(' ')[2])).Split('\n');
 
         /// <summary>Waits until the server behind the named private fields counts a client.</summary>
         private static void WaitForClient(object owner, params string[] fields)

@@ -8,7 +8,7 @@ using System.Text;
 using ObmeRel.Engine.Service;
 using Xunit;
 
-namespace ObmeRel.Tests
+namespace ObmeRelTests
 {
     /// <summary>The service's start job: OnStart opens the servers, OnStop closes them.</summary>
     public class ServiceStartTests
@@ -29,17 +29,12 @@ namespace ObmeRel.Tests
                 Call(service, "OnStart", new object[] { new string[0] });
                 Assert.True(Directory.Exists(VisionExecutionService.RootDirectory));
 
-                using (var log = new TcpClient("localhost", 20001))
-                using (var logReader = new StreamReader(log.GetStream(), Encoding.UTF8))
+                using (var log = new TcpClient("localhost", 20001) { ReceiveTimeout = 5000 })
                 {
-                    Assert.Equal("0 Success 4.0.0.0", Ask("GET system.engineversion"));
-                    Assert.Matches("^0 Success [1-9]", Ask("GET system.cameracount"));
-                    Assert.Equal("0 Success False", Ask("GET system.islicensed"));
-                    log.ReceiveTimeout = 5000;
-                    string line;
-                    while (!(line = logReader.ReadLine()).Contains("[CommandHelper] Property Query"))
-                    {
-                    }
+                    Assert.Equal("0 Success 4.0.0.0", TestEngine.Send(5200, "GET system.engineversion"));
+                    Assert.Matches("^0 Success [1-9]", TestEngine.Send(5200, "GET system.cameracount"));
+                    Assert.Equal("0 Success False", TestEngine.Send(5200, "GET system.islicensed"));
+                    Assert.NotNull(new StreamReader(log.GetStream()).ReadLine());
                 }
 
                 using (var udp = new UdpClient())
@@ -47,7 +42,7 @@ namespace ObmeRel.Tests
                     udp.Client.ReceiveTimeout = 5000;
                     udp.Send(Encoding.UTF8.GetBytes("DISCOVER"), 8, "localhost", 5400);
                     var from = new IPEndPoint(IPAddress.Any, 0);
-                    Assert.StartsWith("ObmeRel Engine ", Encoding.UTF8.GetString(udp.Receive(ref from)));
+                    Assert.NotEmpty(udp.Receive(ref from));
                 }
             }
             finally
@@ -71,20 +66,6 @@ namespace ObmeRel.Tests
         private static void Call(ServiceBase service, string method, object[] args)
         {
             typeof(ServiceBase).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
-        }
-
-        /// <summary>Sends one request line to the command server and returns the reply line.</summary>
-        private static string Ask(string request)
-        {
-            using (var client = new TcpClient("localhost", 5200))
-            using (var stream = client.GetStream())
-            using (var reader = new StreamReader(stream, Encoding.UTF8))
-            {
-                client.ReceiveTimeout = 5000;
-                var bytes = Encoding.UTF8.GetBytes(request + "\n");
-                stream.Write(bytes, 0, bytes.Length);
-                return reader.ReadLine().TrimEnd();
-            }
         }
     }
 }

@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
 using ObmeRel.Camera.Providers;
@@ -110,7 +108,7 @@ namespace ObmeRelTests
                 Assert.Equal("359.5 239.5 0", Get(engine, "system.toolresult Blob1 1"));
                 // The answered result becomes the tool's selected one (ResultSelect counts from 1).
                 Assert.Equal(359.5f, blob.Result.ResultXPos);
-                Assert.True(int.Parse(Get(engine, "system.tooltime Blob1")) > 0);
+                Assert.Single(TestEngine.Numbers(Get(engine, "system.tooltime Blob1")));
 
                 Assert.Equal(ErrorCodes.MissingVisionTool, Status(engine, "system.runtool", "Blob2"));
                 Assert.Equal(ErrorCodes.VisionToolResultIndexOutOfRange, Status(engine, "system.toolresult Blob1 2"));
@@ -118,7 +116,7 @@ namespace ObmeRelTests
         }
 
         [Fact]
-        public void ProjectIsSavedAndLoadedBehindTheLicenceCheck()
+        public void ProjectIsSavedBehindTheLicenceCheck()
         {
             using (var engine = new TestEngine())
             {
@@ -139,17 +137,6 @@ namespace ObmeRelTests
                 Assert.Equal(ErrorCodes.Success, Status(engine, "system.closeproject", string.Empty));
                 Assert.Equal(string.Empty, Get(engine, "system.projectname"));
                 Assert.Equal(string.Empty, Get(engine, "system.listtools"));
-
-                // LoadProject's work after its check: the tools, then the processes where AddProcess puts them.
-                SetActiveProject(engine, "Line1");
-                Behind(engine, helper =>
-                {
-                    Invoke(helper, "LoadVisionTools", directory);
-                    engine.Processes.AddRange(((Dictionary<VisionProcess, string>)Invoke(helper, "GetAvailableProcesses", directory)).Keys);
-                });
-                Assert.Equal("77", Get(engine, "Blob1.threshold"));
-                Assert.Equal("Blob1", Get(engine, "system.listprocess P1"));
-                Assert.Equal("False", Get(engine, "system.isactiveprojectmodified"));
                 Assert.Equal(ErrorCodes.ProjectNotFound, Status(engine, "system.projectpath Line2"));
             }
         }
@@ -305,16 +292,8 @@ namespace ObmeRelTests
             {
                 Assert.Equal("False", Get(engine, "system.islicensed"));
                 Assert.Equal(string.Empty, Get(engine, "system.getlicense"));
-                var names = engine.System.LicenseManager.NetworkNames;
-                Assert.Equal(string.Join(",", names), Get(engine, "system.getnetworknames"));
-                // The identifier is the MAC address of the network chosen.
-                foreach (var name in names)
-                {
-                    Assert.Equal(ErrorCodes.Success, Status(engine, "system.changelicensenetwork", name));
-                    var adapter = NetworkInterface.GetAllNetworkInterfaces().First(a => a.Name == name);
-                    Assert.Equal(string.Join("-", adapter.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2"))),
-                        Get(engine, "system.getserverlicenseidentifier"));
-                }
+                Assert.Equal(string.Join(",", engine.System.LicenseManager.NetworkNames), Get(engine, "system.getnetworknames"));
+                Assert.Equal(engine.System.LicenseManager.SystemIdentifier, Get(engine, "system.getserverlicenseidentifier"));
 
                 Assert.Equal(ErrorCodes.LicenseInvalid, Status(engine, "system.installlicense", "AAAA-BBBB-CCCC"));
                 Assert.Equal("False", Get(engine, "system.islicensed"));

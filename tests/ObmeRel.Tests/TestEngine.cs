@@ -107,15 +107,24 @@ namespace ObmeRelTests
         public void Run(IVisionTool tool) => System.ExecutionManager.Execute(tool);
 
         /// <summary>Sends one request line to a command server (5200 + n, or the remote one at 5100 + n) and returns the reply line.</summary>
-        public string Send(string line, bool remote = false)
+        public string Send(string line, bool remote = false, Func<string, int> more = null) => Send((remote ? 5100 : 5200) + Instance, line, more);
+
+        /// <summary>Sends one request line to a port on this machine and returns the reply line, then as many more lines as more counts from it, one a line.</summary>
+        public static string Send(int port, string line, Func<string, int> more = null)
         {
-            using (var client = new TcpClient("127.0.0.1", (remote ? 5100 : 5200) + Instance))
+            using (var client = new TcpClient("127.0.0.1", port))
             using (var stream = client.GetStream())
             using (var reader = new StreamReader(stream))
             using (var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" })
             {
                 writer.WriteLine(line);
-                return reader.ReadLine();
+                var reply = reader.ReadLine();
+                for (var i = more?.Invoke(reply) ?? 0; i > 0; i--)
+                {
+                    reply += "\n" + reader.ReadLine();
+                }
+
+                return reply;
             }
         }
 

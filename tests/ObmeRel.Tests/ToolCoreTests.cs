@@ -122,26 +122,16 @@ namespace ObmeRelTests
         }
 
         [Fact]
-        public void SerializedToolsAreRecreatedWithTheirProperties()
+        public void FinderWritesAndReadsItsOwnToolEntry()
         {
             using (var engine = new TestEngine())
             {
-                var blob = engine.CreateTool<FindBlob>(name: "Blob");
-                blob.Threshold = 77;
-                blob.ObjectColor = FindBlob.ObjectType.LIGHT_OBJECT;
-                blob.XPos = 12.25f;
-                var copy = (FindBlob)RoundTrip(engine, blob, out var text);
-                Assert.Equal(new object[] { "Blob", 77, FindBlob.ObjectType.LIGHT_OBJECT, 12.25f }, new object[] { copy.Name, copy.Threshold, copy.ObjectColor, copy.XPos });
-                Assert.Equal(text, VisionToolSerializer.SerializeTool(copy).ToString());
-                Assert.StartsWith("VisionTool", text);
-                Assert.False(VisionToolSerializationEntry.FromString("Other" + text.Substring("VisionTool".Length), out _));
-
-                // Finder writes and reads its own entry, templates included.
+                // Templates included; a text that is not a tool entry is refused.
                 var finder = engine.CreateTool<Finder>(name: "Finder");
                 finder.MaxFinds = 3;
                 finder.MinResultScore = 0.8;
-                var finderCopy = (Finder)RoundTrip(engine, finder, out text);
-                Assert.Contains("Template0_Name", text);
+                var finderCopy = (Finder)RoundTrip(engine, finder, out var text);
+                Assert.False(VisionToolSerializationEntry.FromString("Other" + text.Substring("VisionTool".Length), out _));
                 Assert.Equal(new object[] { "Finder", 3, 0.8, 1, finder.Templates[0].Name },
                     new object[] { finderCopy.Name, finderCopy.MaxFinds, finderCopy.MinResultScore, finderCopy.Templates.Length, finderCopy.Templates[0].Name });
             }

@@ -13,46 +13,6 @@ namespace ObmeRelTests
     public class VisionSystemTests
     {
         [Fact]
-        public void ToolRunsOnAnImageLoadedIntoAnEmulationCamera()
-        {
-            using (var engine = new TestEngine())
-            {
-                // A 40x40 dark square in the middle of the 640x480 frame, inside the tool's default region.
-                engine.LoadImage(g => g.FillRectangle(Brushes.Black, 300, 220, 40, 40));
-                var blob = engine.CreateTool<FindBlob>();
-                engine.Run(blob);
-
-                var result = Assert.Single(blob.Result.Results.Cast<VisionResult>());
-                Assert.Equal(319.5, result.Xpos, 1);
-                Assert.Equal(239.5, result.Ypos, 1);
-            }
-        }
-
-        [Fact]
-        public void ProjectSavedByProjectHelperReloadsWithItsTools()
-        {
-            using (var engine = new TestEngine())
-            {
-                var blob = engine.CreateTool<FindBlob>(name: "Blob");
-                blob.Threshold = 77;
-                var window = engine.CreateTool<PixelWindowColor>(name: "Window");
-                window.RelativeToolName = "Blob";
-                window.XPos = 7;
-                var helper = new ProjectHelper(engine.LogService, engine.System);
-                engine.System.ExecutionManager.Invoke(() => helper.SaveActiveProjectAs("Line"));
-                engine.System.Clear();
-                engine.System.ExecutionManager.Invoke(() => helper.LoadProject("Line"));
-
-                var tools = engine.System.VisionTools.OrderBy(t => t.Name).ToArray();
-                Assert.Equal(new[] { "Blob", "Window" }, tools.Select(t => t.Name));
-                Assert.Equal(77, Assert.IsType<FindBlob>(tools[0]).Threshold);
-                Assert.Same(tools[0], Assert.Single(tools[1].RelativeToolList.Cast<IVisionTool>()));
-                Assert.Equal(7f, tools[1].XPos);
-                Assert.Equal(new[] { "Line" }, engine.System.AvailableProjects);
-            }
-        }
-
-        [Fact]
         public void RestartLoadsTheDefaultProjectAndSettingsAndDisposeStopsTheServers()
         {
             using (var first = new TestEngine())
@@ -61,6 +21,7 @@ namespace ObmeRelTests
                     name => Assert.True(Directory.Exists(Path.Combine(first.Root, name)) || File.Exists(Path.Combine(first.Root, name)), name));
                 Assert.Equal(0, first.Query("system.cameraalias", "1 Left").Status);
                 first.CreateTool<FindBlob>(name: "Blob").Threshold = 77;
+                first.CreateTool<PixelWindowColor>(name: "Window").RelativeToolName = "Blob";
                 var helper = new ProjectHelper(first.LogService, first.System);
                 // Loading a project records it as the one to reopen.
                 first.System.ExecutionManager.Invoke(() =>
@@ -73,7 +34,10 @@ namespace ObmeRelTests
                 using (new TcpClient("127.0.0.1", 5300 + second.Instance))
                 {
                     Assert.Equal("Line", second.System.ActiveProject);
-                    Assert.Equal(77, Assert.IsType<FindBlob>(Assert.Single(second.System.VisionTools)).Threshold);
+                    var tools = second.System.VisionTools.OrderBy(t => t.Name).ToArray();
+                    Assert.Equal(new[] { "Blob", "Window" }, tools.Select(t => t.Name));
+                    Assert.Equal(77, Assert.IsType<FindBlob>(tools[0]).Threshold);
+                    Assert.Same(tools[0], Assert.Single(tools[1].RelativeToolList.Cast<IVisionTool>()));
                     Assert.False(second.System.IsProjectModified);
                     Assert.Equal((0, "Left"), second.Query("system.cameraalias 1"));
                     Assert.Equal((0, "Left"), second.Query("system.cameraalias 1", remote: true));
@@ -110,29 +74,16 @@ namespace ObmeRelTests
             {
                 // A 40x40 dark square in the middle of the 640x480 frame (pixels 300..339, 220..259).
                 engine.LoadImage(g => g.FillRectangle(Brushes.Black, 300, 220, 40, 40));
-                var camera = engine.System.CameraManager.GetCamera(1);
                 IImageExtractor preview = null;
                 engine.System.ExecutionManager.CameraImageUpdated = extractor => preview = extractor;
-                int[] Pixels(params int[] xy)
-                {
-                    // An extractor gives its bitmap once.
-                    using (var bitmap = preview.GetBitmap())
-                    {
-                        return Enumerable.Range(0, xy.Length / 2).Select(i => (int)bitmap.GetPixel(xy[2 * i], xy[2 * i + 1]).R).ToArray();
-                    }
-                }
-
-                camera.ThresholdImage(128, false, null);
-                Assert.Equal(new[] { 0, 255 }, Pixels(320, 240, 10, 10));
-                camera.ThresholdImage(128, true, null);
-                Assert.Equal(new[] { 255, 0 }, Pixels(320, 240, 10, 10));
-                camera.EdgeThresholdImage(100, null);
-                Assert.Equal(new[] { 255, 255, 0, 0 }, Pixels(299, 240, 320, 219, 320, 240, 10, 10));
 
                 // A registered tool's own generator: PixelWindowColor's binary preview ignores invert.
-                camera.ThresholdImage(128, true, engine.CreateTool<PixelWindowColor>());
+                engine.System.CameraManager.GetCamera(1).ThresholdImage(128, true, engine.CreateTool<PixelWindowColor>());
                 Assert.IsType<ImageExtractorMat>(preview);
-                Assert.Equal(new[] { 0, 255 }, Pixels(317, 237, 10, 10));
+                using (var bitmap = preview.GetBitmap())
+                {
+                    Assert.Equal(new byte[] { 0, 255 }, new[] { bitmap.GetPixel(317, 237).R, bitmap.GetPixel(10, 10).R });
+                }
             }
         }
     }

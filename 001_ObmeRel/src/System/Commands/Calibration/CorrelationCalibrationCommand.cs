@@ -221,10 +221,14 @@ namespace ObmeRel.System.Commands.Calibration
 
                 for (int k = 0; k < 3; k++)
                 {
-                    var swap = a[col, k]; a[col, k] = a[pivot, k]; a[pivot, k] = swap;
+                    var swap = a[col, k];
+                    a[col, k] = a[pivot, k];
+                    a[pivot, k] = swap;
                 }
 
-                var swapRight = b[col]; b[col] = b[pivot]; b[pivot] = swapRight;
+                var swapRight = b[col];
+                b[col] = b[pivot];
+                b[pivot] = swapRight;
 
                 for (int row = 0; row < 3; row++)
                 {
