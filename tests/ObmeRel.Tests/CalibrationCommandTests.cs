@@ -121,6 +121,9 @@ namespace ObmeRelTests
                     Assert.Equal(0.2 * r.Xpos + 0.5 * r.Ypos - 5, r.RobYPos, 6);
                     Assert.Equal(r.Theta + Math.Atan2(0.2, 0.5) * 180 / Math.PI, r.RobRollPos, 6);
                 };
+                // A camera configuration, like a restart, gives the camera its saved transform back.
+                Assert.Equal(0, engine.Query("camerascan.configure", "1 1 0 0").Status);
+                Assert.Equal(matrix, TestEngine.Numbers(engine.Query("correlation.transform 1").Value));
                 results(engine);
                 using (var restarted = new TestEngine(root: engine.Root))
                 {

@@ -124,13 +124,7 @@ namespace ObmeRel.System
         try
         {
           this.cameraManager.Initialize();
-          // Cameras calibrated before take up the vision to robot transform saved for their number.
-          foreach (CameraDevice camera in this.cameraManager.Cameras)
-          {
-            string file = CorrelationCalibrationCommand.GetCalibrationFile(this, this.cameraManager.GetCameraNumber(camera));
-            if (File.Exists(file))
-              camera.DefaultVisionToRobotCalibrationFile = file;
-          }
+          this.LoadCameraCalibrations();
         }
         finally
         {
@@ -357,6 +351,21 @@ namespace ObmeRel.System
     protected virtual void OnUpdateCameraConfiguration(Dictionary<int, CameraInformation> cameraDetails)
     {
             this.cameraManager.UpdateConfiguration(cameraDetails);
+      this.LoadCameraCalibrations();
+    }
+
+    /// <summary>
+    /// Cameras calibrated before take up the vision to robot transform saved for their number, at
+    /// start and after each camera configuration.
+    /// </summary>
+    private void LoadCameraCalibrations()
+    {
+      foreach (CameraDevice camera in this.cameraManager.Cameras)
+      {
+        string file = CorrelationCalibrationCommand.GetCalibrationFile(this, this.cameraManager.GetCameraNumber(camera));
+        if (File.Exists(file))
+          camera.DefaultVisionToRobotCalibrationFile = file;
+      }
     }
 
     protected void Log(Exception ex) => this.logSource.Log(ex, "");
