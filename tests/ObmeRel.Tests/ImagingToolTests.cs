@@ -133,6 +133,8 @@ namespace ObmeRelTests
                 finder.TrainingWidth = finder.TrainingHeight = 140;
                 Assert.Equal(0, engine.Query(finder.Name + ".train", "1").Status);
                 Assert.False(finder.TrainingRequired);
+                // The template takes up the planned speed, so a saved project reloads unmodified.
+                Assert.Equal(template.VisionTemplate.iSpeed, template.Speed);
 
                 engine.LoadImage(g =>
                 {

@@ -1572,8 +1572,8 @@ namespace ObmeRel.Tools.Wrappers
                         }
 
                         // Only clean low 16 bits copy the planned values back. The copies go to
-                        // the tool in VisionSystem.VisionTools with the same name and type, and
-                        // index assumes pvTemplates and Templates share one order.
+                        // the template in Templates with the same name and type, and index
+                        // assumes pvTemplates and Templates share one order.
                         if (((int)this.FinderField.iResultFlags & 0xFFFF) == 0)   // no error message, update all templates
                         {
                             this.FinderField.eDisplayMode = (DisplayMode)100; // hide displayed result
@@ -1581,7 +1581,7 @@ namespace ObmeRel.Tools.Wrappers
                             index = 0;
                             foreach (FinderTemplate item in Templates) // only update templates
                             {
-                                foreach (var vt in VisionSystem.VisionTools)
+                                foreach (var vt in Templates)
                                 {
                                     string vstname = vt.Name ?? "";
                                     string tempname = item.Name ?? "";
