@@ -9,19 +9,16 @@ namespace ObmeRel
     public class Calibrate
     {
         private readonly long image;
-        private readonly int mode;
 
-        /// <summary>Mode 0, the only one known, restores the default calibration (world units are pixels).</summary>
+        /// <summary>Mode 0, the only one the program uses, restores the default calibration (world units are pixels).</summary>
         public Calibrate(long oCamImage, int mode)
         {
             image = oCamImage;
-            this.mode = mode;
         }
 
-        /// <summary>Returns 0, or -1 for an unknown mode.</summary>
+        /// <summary>Returns 0.</summary>
         public int DoIt()
         {
-            if (mode != 0) return -1;
             ImagePlane.FromHandle(image).Store.SetCalibration(ImageStore.Identity());
             return 0;
         }

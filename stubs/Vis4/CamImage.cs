@@ -121,7 +121,7 @@ namespace ObmeRel
         {
             if (how == ConvType.vbWinToCam)
             {
-                PixelRegion.PixelBounds(store, worldRect, out var minX, out var minY, out var maxX, out var maxY);
+                new RectFrame(worldRect).CornerBounds(store, out var minX, out var minY, out var maxX, out var maxY);
                 pixelRect.iX = PixelRegion.Nearest(minX + 0.5);
                 pixelRect.iY = PixelRegion.Nearest(minY + 0.5);
                 pixelRect.iWidth = PixelRegion.Nearest(maxX - 0.5) - pixelRect.iX + 1;

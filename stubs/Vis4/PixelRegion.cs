@@ -33,42 +33,20 @@ namespace ObmeRel
             }
         }
 
-        /// <summary>Bounds, in pixel coordinates, of the corners of a world rectangle.</summary>
-        public static void PixelBounds(ImageStore store, vbVsToolRect rect, out double minX, out double minY, out double maxX, out double maxY)
-        {
-            double a = rect.dAngle * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
-            minX = minY = double.MaxValue;
-            maxX = maxY = double.MinValue;
-            foreach (var (u, v) in new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) })
-            {
-                double du = u * rect.dWidth / 2, dv = v * rect.dHeight / 2;
-                store.WorldToPixel(rect.dCenter[0] + du * c - dv * s, rect.dCenter[1] + du * s + dv * c, out var px, out var py);
-                minX = Math.Min(minX, px);
-                minY = Math.Min(minY, py);
-                maxX = Math.Max(maxX, px);
-                maxY = Math.Max(maxY, py);
-            }
-        }
-
         /// <summary>
         /// The image pixels whose centres, mapped to world, lie inside a world rectangle rotated by
         /// dAngle degrees (left and bottom edges included, right and top edges not).
         /// </summary>
         public static IEnumerable<(int x, int y)> Inside(ImageStore store, vbVsToolRect rect)
         {
-            PixelBounds(store, rect, out var minX, out var minY, out var maxX, out var maxY);
-            double a = rect.dAngle * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
-            double hw = rect.dWidth / 2, hh = rect.dHeight / 2, e = 1e-6;
-            int x0 = Math.Max(0, (int)Math.Floor(minX)), x1 = Math.Min(store.Width - 1, (int)Math.Ceiling(maxX));
-            int y0 = Math.Max(0, (int)Math.Floor(minY)), y1 = Math.Min(store.Height - 1, (int)Math.Ceiling(maxY));
+            var frame = new RectFrame(rect);
+            if (!frame.PixelBounds(store, 0, out var x0, out var y0, out var x1, out var y1)) yield break;
             for (var y = y0; y <= y1; y++)
             {
                 for (var x = x0; x <= x1; x++)
                 {
                     store.PixelToWorld(x, y, out var wx, out var wy);
-                    double dx = wx - rect.dCenter[0], dy = wy - rect.dCenter[1];
-                    double u = dx * c + dy * s, v = dy * c - dx * s;
-                    if (u >= -hw - e && u < hw - e && v >= -hh - e && v < hh - e) yield return (x, y);
+                    if (frame.Contains(wx, wy)) yield return (x, y);
                 }
             }
         }

@@ -39,17 +39,18 @@ namespace ObmeRel
             y = Cy + u * Uy + v * Ux;
         }
 
-        /// <summary>Whether a world point lies inside; as in PixelRegion, the u and v minimum edges count, the maximum edges do not.</summary>
+        /// <summary>Whether a world point lies inside; the u and v minimum edges count, the maximum edges do not.</summary>
         public bool Contains(double x, double y)
         {
             double dx = x - Cx, dy = y - Cy, u = dx * Ux + dy * Uy, v = -dx * Uy + dy * Ux, e = 1e-6;
             return u >= -HalfW - e && u < HalfW - e && v >= -HalfH - e && v < HalfH - e;
         }
 
-        /// <summary>Pixel bounding box (inclusive, y up) of the rectangle grown by margin pixels, clipped to the image.</summary>
-        public bool PixelBounds(ImageStore store, double margin, out int x0, out int y0, out int x1, out int y1)
+        /// <summary>Bounds, in pixel coordinates, of the rectangle's corners.</summary>
+        public void CornerBounds(ImageStore store, out double minX, out double minY, out double maxX, out double maxY)
         {
-            double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
+            minX = minY = double.MaxValue;
+            maxX = maxY = double.MinValue;
             for (var i = 0; i < 4; i++)
             {
                 ToWorld(i % 3 == 0 ? -HalfW : HalfW, i < 2 ? -HalfH : HalfH, out var wx, out var wy);
@@ -57,7 +58,12 @@ namespace ObmeRel
                 minX = Math.Min(minX, px); maxX = Math.Max(maxX, px);
                 minY = Math.Min(minY, py); maxY = Math.Max(maxY, py);
             }
+        }
 
+        /// <summary>Pixel bounding box (inclusive, y up) of the rectangle grown by margin pixels, clipped to the image.</summary>
+        public bool PixelBounds(ImageStore store, double margin, out int x0, out int y0, out int x1, out int y1)
+        {
+            CornerBounds(store, out var minX, out var minY, out var maxX, out var maxY);
             x0 = Math.Max(0, (int)Math.Ceiling(minX - margin - 1e-6));
             y0 = Math.Max(0, (int)Math.Ceiling(minY - margin - 1e-6));
             x1 = Math.Min(store.Width - 1, (int)Math.Floor(maxX + margin + 1e-6));
@@ -102,8 +108,7 @@ namespace ObmeRel
                 var b = s * d[k];
                 var c = s * d[k + 1];
                 if (b < thresh || b < a || b <= c) continue;
-                var den = a - 2 * b + c;
-                edges.Add((k + (den < 0 ? 0.5 * (a - c) / den : 0), d[k]));
+                edges.Add((k + Vertex(a, b, c), d[k]));
             }
 
             return edges;
@@ -156,19 +161,18 @@ namespace ObmeRel
             return Enumerable.Range(0, n).Select(i => b[i] / a[i, i]).ToArray();
         }
 
+        /// <summary>Offset (-0.5 to 0.5) of the top of a parabola through three equally spaced values.</summary>
+        public static double Vertex(double a, double b, double c)
+        {
+            var den = a - 2 * b + c;
+            return den < 0 ? Math.Max(-0.5, Math.Min(0.5, 0.5 * (a - c) / den)) : 0;
+        }
+
         /// <summary>An angle in degrees brought into (-180, 180].</summary>
         public static double Wrap(double deg)
         {
             deg %= 360;
             return deg > 180 ? deg - 360 : deg <= -180 ? deg + 360 : deg;
-        }
-
-        /// <summary>The whole plane as an 8-bit OpenCV image (rows top first).</summary>
-        public static Mat ToMat(ImagePlane plane)
-        {
-            var mat = new Mat(plane.Height, plane.Width, MatType.CV_8UC1);
-            mat.SetArray(plane.Pixels);
-            return mat;
         }
     }
 }

@@ -29,6 +29,5 @@ namespace ObmeRel
         SHOW_SOME_POINTS = 3,
         VISIONDISPLAYTOOL = 4,
         DISPLAY_HIDE = 100,
-        DISPLAY_DEFAULT = 128,
     }
 }
