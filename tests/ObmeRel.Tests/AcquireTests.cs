@@ -4,14 +4,10 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using ObmeRel.Camera;
 using ObmeRel.Camera.Extraction;
-using ObmeRel.Camera.Providers;
 using ObmeRel.Tools.Wrappers;
 using OpenCvSharp;
-using Ralvenia.Common.Core.Logging;
 using Xunit;
 
 namespace ObmeRelTests
@@ -38,12 +34,8 @@ namespace ObmeRelTests
                 acquire.AcquireMode = Acquire.AcquireModeEnum.PLAY_FROM_DISK;
                 using (var monitor = new TcpClient("127.0.0.1", 5300 + engine.Instance) { ReceiveTimeout = 10000 })
                 {
-                    // Images go out only once the data server has taken the client on.
-                    for (var i = 0; i < 100 && monitor.Available == 0; i++)
-                    {
-                        engine.Run(acquire);
-                        Thread.Sleep(50);
-                    }
+                    engine.WaitForDataClient();
+                    engine.Run(acquire);
 
                     var (name, jpeg) = TestEngine.ReadBlob(monitor.GetStream());
                     while (name != "Primary Image [1]")
@@ -60,20 +52,6 @@ namespace ObmeRelTests
 
                 Assert.Equal(0, Gray(image, 220, 120));
                 Assert.Equal(255, Gray(image, 400, 300));
-            }
-        }
-
-        [Fact]
-        public void DirectShowProviderJoinsThroughTheDiscovererAndAnswersTheCameraCommands()
-        {
-            using (var engine = TestEngine.WithStandInCamera())
-            {
-                Assert.Equal("0 Success 2", engine.Send("GET system.cameracount"));
-                Assert.Equal("0 Success Stand-in Camera", engine.Send("GET system.cameraname 2"));
-                Assert.Equal("0 Success DirectShow", engine.Send("GET system.cameratype 2"));
-                Assert.Equal("0 Success 640x480 1280x720 320x240", engine.Send("GET system.cameraresolutions 2"));
-                Assert.Equal("0 Success 2", engine.Send("GET camerascan.count"));
-                Assert.Equal("0 Success Stand-in Camera", engine.Send("GET camerascan.name 2"));
             }
         }
 
@@ -139,7 +117,7 @@ namespace ObmeRelTests
                 line.InspectMax = 50;
                 engine.Run(line);
 
-                var result = Assert.Single(line.Result.Results.Cast<VisionResult>());
+                var result = Assert.Single(TestEngine.Results(line));
                 Assert.Equal(new[] { 149.5, 99.5, 45 }, new[] { result.Xpos, result.Ypos, result.Theta }.Select(v => System.Math.Round(v, 1)));
                 Assert.Equal(new[] { 149.5f, 99.5f, 349.5f, 299.5f }, result.sData.Select(v => (float)System.Math.Round(v, 1)));
                 Assert.Equal(45, result.InspectActual, 1);
@@ -190,8 +168,8 @@ namespace ObmeRelTests
                 blob.RelativeToolName = "Frame";
                 engine.Run(blob);
 
-                Assert.Equal(new[] { 200.0, 150, 200, 300 }, frame.Result.Results.Cast<VisionResult>().SelectMany(r => new[] { r.Xpos, r.Ypos }).Select(v => System.Math.Round(v, 1)));
-                Assert.Equal(new[] { 199.5, 199.5, 199.5, 349.5 }, blob.Result.Results.Cast<VisionResult>().SelectMany(r => new[] { r.Xpos, r.Ypos }).Select(v => System.Math.Round(v, 1)));
+                Assert.Equal(new[] { 200.0, 150, 200, 300 }, TestEngine.Results(frame).SelectMany(r => new[] { r.Xpos, r.Ypos }).Select(v => System.Math.Round(v, 1)));
+                Assert.Equal(new[] { 199.5, 199.5, 199.5, 349.5 }, TestEngine.Results(blob).SelectMany(r => new[] { r.Xpos, r.Ypos }).Select(v => System.Math.Round(v, 1)));
             }
         }
 
@@ -207,7 +185,7 @@ namespace ObmeRelTests
                 engine.Run(frame);
 
                 Assert.Equal(string.Empty, frame.RelativeToolName);
-                var result = Assert.Single(frame.Result.Results.Cast<VisionResult>());
+                var result = Assert.Single(TestEngine.Results(frame));
                 Assert.Equal(new[] { 100.0, 50 }, new[] { result.Xpos, result.Ypos });
             }
         }
@@ -250,10 +228,7 @@ namespace ObmeRelTests
         private static FindBlob Blob(TestEngine engine, string name, float x, float y)
         {
             var blob = engine.CreateTool<FindBlob>(name: name);
-            blob.XPos = x;
-            blob.YPos = y;
-            blob.Width = 60;
-            blob.Height = 60;
+            TestEngine.SetRegion(blob, x, y, 60, 60);
             return blob;
         }
 

@@ -30,7 +30,7 @@ namespace ObmeRelTests
                     g.FillRectangle(Brushes.Black, 100, 380, 200, 60); // 12000 pixels: above MaxArea
                 });
                 var blob = engine.CreateTool<FindBlob>();
-                SetRegion(blob, 320, 240, 640, 480);
+                TestEngine.SetRegion(blob, 320, 240, 640, 480);
                 blob.MaxArea = 10000;
                 blob.BlobFindMode = FindBlob.ReturnType.BLOBS_AND_HOLES;
                 blob.ResultSort = FindBlob.ResultSortType.SORT_MAX_AREA;
@@ -141,7 +141,7 @@ namespace ObmeRelTests
                     DrawPattern(g, 450, 120, 0); // moved to (449.5, 359.5)
                     DrawPattern(g, 300, 350, 30); // moved to (299.5, 129.5) and turned 30 degrees
                 });
-                SetRegion(finder, 320, 240, 640, 480);
+                TestEngine.SetRegion(finder, 320, 240, 640, 480);
                 engine.Run(finder);
 
                 var r = TestEngine.Results(finder).OrderBy(x => x.Theta).ToArray();
@@ -214,9 +214,9 @@ namespace ObmeRelTests
                     g.FillRectangle(Brushes.Black, 400, 300, 40, 40);
                 });
                 var blob = engine.CreateTool<FindBlob>();
-                SetRegion(blob, 320, 240, 640, 480);
+                TestEngine.SetRegion(blob, 320, 240, 640, 480);
                 recorder.RelativeToolName = blob.Name;
-                SetRegion(recorder, 0, 0, 10, 10);
+                TestEngine.SetRegion(recorder, 0, 0, 10, 10);
                 engine.Run(recorder);
                 var blobs = TestEngine.Results(blob);
                 var recordings = TestEngine.Results(recorder).Where((x, i) => i % 2 == 0).ToArray();
@@ -273,7 +273,7 @@ namespace ObmeRelTests
                     g.FillRectangle(Brushes.Black, 400, 280, 60, 60);
                 });
                 var blob = engine.CreateTool<FindBlob>();
-                SetRegion(blob, 320, 240, 640, 480);
+                TestEngine.SetRegion(blob, 320, 240, 640, 480);
                 blob.ResultMode = FindBlob.ResultModeType.RESULT_BLOB_CENTER;
                 blob.ResultSort = FindBlob.ResultSortType.SORT_LEFT_MOST;
                 var top = RelativeLine(engine, blob, 0, 30, 0);
@@ -315,7 +315,7 @@ namespace ObmeRelTests
                             g.DrawImage(code, new Rectangle(x, y, code.Width, code.Height));
                 });
                 var reader = engine.CreateTool<BarcodeRead>();
-                SetRegion(reader, 320, 240, 640, 480);
+                TestEngine.SetRegion(reader, 320, 240, 640, 480);
                 reader.FindAll = true;
                 engine.Run(reader);
 
@@ -349,14 +349,6 @@ namespace ObmeRelTests
         {
             Assert.InRange(result.Xpos, x - 0.6, x + 0.6);
             Assert.InRange(result.Ypos, y - 0.6, y + 0.6);
-        }
-
-        private static void SetRegion(IVisionTool tool, float x, float y, float width, float height)
-        {
-            tool.XPos = x;
-            tool.YPos = y;
-            tool.Width = width;
-            tool.Height = height;
         }
 
         /// <summary>The drawing point at the centre of pixel (x, y), y up.</summary>

@@ -114,10 +114,7 @@ namespace ObmeRelTests
             {
                 engine.LoadImage(g => g.FillRectangle(Brushes.Black, 280, 40, 80, 100));
                 var finder = engine.CreateTool<PointFinder>();
-                finder.XPos = 320;
-                finder.YPos = 390;
-                finder.Width = 200;
-                finder.Height = 60;
+                TestEngine.SetRegion(finder, 320, 390, 200, 60);
                 var point = RunSingle(engine, finder);
 
                 // The leftmost edge point: on the bar's left edge, inside the region.
@@ -138,10 +135,7 @@ namespace ObmeRelTests
             {
                 engine.LoadImage(g => g.FillRectangle(new SolidBrush(Color.FromArgb(200, 100, 50)), 220, 340, 200, 100));
                 var window = engine.CreateTool<PixelWindowColor>();
-                window.XPos = 320;
-                window.YPos = 90;
-                window.Width = 100;
-                window.Height = 60;
+                TestEngine.SetRegion(window, 320, 90, 100, 60);
 
                 // All-zero nominals (nothing taught) fail without scoring.
                 var result = RunSingle(engine, window);

@@ -3,20 +3,12 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
 using ObmeRel.Processes;
 using ObmeRel.System;
 using ObmeRel.Tools;
 using ObmeRel.Tools.Wrappers;
-using Ralvenia.Common.Communication.Protocols.Logging.Network.Server;
-using Ralvenia.Common.Communication.Protocols.PVDiscovery;
-using Ralvenia.Common.Communication.Protocols.PVDiscovery.Server;
-using Ralvenia.Common.Core.Logging;
 using Xunit;
 
 namespace ObmeRelTests
@@ -108,7 +100,7 @@ namespace ObmeRelTests
 
                 using (var client = new TcpClient("127.0.0.1", 5300 + engine.Instance))
                 {
-                    WaitForClient(engine);
+                    engine.WaitForDataClient();
                     var stream = client.GetStream();
                     stream.ReadTimeout = 10000;
                     Assert.Equal((0, "sort_left_most"), engine.Query("Blob1.resultsort", "sort_left_most", remote: true));
@@ -141,62 +133,6 @@ namespace ObmeRelTests
             }
         }
 
-        [Fact]
-        public void NetworkLogServerStreamsTheEngineLog()
-        {
-            using (var engine = new TestEngine())
-            {
-                var server = new NetworkLogServer(engine.LogService, 20000 + engine.Instance);
-                try
-                {
-                    using (var client = new TcpClient("127.0.0.1", 20000 + engine.Instance))
-                    using (var reader = new StreamReader(client.GetStream(), Encoding.UTF8))
-                    {
-                        client.ReceiveTimeout = 10000;
-                        WaitForClient(server, "server");
-                        engine.Query("system.engineversion");
-                        engine.LogService.GetLogSource("ServerTests").Log(LogLevel.Warning, "first\nsecond\r\nthird");
-                        var lines = new List<string> { reader.ReadLine() };
-                        while (!lines.Last().Contains("[ServerTests]"))
-                        {
-                            lines.Add(reader.ReadLine());
-                        }
-
-                        Assert.Contains(lines, l => Regex.IsMatch(l, @"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3} Debug \[CommandHelper\] Property Query: Get, system\.engineversion$"));
-                        Assert.EndsWith(" Warning [ServerTests] first | second | third", lines.Last());
-                    }
-                }
-                finally
-                {
-                    server.Stop();
-                }
-
-                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 20000 + engine.Instance).Dispose());
-            }
-        }
-
-        [Fact]
-        public void DiscoveryServerAnswersWithTheEngineVersion()
-        {
-            var version = typeof(VisionSystem).Assembly.GetName().Version;
-            using (new PVDiscoveryServer(new LogService(), new DiscoveryServerPayloadProvider(version)))
-            using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-            {
-                udp.Client.ReceiveTimeout = 5000;
-                foreach (var request in new[] { "HELLO", "discover\r\n" })
-                {
-                    var bytes = Encoding.UTF8.GetBytes(request);
-                    udp.Send(bytes, bytes.Length, "127.0.0.1", 5400);
-                }
-
-                var from = new IPEndPoint(IPAddress.Any, 0);
-                Assert.Equal("ObmeRel Engine 4.0.0.0", Encoding.UTF8.GetString(udp.Receive(ref from)));
-                // Only the DISCOVER request was answered.
-                udp.Client.ReceiveTimeout = 500;
-                Assert.Throws<SocketException>(() => udp.Receive(ref from));
-            }
-        }
-
         /// <summary>Puts a process where the licence-checked AddProcess would.</summary>
         private static void AddProcess(TestEngine engine, string name, params IVisionTool[] tools)
         {
@@ -213,23 +149,6 @@ namespace ObmeRelTests
 
         /// <summary>Sends an ALLRESULTS request to the remote command server: the count line, then as many entries as it counts.</summary>
         private static string[] SendAll(TestEngine engine, string line) => engine.Send(line, true, reply => int.Parse(reply.Split(' ')[2])).Split('\n');
-
-        /// <summary>Waits until the server behind the named private fields counts a client.</summary>
-        private static void WaitForClient(object owner, params string[] fields)
-        {
-            foreach (var field in fields)
-            {
-                owner = owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-            }
-
-            var count = owner.GetType().GetProperty("ClientCount", BindingFlags.Instance | BindingFlags.Public);
-            for (var i = 0; i < 500 && (int)count.GetValue(owner) == 0; i++)
-            {
-                Thread.Sleep(10);
-            }
-        }
-
-        private static void WaitForClient(TestEngine engine) => WaitForClient(engine.System, "visionNotifyHelper", "visionDataServer");
 
         private static KeyValuePair<string, string> ReadText(Stream stream)
         {

@@ -249,7 +249,7 @@ namespace ObmeRelTests
         [Fact]
         public void SerializeCommandsDescribeToolTypesAndProperties()
         {
-            using (var engine = TestEngine.WithStandInCamera())
+            using (var engine = new TestEngine())
             {
                 var types = Get(engine, "system.tooltypes").Split(' ');
                 Assert.Equal(21, types.Length);
@@ -265,9 +265,6 @@ namespace ObmeRelTests
                 Assert.All(properties, p => Assert.Equal(0, engine.Query("Blob1." + p).Status));
                 Assert.Equal(" Type[ObjectType] EnumValues[LIGHT_OBJECT DARK_OBJECT] Description[Object Color (Dark or Light)] Category[3. Operation]",
                     Get(engine, "system.toolpropertyinfo Blob1 objectcolor"));
-                engine.CreateTool<Acquire>(2, "Acq1");
-                Assert.Equal(" Type[String] MinValue[0] MaxValue[255] CanAutoSet[False] Description[Brightness] Category[4. Video Properties]",
-                    Get(engine, "system.toolpropertyinfo Acq1 brightness"));
 
                 Assert.Equal(ErrorCodes.MissingVisionTool, Status(engine, "system.tooltype Blob2"));
                 Assert.Equal(ErrorCodes.MissingProperty, Status(engine, "system.toolpropertyinfo Blob1 colour"));

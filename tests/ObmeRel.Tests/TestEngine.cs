@@ -48,10 +48,7 @@ namespace ObmeRelTests
             System = new ObmeRel.System.VisionSystem(LogService, license, Root, Instance);
             var handles = new Vis4Handles();
             System.CameraManager.MissingCameraProvider = new EmptyCameraProvider(handles, System);
-            if (cameraCount > 0)
-            {
-                System.CameraManager.AddProvider(new EmulationCameraProvider(handles, System, cameraCount, frameWidth, frameHeight));
-            }
+            System.CameraManager.AddProvider(new EmulationCameraProvider(handles, System, cameraCount, frameWidth, frameHeight));
 
             addProviders?.Invoke(System, handles);
             System.Initialize();
@@ -145,6 +142,30 @@ namespace ObmeRelTests
         }
 
         public static VisionResult[] Results(IVisionTool tool) => tool.Result.Results.Cast<VisionResult>().ToArray();
+
+        public static void SetRegion(IVisionTool tool, float x, float y, float width, float height)
+        {
+            tool.XPos = x;
+            tool.YPos = y;
+            tool.Width = width;
+            tool.Height = height;
+        }
+
+        /// <summary>Waits until the data server has taken a monitoring client on; only then do images and results reach it.</summary>
+        public void WaitForDataClient()
+        {
+            object server = System;
+            foreach (var field in new[] { "visionNotifyHelper", "visionDataServer" })
+            {
+                server = server.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(server);
+            }
+
+            var count = server.GetType().GetProperty("ClientCount");
+            for (var i = 0; i < 500 && (int)count.GetValue(server) == 0; i++)
+            {
+                Thread.Sleep(10);
+            }
+        }
 
         public static double[] Numbers(string value) =>
             value.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();

@@ -100,7 +100,7 @@ namespace ObmeRelTests
                 var window = engine.CreateTool<PixelWindowColor>();
                 window.Width = window.Height = 6;
                 engine.Run(window);
-                var own = Assert.Single(window.Result.Results.Cast<VisionResult>());
+                var own = Assert.Single(TestEngine.Results(window));
                 Assert.Equal(new[] { 320d, 240d, 255d }, new[] { own.Xpos, own.Ypos, own.sData[0] });
 
                 // As a relative tool's offset, (10, 0) is turned by each blob's angle.
@@ -108,8 +108,8 @@ namespace ObmeRelTests
                 window.XPos = 10;
                 window.YPos = 0;
                 engine.Run(window);
-                var blobs = blob.Result.Results.Cast<VisionResult>().ToArray();
-                var results = window.Result.Results.Cast<VisionResult>().ToArray();
+                var blobs = TestEngine.Results(blob);
+                var results = TestEngine.Results(window);
                 Assert.Equal(2, blobs.Length);
                 Assert.Equal(2, results.Length);
                 for (int i = 0; i < 2; i++)

@@ -47,12 +47,8 @@ namespace ObmeRelTests
                 Assert.StartsWith("iVBORw0KGgo", engine.Query("objectfinderengine.template_image").Value);
                 using (var monitor = new TcpClient("127.0.0.1", 5300 + engine.Instance))
                 {
-                    // Images go out only once the data server has taken the client on.
-                    for (var i = 0; i < 100 && monitor.Available == 0; i++)
-                    {
-                        Assert.Equal(0, engine.Query("objectfinderengine.showtrainingimage", "Part").Status);
-                        Thread.Sleep(50);
-                    }
+                    engine.WaitForDataClient();
+                    Assert.Equal(0, engine.Query("objectfinderengine.showtrainingimage", "Part").Status);
 
                     var (name, jpeg) = TestEngine.ReadBlob(monitor.GetStream());
                     Assert.Equal("Primary Image [1]", name);
@@ -66,7 +62,7 @@ namespace ObmeRelTests
                 tool.Width = 1200;
                 tool.Height = 600;
                 engine.Run(tool);
-                var found = tool.Result.Results.Cast<VisionResult>().OrderBy(r => r.Xpos).ToArray();
+                var found = TestEngine.Results(tool).OrderBy(r => r.Xpos).ToArray();
                 Assert.Equal(2, found.Length);
                 AssertPartAt(found[0], 300, 599 - 300, 30);
                 AssertPartAt(found[1], 880, 599 - 290, -60);
@@ -121,10 +117,10 @@ namespace ObmeRelTests
                 tool.YPos = 360;
                 engine.LoadImage(g => DrawCircle(g, 2, 2));
                 engine.Run(tool);
-                var positive = Assert.Single(tool.Result.Results.Cast<VisionResult>());
+                var positive = Assert.Single(TestEngine.Results(tool));
                 engine.LoadImage(g => DrawCross(g, 2, 2));
                 engine.Run(tool);
-                var negative = Assert.Single(tool.Result.Results.Cast<VisionResult>());
+                var negative = Assert.Single(TestEngine.Results(tool));
                 Assert.Equal((float)DetectionResult.Found, positive.sData[0]);
                 Assert.Equal((float)DetectionResult.NotFound, negative.sData[0]);
                 Assert.Equal(new[] { 160.0, 360.0 }, new[] { positive.Xpos, positive.Ypos });
@@ -137,7 +133,7 @@ namespace ObmeRelTests
                 tool.RelativeToolName = blob.Name;
                 tool.XPos = tool.YPos = 0;
                 engine.Run(tool);
-                var parts = tool.Result.Results.Cast<VisionResult>().OrderBy(r => r.Xpos).ToArray();
+                var parts = TestEngine.Results(tool).OrderBy(r => r.Xpos).ToArray();
                 Assert.Equal(new[] { (float)DetectionResult.NotFound, (float)DetectionResult.Found }, parts.Select(r => r.sData[0]));
                 Assert.InRange(parts[1].Xpos, 455, 465);
                 Assert.InRange(parts[1].Ypos, 155, 165);

@@ -63,7 +63,7 @@ namespace ObmeRelTests
                 var window = engine.CreateTool<PixelWindowColor>();
                 engine.Run(window);
                 Assert.True(image.IsMatBufferPopulated);
-                Assert.Equal(new[] { 200f, 0f, 0f }, Assert.Single(window.Result.Results.Cast<VisionResult>()).sData.Take(3));
+                Assert.Equal(new[] { 200f, 0f, 0f }, Assert.Single(TestEngine.Results(window)).sData.Take(3));
             }
         }
 
