@@ -55,7 +55,7 @@ namespace Emgu.CV
         }
 
         public Mat(int rows, int cols, DepthType type, int channels)
-            : this(new OpenCv.Mat(rows, cols, CvConvert.MakeType((int)type, channels)))
+            : this(new OpenCv.Mat(rows, cols, OpenCv.MatType.MakeType((int)type, channels)))
         {
         }
 
@@ -114,14 +114,13 @@ namespace Emgu.CV
         public void CopyTo<T>(T[] data) where T : struct => CvConvert.Copy(Inner, data, true);
 
         /// <summary>
-        /// A copy of the values: with <paramref name="jagged"/> an array [rows, cols] (one channel) or
-        /// [rows, cols, channels], otherwise a flat array; the element type follows the depth.
+        /// A copy of the values as an array [rows, cols] (one channel) or
+        /// [rows, cols, channels]; the element type follows the depth.
         /// </summary>
         public Array GetData(bool jagged = true)
         {
             int cn = Inner.Channels();
-            int[] lengths = !jagged ? new[] { (int)Inner.Total() * cn }
-                : cn == 1 ? new[] { Inner.Rows, Inner.Cols } : new[] { Inner.Rows, Inner.Cols, cn };
+            int[] lengths = cn == 1 ? new[] { Inner.Rows, Inner.Cols } : new[] { Inner.Rows, Inner.Cols, cn };
             Array data = Array.CreateInstance(CvConvert.ElementTypes[Inner.Depth()], lengths);
             CvConvert.Copy(Inner, data, true);
             return data;
@@ -129,15 +128,13 @@ namespace Emgu.CV
 
         /// <summary>
         /// The pixels as an image of <typeparamref name="TColor"/>: converted between grey and BGR when the
-        /// channel counts differ, shared when nothing needs converting and <paramref name="tryShareData"/>.
+        /// channel counts differ.
         /// </summary>
         public Image<TColor, TDepth> ToImage<TColor, TDepth>(bool tryShareData = false)
             where TColor : struct, IColor where TDepth : struct
         {
             int cn = default(TColor).Dimension;
             int depth = CvConvert.DepthOf(typeof(TDepth));
-            if (tryShareData && cn == Inner.Channels() && depth == Inner.Depth())
-                return new Image<TColor, TDepth>(new Mat(new OpenCv.Mat(Inner, new OpenCv.Rect(0, 0, Inner.Cols, Inner.Rows))));
             var result = new OpenCv.Mat();
             if (cn == Inner.Channels())
                 Inner.ConvertTo(result, depth);
@@ -198,8 +195,6 @@ namespace Emgu.CV
                 throw new NotSupportedException("No OpenCV depth holds " + type.Name + ".");
             return depth;
         }
-
-        internal static OpenCv.MatType MakeType(int depth, int channels) => (depth & 7) + ((channels - 1) << 3);
 
         /// <summary>
         /// Copies between <paramref name="mat"/> and a managed array of the same byte size, through a Mat

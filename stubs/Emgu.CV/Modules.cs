@@ -154,7 +154,6 @@ namespace Emgu.CV.ML
 
         public SvmType Type
         {
-            get => (SvmType)svm.Type;
             set => svm.Type = (OpenCv.ML.SVM.Types)value;
         }
 
