@@ -78,6 +78,15 @@ namespace ObmeRel.System
             {
                 // Start the Vision Server Connections
                 this.pvRemoteServer.pvComm.StartServer();
+            }
+            catch (Exception ex)
+            {
+                logSource.Log(ex);
+            }
+
+            try
+            {
+                // Start the PvComm Server
                 this.pvCommServer.pvComm.StartServer();
             }
             catch (Exception ex)
