@@ -527,7 +527,7 @@ namespace ObmeRel.System.Commands.Calculation
                     trainingMatrix.Dispose();
                     // VConcat sizes the destination to the projected width, which is narrower than
                     // the original feature width.
-                    trainingMatrix = new Matrix<float>(projectedPositiveFeatures.Rows + projectedNegativeFeatures.Rows, positiveFeatures.Cols);
+                    trainingMatrix = new Matrix<float>(projectedPositiveFeatures.Rows + projectedNegativeFeatures.Rows, projectedPositiveFeatures.Cols);
                     CvInvoke.VConcat(projectedPositiveFeatures, projectedNegativeFeatures, trainingMatrix);
                 }
 
