@@ -74,6 +74,12 @@ namespace ObmeRel.System.Commands
                 return ErrorCodes.ToolNameNotFound;
             }
 
+            // A tool with no Result has no results to select from.
+            if (vt.Result == null)
+            {
+                return ErrorCodes.ResultIndexOutOfBounds;
+            }
+
             // The selection is written and then read back; if the result object did not accept the
             // index, it is out of range and no fields are copied.
             vt.Result.ResultSelect = resultIndex;
