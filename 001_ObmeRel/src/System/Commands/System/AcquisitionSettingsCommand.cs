@@ -272,6 +272,10 @@ namespace ObmeRel.System.Commands.System
             catch(Exception e)
             {
                 Log(e);
+                if (errorCode == ErrorCodes.NoError)
+                {
+                    errorCode = ErrorCodes.ArgumentError;
+                }
             }
             finally
             {
