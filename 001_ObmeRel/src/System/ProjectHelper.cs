@@ -248,7 +248,7 @@ namespace ObmeRel.System
         }
 
         /// <summary>
-        /// When no default file exists, this returns the file's path instead of a project name.
+        /// When no default file exists, this returns an empty string instead of a project name.
         /// </summary>
         public string GetDefaultProject()
         {
@@ -256,7 +256,7 @@ namespace ObmeRel.System
 
             if (!FileNet.Exists(defaultProjectFile))
             {
-                return defaultProjectFile;
+                return string.Empty;
             }
 
             return FileNet.ReadAllText(defaultProjectFile);
