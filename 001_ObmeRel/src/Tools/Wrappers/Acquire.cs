@@ -1152,6 +1152,7 @@ namespace ObmeRel.Tools.Wrappers
             WhiteBalance = InitializePropertyValue(camera.WhiteBalance);
             BacklightCompensation = InitializePropertyValue(camera.BacklightCompensation);
             Gain = InitializePropertyValue(camera.Gain);
+            GainBoost = InitializePropertyValue(camera.GainBoost);
             PixelClock = InitializePropertyValue(camera.PixelClock);
             Exposure = InitializePropertyValue(camera.Exposure);
             Focus = InitializePropertyValue(camera.Focus);
@@ -1233,6 +1234,7 @@ namespace ObmeRel.Tools.Wrappers
             ApplyParameter(camera.WhiteBalance, WhiteBalance);
             ApplyParameter(camera.BacklightCompensation, BacklightCompensation);
             ApplyParameter(camera.Gain, Gain);
+            ApplyParameter(camera.GainBoost, GainBoost);
             ApplyParameter(camera.PixelClock, PixelClock);
             ApplyParameter(camera.Exposure, Exposure);
             ApplyParameter(camera.Focus, Focus);
@@ -1294,9 +1296,9 @@ namespace ObmeRel.Tools.Wrappers
                 Index = oRingCounter;
                 oRingCounter++;
             }
-            SaveImage(Index);
+            int rt = SaveImage(Index);
 
-            return 0;
+            return rt;
         }
 
         /// <summary>
@@ -1310,6 +1312,11 @@ namespace ObmeRel.Tools.Wrappers
             // through the saved images.
             string currentFile = GetCurrentFile();
             string nextFile = GetNextFile(currentFile);
+            if(string.IsNullOrEmpty(nextFile))
+            {
+                oCurrentFile = nextFile;
+                return -1;
+            }
 
             string gPath;
             string prefix;
@@ -1577,8 +1584,8 @@ namespace ObmeRel.Tools.Wrappers
                 // back.
                 string[] files = Directory.GetFiles(gPath, (prefix + ext));
 
-                // An empty folder yields an empty name, so LoadImageFromDisk then combines the
-                // folder path with "" and passes that to LoadFromFile.
+                // An empty folder yields an empty name, which LoadImageFromDisk reports as an
+                // error.
                 if(files.Length == 0)
                 {
                     return "";
