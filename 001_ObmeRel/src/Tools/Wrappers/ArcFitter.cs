@@ -802,6 +802,7 @@ namespace ObmeRel.Tools.Wrappers
             // Set after XPos/YPos/Angle, and set again afterward. The setter restores the
             // position, so the copied values are kept.
             tool.RelativeToolName = RelativeToolName;
+            tool.SearchRadiusRange = SearchRadiusRange;
             tool.ShowResults = ShowResults;
             tool.SigmaFilter = SigmaFilter;
             tool.ToolShape = ToolShape;
