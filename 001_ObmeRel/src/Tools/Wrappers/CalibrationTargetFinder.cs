@@ -407,6 +407,16 @@ namespace ObmeRel.Tools.Wrappers
 			calibrationTargetFinder.SquarePixelArea = this.SquarePixelArea;
 			calibrationTargetFinder.SquarePitch = this.SquarePitch;
 			calibrationTargetFinder.SquareSize = this.SquareSize;
+			calibrationTargetFinder.Threshold = this.Threshold;
+			calibrationTargetFinder.IsGridDark = this.IsGridDark;
+			calibrationTargetFinder.FilterDistFraction = this.FilterDistFraction;
+			calibrationTargetFinder.CalibrationOutputFile = this.CalibrationOutputFile;
+			calibrationTargetFinder.Width = this.Width;
+			calibrationTargetFinder.Height = this.Height;
+			calibrationTargetFinder.XPos = this.XPos;
+			calibrationTargetFinder.YPos = this.YPos;
+			calibrationTargetFinder.ResultDisplayColor = this.ResultDisplayColor;
+			calibrationTargetFinder.ResultDisplayScale = this.ResultDisplayScale;
 			return calibrationTargetFinder;
 		}
 
