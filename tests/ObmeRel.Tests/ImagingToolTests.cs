@@ -51,6 +51,17 @@ namespace ObmeRelTests
                 blob.XPos = 2000; // a region outside the image finds nothing
                 engine.Run(blob);
                 Assert.Empty(TestEngine.Results(blob));
+
+                // Every area is above the inspection's maximum, so the tool fails, and a search
+                // that then finds nothing gives one failing result.
+                blob.XPos = 320;
+                blob.InspectType = FindBlob.ToolInspectType.BLOB_AREA;
+                blob.InspectMax = 100;
+                engine.Run(blob);
+                Assert.Equal("Fail", blob.InspectPassed);
+                blob.XPos = 2000;
+                engine.Run(blob);
+                Assert.Equal(-1, Assert.Single(TestEngine.Results(blob)).InspectStatus);
             }
         }
 

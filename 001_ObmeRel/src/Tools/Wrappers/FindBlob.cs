@@ -642,7 +642,7 @@ namespace ObmeRel.Tools.Wrappers
 			}
 
             // When nothing was reported at all, one result is added at the tool position with
-            // error code 0x40. It has no sData array.
+            // error code 0x40. It carries an empty sData array.
             if(ResultOnNotFound && Result.Results.Count==0)
             {
                 VisionResult tu = new VisionResult();
@@ -650,6 +650,7 @@ namespace ObmeRel.Tools.Wrappers
                 tu.Xpos = XPos;
                 tu.Ypos = YPos;
                 tu.Theta = Angle;
+                tu.sData = new float[13];
                 tu.InspectStatus = NumberUtils.ConvertToInteger(true);
                 tu.ObjectErrorCode = 0x40;
                 Result.Results.Add(tu);
@@ -1120,7 +1121,7 @@ namespace ObmeRel.Tools.Wrappers
 											{
 												Xpos = blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_CENTER_X),
 												Ypos = blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_CENTER_Y),
-												Theta = tvsResult.Theta
+												Theta = tmpArea
 											},
 											OffsetX,
 											OffsetY);
@@ -1275,7 +1276,7 @@ namespace ObmeRel.Tools.Wrappers
                                                         {
                                                             Xpos = blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_CENTER_X),
                                                             Ypos = blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_CENTER_Y),
-                                                            Theta = tvsResult.Theta
+                                                            Theta = tmpArea
                                                         },
                                                         OffsetX,
                                                         OffsetY);
@@ -1368,6 +1369,7 @@ namespace ObmeRel.Tools.Wrappers
 								tu.Xpos = XPos;
 								tu.Ypos = YPos;
 								tu.Theta = Angle;
+								tu.sData = new float[13];
 								tu.InspectStatus = NumberUtils.ConvertToInteger(true);
 								tu.ObjectErrorCode = 0x40;
 								Result.Results.Add(tu);
@@ -1597,6 +1599,7 @@ namespace ObmeRel.Tools.Wrappers
 					tu.Xpos = XPos;
 					tu.Ypos = YPos;
 					tu.Theta = (double)0;
+					tu.sData = new float[13];
 					tu.InspectStatus = inspectResult;
 					tu.ObjectErrorCode = (int)blobFinder.iResultFlags;
 
@@ -1815,6 +1818,12 @@ namespace ObmeRel.Tools.Wrappers
 							InspectionResult.InspectStatus = -1;
 						}
 						break;
+				}
+
+				if (iIns[(int)iInspect.oInsType] != (int)0 &&
+					(sIns[(int)sInspect.oInsActual] < InspectMin | sIns[(int)sInspect.oInsActual] > InspectMax))
+				{
+					iIns[(int)iInspect.oInsStt] = -1;
 				}
 			}
 			catch (Exception e)
