@@ -506,12 +506,16 @@ namespace ObmeRel.Tools.Wrappers
                 lineFitter[(int)LineIndex.RIGHT].tToolRect.dAngle = newTheta + 180 + 90;
                 lineFitter[(int)LineIndex.RIGHT].tToolRect.dHeight = Width;
                 lineFitter[(int)LineIndex.RIGHT].tToolRect.dWidth = Height;
-                // RIGHT is fitted only when LEFT returned 0. After a LEFT failure, RIGHT's found
-                // values are left over from its previous fit.
+                // RIGHT is fitted only when LEFT's low 16 bits are zero. After a LEFT failure,
+                // RIGHT's found values are left over from its previous fit.
                 oLastResult = lineFitter[(int)LineIndex.LEFT].FitLine();
-                if (oLastResult == 0)
+                if ((oLastResult & 0xFFFF) == 0)
                 {
-                    oLastResult = lineFitter[(int)LineIndex.RIGHT].FitLine();
+                    int rightResult = lineFitter[(int)LineIndex.RIGHT].FitLine();
+                    if (oLastResult == 0 || (rightResult & 0xFFFF) != 0)
+                    {
+                        oLastResult = rightResult;
+                    }
                 }
                 iIns[2] = 0;
                 InspectionTest(ref iIns[(int)iInspect.oInsStt]);
