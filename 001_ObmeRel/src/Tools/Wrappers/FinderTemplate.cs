@@ -1310,7 +1310,7 @@ namespace ObmeRel.Tools.Wrappers
         [Description("Is planning required")]
         [Category("4. Training")]
         [DefaultValue(0)]
-        public bool IsPlanRequired { get { return bOpr[(int)bOperate.oPlanRequired]; } set { bOpr[(int)bOperate.oPlanRequired] = false; } }
+        public bool IsPlanRequired { get { return bOpr[(int)bOperate.oPlanRequired]; } set { bOpr[(int)bOperate.oPlanRequired] = value; } }
 
         /// <summary>
         /// Gets or sets the Teach
