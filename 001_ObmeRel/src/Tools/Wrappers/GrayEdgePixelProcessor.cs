@@ -103,17 +103,19 @@ namespace ObmeRel.Tools.Wrappers
                     case PixelAverageMode.Complex:
 
                         {
-                            // Fits a Gaussian-process model on the buffered pixel positions and
-                            // values, then searches for the point where it predicts the threshold.
-                            var input = new double[this.pixelBuffer.Count][];
-                            for (int k = 0; k < this.pixelBuffer.Count; k++)
+                            // Fits a Gaussian-process model on the buffered and current pixel positions
+                            // and values, then searches for the point where it predicts the threshold.
+                            var samples = new List<Pixel>(this.pixelBuffer);
+                            samples.Add(new Pixel() { Value = pixelValue, X = x, Y = y });
+                            var input = new double[samples.Count][];
+                            for (int k = 0; k < samples.Count; k++)
                             {
-                                input[k] = new[] { this.pixelBuffer[k].X, this.pixelBuffer[k].Y };
+                                input[k] = new[] { samples[k].X, samples[k].Y };
                             }
                             var sigmaF = 1.0;
                             var lengthScale = 1.0;
                             var K = CalculateCovarianceMatrix(input, sigmaF, lengthScale);
-                            var output = this.pixelBuffer.Select(k => (double)k.Value).ToArray();
+                            var output = samples.Select(k => (double)k.Value).ToArray();
 
                             double[] newPoint = FindPointForValue(input, output, K, this.threshold, sigmaF, lengthScale);
                             outputX = newPoint[0];
@@ -289,9 +291,14 @@ namespace ObmeRel.Tools.Wrappers
 
                 for (int d = 0; d < 2; d++)
                 {
-                    // The step direction uses only the first buffered pixel as reference, not the
-                    // full kernel gradient.
-                    gradientStep[d] = 2 * grad * (newPoint[d] - inputs[0][d]) / Math.Pow(lengthScale, 2);
+                    // The step direction follows the model's gradient: the kernel derivative over
+                    // all buffered pixels, weighted by the fitted coefficients.
+                    var kStarGrad = new double[inputs.Length];
+                    for (int i = 0; i < inputs.Length; i++)
+                    {
+                        kStarGrad[i] = -kStar[i] * (newPoint[d] - inputs[i][d]) / Math.Pow(lengthScale, 2);
+                    }
+                    gradientStep[d] = 2 * grad * InterpolateValue(K, kStarGrad, outputs);
                 }
 
                 for (int d = 0; d < 2; d++)
