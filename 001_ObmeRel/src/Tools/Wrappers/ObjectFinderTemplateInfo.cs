@@ -69,10 +69,11 @@ namespace ObmeRel.Tools.Wrappers
             bool success = true;
             try
             {
-                // The old template is disposed before loading, so if Load throws, Template still
-                // refers to a disposed object until a later Check succeeds.
+                // The old template is disposed only after the new one loads, so if Load throws,
+                // Template still refers to the previously loaded, usable object.
+                ObjectFinderTemplate template = ObjectFinderTemplate.Load(templatePath);
                 this.Template?.Dispose();
-                this.Template = ObjectFinderTemplate.Load(templatePath);
+                this.Template = template;
                 this.Parameters = ObjectFinderParameters.Load(parameterPath);
             }
             catch (Exception ex)
