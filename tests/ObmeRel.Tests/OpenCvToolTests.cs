@@ -157,6 +157,10 @@ namespace ObmeRelTests
                 result = RunSingle(engine, window);
                 Assert.Equal(-1, result.InspectStatus);
                 Assert.Equal(new float[] { 100, 50, 6.25f }, result.sData.Skip(3).Take(3));
+
+                // A black region has no brightest channel to scale by, and fails.
+                engine.LoadImage(g => g.FillRectangle(Brushes.Black, 220, 340, 200, 100));
+                Assert.Equal(-1, RunSingle(engine, window).InspectStatus);
             }
         }
 

@@ -706,6 +706,7 @@ namespace ObmeRel.Tools.Wrappers
 			clone.Name = Name;
 			clone.Angle = Angle;
 			clone.CameraNumber = CameraNumber;
+			clone.ToolShapeType = ToolShapeType;
 			clone.Height = Height;
 			clone.InspectLabel = InspectLabel;
 			clone.InspectType = InspectType;
@@ -775,6 +776,11 @@ namespace ObmeRel.Tools.Wrappers
 							expected = InspectNominalBlue;
 						}
 						visionResult.InspectActual = target;
+						if (target == 0)
+						{
+							visionResult.InspectStatus = -1; // FAIL
+							break;
+						}
 
 						// Scales every nominal by the ratio of the brightest measured channel to
 						// its nominal, so an overall brightness change is not counted as a colour
