@@ -363,9 +363,11 @@ namespace ObmeRel.Tools.Wrappers
 
                             VisionResult vsResult = new VisionResult();
                             // No inspection value is measured here. sData is sized 7 even though
-                            // nothing is written into it, and ObjectID and ObjectIndex keep their
-                            // defaults.
+                            // nothing is written into it, and ObjectID and ObjectIndex carry the
+                            // source location.
                             vsResult.InspectActual = 0f;
+                            vsResult.ObjectID = objectID;
+                            vsResult.ObjectIndex = resultIndex;
                             vsResult.Xpos = x2;
                             vsResult.Ypos = y2;
                             vsResult.Theta = angle;
