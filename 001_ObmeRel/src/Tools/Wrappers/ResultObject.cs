@@ -74,6 +74,7 @@ namespace ObmeRel.Tools.Wrappers
             set
             {
                 this.oResults = value;
+                this.oResultSelected = 0;
             }
         }
 
