@@ -362,7 +362,7 @@ namespace ObmeRel.Utils
         )
         {
             Mat rotationMatrix = null;
-            Mat rotatedMat;
+            Mat rotatedMat = null;
             Mat croppedMat = null;
             var ret = new Mat();
             double x;
@@ -396,6 +396,7 @@ namespace ObmeRel.Utils
             {
                 rotationMatrix?.Dispose();
                 croppedMat?.Dispose();
+                rotatedMat?.Dispose();
             }
 
             // These are the top-left corner of the crop, not its center.
@@ -525,6 +526,7 @@ namespace ObmeRel.Utils
             {
                 Marshal.Copy(fuckingCrapDataWithNoCopyOption, y1 * grayMat.Width, origin + y1 * pStride, grayMat.Width);
             }
+            grayMat.Dispose();
 
             bitmap.UnlockBits(bmd);
             SetGrayPallet(bitmap);
