@@ -25,7 +25,7 @@ namespace ObmeRel.Utils
             ObjectFinderTemplate template = new ObjectFinderTemplate();
 
             template.Name = Path.GetFileNameWithoutExtension(parameterFilePath);
-            using (FileStream file = new FileStream(parameterFilePath, FileMode.Open))
+            using (FileStream file = new FileStream(parameterFilePath, FileMode.Open, FileAccess.Read))
             {
                 using (BinaryReader reader = new BinaryReader(file))
                 {
@@ -49,7 +49,7 @@ namespace ObmeRel.Utils
                     template.Center = ReadPoint(reader);
                     template.CenterFine = ReadPoint(reader);
 
-                    template.Mask = ReadMat(reader);
+                    template.Mask = ReadMat(reader, Emgu.CV.CvEnum.ImreadModes.Unchanged);
 
                     template.CoarseImageReductionRatio = ReadDouble(reader);
                     template.FineImageReductionRatio = ReadDouble(reader);
@@ -283,15 +283,20 @@ namespace ObmeRel.Utils
         }
 
         /// <summary>
-        /// Decodes as three-channel colour no matter what was saved, so a single-channel Mask comes
-        /// back as three channels.
+        /// Decodes as three-channel colour no matter what was saved; the Mask is read with the
+        /// overload below so it keeps its saved channel count.
         /// </summary>
         private static Mat ReadMat(BinaryReader reader)
+        {
+            return ReadMat(reader, Emgu.CV.CvEnum.ImreadModes.Color);
+        }
+
+        private static Mat ReadMat(BinaryReader reader, Emgu.CV.CvEnum.ImreadModes mode)
         {
             byte[] bytes = Unpack(reader);
 
             Mat mat = new Mat();
-            CvInvoke.Imdecode(bytes, Emgu.CV.CvEnum.ImreadModes.Color, mat);
+            CvInvoke.Imdecode(bytes, mode, mat);
             return mat;
         }
 
