@@ -235,10 +235,9 @@ namespace ObmeRel.Utils
                             continue;
                         if (tempHog.Rows != candidateHog.Rows || tempHog.Cols != candidateHog.Cols)
                         {
-                            tempHog.Dispose();
-                            // tempHog has already been disposed at this point, so reading its Size
-                            // here touches a released Mat.
+                            // tempHog is disposed only after its Size has been read.
                             Console.WriteLine($"Shape mismatch: tempHog shape: {tempHog.Size}, candidateHog shape: {candidateHog.Size}");
+                            tempHog.Dispose();
                             continue;
                         }
                         double sim = tempHog.Dot(candidateHog) / denom;
@@ -1403,7 +1402,7 @@ namespace ObmeRel.Utils
             {
                 for (int j = i + 1; j < numLabels; j++)
                 {
-                    // Each merge relabels every member of j's group to i. Later merges can move a
+                    // Each merge relabels every member of j's group to i's group label. Later merges can move a
                     // group again, so transitive chains end up under a single label.
                     if (distMatrix[i, j] < eps)
                     {
@@ -1412,7 +1411,7 @@ namespace ObmeRel.Utils
                         {
                             if (labelMapping[k] == oldLabel)
                             {
-                                labelMapping[k] = i;
+                                labelMapping[k] = labelMapping[i];
                             }
                         }
                     }
@@ -1441,9 +1440,9 @@ namespace ObmeRel.Utils
                     for (int y = 0; y < mask.Cols; y++)
                     {
 
-                        // This comparison relies on the boxed label value being an Int32 that
-                        // equals an int label, which matches the Cv32S depth requested.
-                        if (labels_data.GetValue(x, y).Equals(label))
+                        // The boxed label value is an Int32, which matches the Cv32S depth
+                        // requested; it is mapped to its merged group before comparison.
+                        if (labelMapping[(int)labels_data.GetValue(x, y)] == label)
                         {
                             convertedMask[x, y] = new Emgu.CV.Structure.Gray(255);
                         }
