@@ -195,9 +195,8 @@ namespace ObmeRel.Utils
                                new PointF((float)vsBaseTool.Result.ResultSelected.Xpos,
                                (float)vsBaseTool.Result.ResultSelected.Ypos), MatrixOrder.Append);
             vsTempPoints = new PointF[1];
-            // The X difference is result minus point while Y is point minus result; the signs are
-            // not symmetric.
-            vsTempPoints[0].X = (float)(vsBaseTool.Result.ResultSelected.Xpos - xOff);
+            // Both differences are point minus result.
+            vsTempPoints[0].X = (float)(xOff - vsBaseTool.Result.ResultSelected.Xpos);
             vsTempPoints[0].Y = (float)(yOff - vsBaseTool.Result.ResultSelected.Ypos);
 
             vsMatrix.TransformVectors(vsTempPoints);
