@@ -69,9 +69,9 @@ namespace ObmeRel.DirectShowProvider
             foreach (var camera in cameras)
             {
                 var resolutions = camera.Resolutions.Select(r => $"{Ralvenia.Common.Core.Util.StringUtils.ToString(r.Width)}x{Ralvenia.Common.Core.Util.StringUtils.ToString(r.Height)}").ToArray();
-                // Throws if a camera reports no resolutions, because First is called on an empty
-                // sequence.
-                var largesWidth = camera.Resolutions.OrderByDescending(r => r.Width).First();
+                // Yields the default value if a camera reports no resolutions, as the sequence is
+                // then empty.
+                var largesWidth = camera.Resolutions.OrderByDescending(r => r.Width).FirstOrDefault();
                 var largestResolutionIndex = camera.Resolutions.ToList().IndexOf(largesWidth);
                 var cameraInformation = new CameraInformation(this, camera.FriendlyName, camera.DevicePath);
                 foreach (var resolution in camera.Resolutions)
