@@ -681,6 +681,7 @@ namespace ObmeRel.Tools.Wrappers
             vsTool.ResultDisplayColor = ResultDisplayColor;
             vsTool.ResultDisplayScale = ResultDisplayScale;
             vsTool.ShowResults = ShowResults;
+            vsTool.CalculateIntensity = CalculateIntensity;
             return vsTool;
         }
 
