@@ -829,6 +829,11 @@ namespace ObmeRel.Tools.Wrappers
             copy.Width = Width;
             copy.XPos = XPos;
             copy.YPos = YPos;
+            copy.DesiredSampleRate = DesiredSampleRate;
+            copy.RecordTime = RecordTime;
+            copy.GrayMode = GrayMode;
+            copy.ResultDisplayColor = ResultDisplayColor;
+            copy.ResultDisplayScale = ResultDisplayScale;
             return copy;
         }
 
