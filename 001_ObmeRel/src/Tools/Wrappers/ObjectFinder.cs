@@ -1380,6 +1380,7 @@ namespace ObmeRel.Tools.Wrappers
             clone.ShowTemplateName = ShowTemplateName;
             clone.ResultDisplayColor = ResultDisplayColor;
             clone.ResultDisplayScale = ResultDisplayScale;
+            clone.ResultFontSize = ResultFontSize;
             clone.ShowResults = ShowResults;
             return clone;
         }
