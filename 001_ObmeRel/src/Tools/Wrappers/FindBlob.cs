@@ -539,7 +539,7 @@ namespace ObmeRel.Tools.Wrappers
                         oLastResult = (int)blobFinder.iResultFlags;
 
                         // Check Results
-                        if (oLastResult == (int)0 | (oLastResult & 0xffff) == (int)0)
+                        if (oLastResult == 0 | (oLastResult & 0xffff) == 0)
                         {
                             setResults(rMode, (ResultModeType)iOpr[(int)iOperate.oResultMode], blobFinder.iResultFlags, sIns[(int)sInspect.oInsActual], iIns[(int)iInspect.oInsStt], ref resultIndex);
                                
@@ -549,7 +549,7 @@ namespace ObmeRel.Tools.Wrappers
                             // With an inspection type set, a failed search still adds a result
                             // carrying the finder flags, so the failure shows in the inspection
                             // output.
-                            if (iIns[(int)iInspect.oInsType] != (int)0)
+                            if (iIns[(int)iInspect.oInsType] != 0)
                             {
                                 VisionResult tu = new VisionResult();
 
@@ -592,7 +592,7 @@ namespace ObmeRel.Tools.Wrappers
                                     // A failed search under a parent adds this fixed error code,
                                     // which is different from the 0x40 used when nothing is found
                                     // without a parent.
-                                    vt.ObjectErrorCode = (int)-4024;
+                                    vt.ObjectErrorCode = -4024;
                                     vt.InspectStatus = NumberUtils.ConvertToInteger(true);
                                     Result.Results.Add(vt);
                                 }
@@ -1027,7 +1027,7 @@ namespace ObmeRel.Tools.Wrappers
 
                         // RELATION_SELF positions the finder on its first blob; a non-zero return
                         // means none were found.
-                        if (blobFinder.FindConnectivityBlob(ObmeRel.Connectivity.Relation.RELATION_SELF) == (int)0)
+                        if (blobFinder.FindConnectivityBlob(ObmeRel.Connectivity.Relation.RELATION_SELF) == 0)
 						{
 							var stopSearch = false;
 							do
@@ -1058,7 +1058,7 @@ namespace ObmeRel.Tools.Wrappers
 									// FEATURE_BORDER is non-zero for blobs touching the tool
 									// rectangle, and those are dropped when IgnoreClipped is on.
 									if (IgnoreClipped &&
-										blobFinder.GetConnectivityLongFeature(ObmeRel.Connectivity.Feature.FEATURE_BORDER) != (int)0)
+										blobFinder.GetConnectivityLongFeature(ObmeRel.Connectivity.Feature.FEATURE_BORDER) != 0)
 									{
 										continue;
 									}
@@ -1088,7 +1088,7 @@ namespace ObmeRel.Tools.Wrappers
 										case ResultModeType.RESULT_BLOB_CENTER:
 
 											// what else?
-											tmpArea = (float)0;
+											tmpArea = 0;
 											break;
 
 										case ResultModeType.RESULT_BLOB_MINOR_AXIS:
@@ -1141,7 +1141,7 @@ namespace ObmeRel.Tools.Wrappers
 									tvsResult.sData = new float[13];		// for result return
 									tvsResult.iData = new int[1];	
 
-									if (inspectResult != (int)0)
+									if (inspectResult != 0)
 									{
 										tvsResult.InspectStatus = inspectResult;
 									}
@@ -1168,7 +1168,7 @@ namespace ObmeRel.Tools.Wrappers
 
 									// The status is reset before each test, so InspectPassed
 									// reflects only the last blob tested.
-									iIns[(int)iInspect.oInsStt] = (int)0;	// always set inspection flag on last one
+									iIns[(int)iInspect.oInsStt] = 0;	// always set inspection flag on last one
 									InspectionTest(ref tvsResult);			// may set inspection flag!
 									tvsResult.InspectActual = NumberUtils.ConvertToSingle(InspectActual);
 
@@ -1200,7 +1200,7 @@ namespace ObmeRel.Tools.Wrappers
 								if ((BlobFindMode == ReturnType.HOLES_ONLY | BlobFindMode == ReturnType.BLOBS_AND_HOLES))
 								{
                                     // Filter on Hole
-                                    if ((blobFinder.FindConnectivityBlob((ObmeRel.Connectivity.Relation)(-3)) == ((int)0)))
+                                    if ((blobFinder.FindConnectivityBlob((ObmeRel.Connectivity.Relation)(-3)) == 0))
 									{
 										do
 										{
@@ -1251,7 +1251,7 @@ namespace ObmeRel.Tools.Wrappers
 
 														break;
 													case ResultModeType.RESULT_BLOB_CENTER:
-														tmpArea = (float)0;	// what else?
+														tmpArea = 0;	// what else?
 														break;
 
 													case ResultModeType.RESULT_BLOB_MINOR_AXIS:
@@ -1294,7 +1294,7 @@ namespace ObmeRel.Tools.Wrappers
 												tvsResult.sData = new float[13];		// for result return
 												tvsResult.iData = new int[1];	
 
-												if (inspectResult != (int)0)
+												if (inspectResult != 0)
 												{
 													tvsResult.InspectStatus = inspectResult;
 												}
@@ -1313,7 +1313,7 @@ namespace ObmeRel.Tools.Wrappers
 
 												Result.Results.Add(tvsResult);
 
-												iIns[(int)iInspect.oInsStt] = (int)0;	// always set inspection flag on last one
+												iIns[(int)iInspect.oInsStt] = 0;	// always set inspection flag on last one
 												InspectionTest(ref tvsResult);			// may set inspection flag!
 												tvsResult.InspectActual = NumberUtils.ConvertToSingle(InspectActual);
 
@@ -1340,7 +1340,7 @@ namespace ObmeRel.Tools.Wrappers
 												}
 											}
 										}
-										while (blobFinder.FindConnectivityBlob(ObmeRel.Connectivity.Relation.RELATION_NEXT) == ((int)0));
+										while (blobFinder.FindConnectivityBlob(ObmeRel.Connectivity.Relation.RELATION_NEXT) == 0);
 
 										// After the hole walk, the finder is moved with relation
 										// -4 before the outer loop advances with RELATION_NEXT; a
@@ -1355,9 +1355,9 @@ namespace ObmeRel.Tools.Wrappers
 									}
 								}
 							}
-							while (blobFinder.FindConnectivityBlob(ObmeRel.Connectivity.Relation.RELATION_NEXT) == ((int)0));
+							while (blobFinder.FindConnectivityBlob(ObmeRel.Connectivity.Relation.RELATION_NEXT) == 0);
 
-						} // end of if(blobFinder.FindConnectivityBlob(ObmeRel.Connectivity.Relation.RELATION_SELF) == (int)0)
+						} // end of if(blobFinder.FindConnectivityBlob(ObmeRel.Connectivity.Relation.RELATION_SELF) == 0)
 						else
 						{
 							// noParts triggers the inspection placeholder added after the search.
@@ -1406,22 +1406,22 @@ namespace ObmeRel.Tools.Wrappers
 						double[] convertedResult = new double[2];
 
 						// UP
-						xyIndex[1, 0] = (double)1;
-						xyIndex[1, 1] = (double)0;
+						xyIndex[1, 0] = 1;
+						xyIndex[1, 1] = 0;
 
 						// RIGHT
-						xyIndex[2, 0] = (double)0;
-						xyIndex[2, 1] = (double)1;
+						xyIndex[2, 0] = 0;
+						xyIndex[2, 1] = 1;
 
 						// DOWN
 						xyIndex[3, 0] = (double)(-1);
-						xyIndex[3, 1] = (double)0;
+						xyIndex[3, 1] = 0;
 
 						// LEFT
-						xyIndex[4, 0] = (double)0;
+						xyIndex[4, 0] = 0;
 						xyIndex[4, 1] = (double)(-1);
 
-                        if (blobFinder.FindConnectivityBlob(ObmeRel.Connectivity.Relation.RELATION_SELF) == ((int)0))
+                        if (blobFinder.FindConnectivityBlob(ObmeRel.Connectivity.Relation.RELATION_SELF) == 0)
 						{
 							var sampleNumber = 0;
 							do
@@ -1495,7 +1495,7 @@ namespace ObmeRel.Tools.Wrappers
 										// stored as the perimeter.
 										tt.sData[(int)ResultIndex.iBlobPerimLength] = blobFinder.GetConnectivityBorderChain(ref Borders, ref BorderStart);
 
-										iIns[(int)iInspect.oInsStt] = (int)0;	// always set inspection flag on last one
+										iIns[(int)iInspect.oInsStt] = 0;	// always set inspection flag on last one
 										InspectionTest(ref tt);			// may set inspection flag!
 
 										Result.Results.Add(tt);
@@ -1598,7 +1598,7 @@ namespace ObmeRel.Tools.Wrappers
 
 					tu.Xpos = XPos;
 					tu.Ypos = YPos;
-					tu.Theta = (double)0;
+					tu.Theta = 0;
 					tu.sData = new float[13];
 					tu.InspectStatus = inspectResult;
 					tu.ObjectErrorCode = (int)blobFinder.iResultFlags;
@@ -1641,7 +1641,7 @@ namespace ObmeRel.Tools.Wrappers
 			Method.tToolRect = toolRect;
 
 			int result = Method.DoIt();
-			if (result >= (int)0)
+			if (result >= 0)
 			{
 				Threshold = Method.iThresholds[0];
 			}
@@ -1659,7 +1659,7 @@ namespace ObmeRel.Tools.Wrappers
 
 			try
 			{
-				sIns[(int)sInspect.oInsActual] = (int)0;
+				sIns[(int)sInspect.oInsActual] = 0;
 
 				if (blobFinder.iResultFlags != 0)
 				{
@@ -1820,7 +1820,7 @@ namespace ObmeRel.Tools.Wrappers
 						break;
 				}
 
-				if (iIns[(int)iInspect.oInsType] != (int)0 &&
+				if (iIns[(int)iInspect.oInsType] != 0 &&
 					(sIns[(int)sInspect.oInsActual] < InspectMin | sIns[(int)sInspect.oInsActual] > InspectMax))
 				{
 					iIns[(int)iInspect.oInsStt] = -1;
@@ -1889,7 +1889,7 @@ namespace ObmeRel.Tools.Wrappers
 			// largest iOperate index of 19. Array.Resize keeps existing elements, so deserialized
 			// settings survive; any enum value added above 20 needs a larger size here and at the
 			// two resizes below.
-			Array.Resize(ref iOpr, (int)10 * 2+1);
+			Array.Resize(ref iOpr, 10 * 2+1);
 
 			// fix up for old settings from versions 1.0.18 and earlier
 			if (sOpr[(int)sOperate.oMinRadLength] == 0 &
@@ -1907,8 +1907,8 @@ namespace ObmeRel.Tools.Wrappers
 			blobFinder = new ObmeRel.Connectivity(Img.oCamImage, toolRect, 1, iMaxBlobs, iMaxBlobTableSize, iMaxRuns);
 
 
-            Array.Resize(ref this.iOpr, (int)10 * 2 + 1);
-            Array.Resize(ref sOpr, (int)10 * 2 + 1);
+            Array.Resize(ref this.iOpr, 10 * 2 + 1);
+            Array.Resize(ref sOpr, 10 * 2 + 1);
 
 			// This runs after the migration above, so the value written here cannot feed back into
 			// sOpr during this call. Filtering reads only the float copy.
@@ -1945,7 +1945,7 @@ namespace ObmeRel.Tools.Wrappers
 			iOpr[(int)iOperate.oSampleRate] = 20;
 
 			// setup defauls of inspection
-			iIns[(int)iInspect.oInsLabelType] = (int)0;
+			iIns[(int)iInspect.oInsLabelType] = 0;
 			iIns[(int)iInspect.oInsType] = 0; // None
 
            
@@ -2421,11 +2421,11 @@ namespace ObmeRel.Tools.Wrappers
             {
                 // N/A when no inspection type is set; otherwise it reports the status of the last
                 // tested result.
-                if (iIns[(int)iInspect.oInsType] == (int)0)
+                if (iIns[(int)iInspect.oInsType] == 0)
                 {
                     return "N/A";
                 }
-                if (iIns[(int)iInspect.oInsStt] == (int)0)
+                if (iIns[(int)iInspect.oInsStt] == 0)
                 {
                     return "Pass";
                 }
