@@ -489,7 +489,7 @@ namespace ObmeRel.Tools.Wrappers
                         result.sData = new float[1];
                         result.iData = new int[1];
                         result.InspectStatus = NumberUtils.ConvertToInteger(true);
-                        result.InspectActual = sIns[2];
+                        result.InspectActual = sIns[(int)sInspect.oInsActual];
                         result.ObjectErrorCode = -4024;
                         Result.Results.Add(result);
                     }
@@ -549,10 +549,10 @@ namespace ObmeRel.Tools.Wrappers
                     oLastResult = -1; // return fail
                 }
 
-                // iIns[2] is the oInsStt slot. It is reset to pass before each test, so a fail on
-                // one pair does not carry over to the next.
-                iIns[2] = 0;
-                InspectionTest(ref iIns[2]);
+                // The status is reset to pass before each test, so a fail on one pair does not carry
+                // over to the next.
+                iIns[(int)iInspect.oInsStt] = 0;
+                InspectionTest(ref iIns[(int)iInspect.oInsStt]);
 
                 if (oLastResult == 0)
                 {
@@ -591,7 +591,7 @@ namespace ObmeRel.Tools.Wrappers
                             oResults.Theta = midA + OffsetAngle;
                         }
 
-                        oResults.InspectActual = sIns[2];
+                        oResults.InspectActual = sIns[(int)sInspect.oInsActual];
                     }
                     else
                     {
@@ -607,7 +607,7 @@ namespace ObmeRel.Tools.Wrappers
                             oResults.Ypos = midY;
                             oResults.Theta = midA;
                         }
-                        oResults.InspectActual = sIns[2];
+                        oResults.InspectActual = sIns[(int)sInspect.oInsActual];
                     }
 
                     oResults.sData = new float[1];
@@ -617,7 +617,7 @@ namespace ObmeRel.Tools.Wrappers
                     oResults.ObjectID = oLine1Tool.Result.ObjectID;
                     // ObjectIndex is 0-based, while the loop counter i is 1-based.
                     oResults.ObjectIndex = i - 1;
-                    oResults.InspectStatus = iIns[2];
+                    oResults.InspectStatus = iIns[(int)iInspect.oInsStt];
                     Result.Results.Add(oResults);
                 }
             }

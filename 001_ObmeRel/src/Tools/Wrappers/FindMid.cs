@@ -315,9 +315,9 @@ namespace ObmeRel.Tools.Wrappers
                             {
                                 oLastResult = (int)lineFitter[(int)LineIndex.RIGHT].iResultFlags;
                             }
-                            // Index 2 is oInsStt. It is reset to 0 (pass) before each test because
+                            // The status is reset to 0 (pass) before each test because
                             // InspectionTest only writes -1 on failure, except for thickness.
-                            iIns[2] = 0;
+                            iIns[(int)iInspect.oInsStt] = 0;
                             InspectionTest(ref iIns[(int)iInspect.oInsStt]);
                             if ((oLastResult & 0xFFFF) == 0)
                             {
@@ -517,7 +517,7 @@ namespace ObmeRel.Tools.Wrappers
                         oLastResult = rightResult;
                     }
                 }
-                iIns[2] = 0;
+                iIns[(int)iInspect.oInsStt] = 0;
                 InspectionTest(ref iIns[(int)iInspect.oInsStt]);
                 Result.Results.Clear();
                 // Treated as success when the low 16 bits are zero. Higher bits alone do not count
@@ -551,7 +551,7 @@ namespace ObmeRel.Tools.Wrappers
                     }
                     opResult.sData = new float[4];
                     opResult.iData = new int[5];
-                    opResult.InspectStatus = iIns[2];
+                    opResult.InspectStatus = iIns[(int)iInspect.oInsStt];
                     opResult.InspectActual = sIns[(int)sInspect.oInsActual];
                     opResult.ObjectErrorCode = (int)lineFitter[(int)LineIndex.LEFT].iResultFlags;
                     opResult.vsToolX = XPos;

@@ -528,7 +528,7 @@ namespace ObmeRel.Tools.Wrappers
             try
             {
              
-                sIns[2] = 0;
+                sIns[(int)sInspect.oInsActual] = 0;
                
                 if (pixelWindow.iResultFlags != CountPixels.ResultFlags.SUCCESS)
                 {
