@@ -371,7 +371,7 @@ namespace ObmeRel.Tools.Wrappers
                     return;
                 }
 
-                cropped = CameraImage.ExtractGrayscaleMatImage(workingX, workingY, width, height, out double extractCenterX, out double extractCenterY);
+                cropped = CameraImage.ExtractGrayscaleMatImage(workingX, workingY, width, height, out double extractOriginX, out double extractOriginY);
 
                 UpdateDetectorParameters();
                 using (VectorOfInt id = new VectorOfInt())
@@ -401,7 +401,7 @@ namespace ObmeRel.Tools.Wrappers
                             xVsResult.ObjectID = objectID;
                             double lastTransformedX;
                             double lastTransformedY;
-                            VisionToolUtils.TransformMatToImageCoordinates(CameraImage, extractCenterX, extractCenterY, 0, cropped, centerX, centerY, out lastTransformedX, out lastTransformedY);
+                            VisionToolUtils.TransformMatToImageCoordinates(CameraImage, extractOriginX, extractOriginY, 0, cropped, centerX, centerY, out lastTransformedX, out lastTransformedY);
                             xVsResult.Xpos = lastTransformedX;
                             xVsResult.Ypos = lastTransformedY;
                             // The array is sized from the largest slot index plus one, so with
@@ -415,7 +415,7 @@ namespace ObmeRel.Tools.Wrappers
                             xVsResult.sData[specialData_BlackIntensity] = (float)blackIntensity;
                             for (int j = 0; j < 4; j++)
                             {
-                                VisionToolUtils.TransformMatToImageCoordinates(CameraImage, extractCenterX, extractCenterY, 0, cropped, cornersI[j].X, cornersI[j].Y, out lastTransformedX, out lastTransformedY);
+                                VisionToolUtils.TransformMatToImageCoordinates(CameraImage, extractOriginX, extractOriginY, 0, cropped, cornersI[j].X, cornersI[j].Y, out lastTransformedX, out lastTransformedY);
                                 // Corner j lands at slots 2j+1 and 2j+2, so corner 0 fills 1 and 2
                                 // and corner 3 fills 7 and 8, matching the Corner1X to Corner4Y
                                 // constants; those constants must stay consecutive in this order.

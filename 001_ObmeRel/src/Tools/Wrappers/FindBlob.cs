@@ -996,7 +996,7 @@ namespace ObmeRel.Tools.Wrappers
 			{
 				// Set max results, irregardless of sort method
 				int resultCounter = 0;
-				float tmpArea = 0;
+				float blobAngle = 0;
 
 				try
 				{
@@ -1072,29 +1072,29 @@ namespace ObmeRel.Tools.Wrappers
 									{
 										case ResultModeType.RESULT_BLOB_MAJOR_AXIS:
 
-											tmpArea = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_LARGEST_RADIUS_OFFSET_ANGLE);
+											blobAngle = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_LARGEST_RADIUS_OFFSET_ANGLE);
 											break;
 
 										case ResultModeType.RESULT_BLOB_MAX_RADIUS:
 
-											tmpArea = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_LARGEST_RADIUS_ANGLE);
+											blobAngle = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_LARGEST_RADIUS_ANGLE);
 											break;
 
 										case ResultModeType.RESULT_BLOB_MIN_RADIUS:
-											tmpArea = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_SMALLEST_RADIUS_ANGLE);
+											blobAngle = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_SMALLEST_RADIUS_ANGLE);
 
 											break;
 
 										case ResultModeType.RESULT_BLOB_CENTER:
 
 											// what else?
-											tmpArea = 0;
+											blobAngle = 0;
 											break;
 
 										case ResultModeType.RESULT_BLOB_MINOR_AXIS:
 
 											// palletization
-											tmpArea = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_SMALLEST_RADIUS_OFFSET_ANGLE);
+											blobAngle = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_SMALLEST_RADIUS_OFFSET_ANGLE);
 
 											break;
 									}
@@ -1121,20 +1121,20 @@ namespace ObmeRel.Tools.Wrappers
 											{
 												Xpos = blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_CENTER_X),
 												Ypos = blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_CENTER_Y),
-												Theta = tmpArea
+												Theta = blobAngle
 											},
 											OffsetX,
 											OffsetY);
 
 										tvsResult.Xpos = p.X;
 										tvsResult.Ypos = p.Y;
-										tvsResult.Theta = tmpArea + OffsetAngle;
+										tvsResult.Theta = blobAngle + OffsetAngle;
 									}
 									else
 									{
 										tvsResult.Xpos = blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_CENTER_X);
 										tvsResult.Ypos = blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_CENTER_Y);
-										tvsResult.Theta = tmpArea;
+										tvsResult.Theta = blobAngle;
 									}
 
 									// 13 slots, one for each ResultIndex value from 0 to 12.
@@ -1237,25 +1237,25 @@ namespace ObmeRel.Tools.Wrappers
 												switch (resultMode)
 												{
 													case ResultModeType.RESULT_BLOB_MAJOR_AXIS:
-														tmpArea = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_LARGEST_RADIUS_OFFSET_ANGLE);
+														blobAngle = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_LARGEST_RADIUS_OFFSET_ANGLE);
 
 														break;
 
 													case ResultModeType.RESULT_BLOB_MAX_RADIUS:
-														tmpArea = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_LARGEST_RADIUS_ANGLE);
+														blobAngle = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_LARGEST_RADIUS_ANGLE);
 
 														break;
 
 													case ResultModeType.RESULT_BLOB_MIN_RADIUS:
-														tmpArea = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_SMALLEST_RADIUS_ANGLE);
+														blobAngle = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_SMALLEST_RADIUS_ANGLE);
 
 														break;
 													case ResultModeType.RESULT_BLOB_CENTER:
-														tmpArea = 0;	// what else?
+														blobAngle = 0;	// what else?
 														break;
 
 													case ResultModeType.RESULT_BLOB_MINOR_AXIS:
-														tmpArea = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_SMALLEST_RADIUS_OFFSET_ANGLE);
+														blobAngle = (float)blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_SMALLEST_RADIUS_OFFSET_ANGLE);
 														break;
 												}
 
@@ -1276,19 +1276,19 @@ namespace ObmeRel.Tools.Wrappers
                                                         {
                                                             Xpos = blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_CENTER_X),
                                                             Ypos = blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_CENTER_Y),
-                                                            Theta = tmpArea
+                                                            Theta = blobAngle
                                                         },
                                                         OffsetX,
                                                         OffsetY);
 													tvsResult.Xpos = p.X;
 													tvsResult.Ypos = p.Y;
-													tvsResult.Theta = tmpArea + OffsetAngle;
+													tvsResult.Theta = blobAngle + OffsetAngle;
 												}
 												else
 												{
 													tvsResult.Xpos = blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_CENTER_X);
 													tvsResult.Ypos = blobFinder.GetConnectivityDoubleFeature(ObmeRel.Connectivity.Feature.FEATURE_CENTER_Y);
-													tvsResult.Theta = tmpArea;
+													tvsResult.Theta = blobAngle;
 												}
 
 												tvsResult.sData = new float[13];		// for result return

@@ -848,7 +848,7 @@ namespace ObmeRel.Tools.Wrappers
         private int PerformOperation()
         {
             int iRet = 0;
-            double dt;
+            double sampleStart;
             ObmeRel.CountPixels FirstTool = null;
 
             try
@@ -868,9 +868,9 @@ namespace ObmeRel.Tools.Wrappers
                 tRect.dHeight = Height;
 
 
-                VisionResult vsResGridPoints = new VisionResult();
+                VisionResult recordingResult = new VisionResult();
                 // Room for 5000 pairs plus one extra slot.
-                vsResGridPoints.sData = new float[10000 + 1];
+                recordingResult.sData = new float[10000 + 1];
 
                 bool acquired = true;
 
@@ -912,11 +912,11 @@ namespace ObmeRel.Tools.Wrappers
 
                         while (true)
                         {
-                            dt = sw.ElapsedMilliseconds;
+                            sampleStart = sw.ElapsedMilliseconds;
 
                             // RecordTime is in seconds and the stopwatch in ms. For example, 3 s
                             // stops once more than 3000 ms have elapsed.
-                            if (dt > RecordTime * 1000)
+                            if (sampleStart > RecordTime * 1000)
                             {
                                 break;
                             }
@@ -943,7 +943,7 @@ namespace ObmeRel.Tools.Wrappers
                             {
                                 case oprMode.MAX:
                                     {
-                                        vsResGridPoints.sData[dataCounter] = FirstTool.iMaxPixelVal;
+                                        recordingResult.sData[dataCounter] = FirstTool.iMaxPixelVal;
                                         break;
                                     }
 
@@ -951,13 +951,13 @@ namespace ObmeRel.Tools.Wrappers
                                     {
                                         // The mean is rounded to a whole number, so all three
                                         // modes store integer values in the float array.
-                                        vsResGridPoints.sData[dataCounter] = (int)Math.Round(FirstTool.dMean);
+                                        recordingResult.sData[dataCounter] = (int)Math.Round(FirstTool.dMean);
                                         break;
                                     }
 
                                 case oprMode.MIN:
                                     {
-                                        vsResGridPoints.sData[dataCounter] = FirstTool.iMinPixelVal;
+                                        recordingResult.sData[dataCounter] = FirstTool.iMinPixelVal;
                                         break;
                                     }
                             }
@@ -970,9 +970,9 @@ namespace ObmeRel.Tools.Wrappers
                                 // began. For example, with a rate of 10 and 3 ms spent acquiring
                                 // and measuring, it sleeps about 7 ms. The loop repeats because
                                 // Sleep can return early.
-                                while ((sw.ElapsedMilliseconds - dt) < DesiredSampleRate)
+                                while ((sw.ElapsedMilliseconds - sampleStart) < DesiredSampleRate)
                                 {
-                                    double sleepTime = (DesiredSampleRate - (sw.ElapsedMilliseconds - dt));
+                                    double sleepTime = (DesiredSampleRate - (sw.ElapsedMilliseconds - sampleStart));
                                     if (sleepTime >= 0)
                                     {
                                         global::System.Threading.Thread.Sleep((int)Math.Round(sleepTime));
@@ -982,7 +982,7 @@ namespace ObmeRel.Tools.Wrappers
 
                             // The stored time is the length of this sample period, not time since
                             // the start. Totals are obtained by summing the odd entries.
-                            vsResGridPoints.sData[dataCounter + 1] = (int)Math.Round(sw.ElapsedMilliseconds - dt);
+                            recordingResult.sData[dataCounter + 1] = (int)Math.Round(sw.ElapsedMilliseconds - sampleStart);
 
                             dataCounter = dataCounter + 2;
 
@@ -1002,19 +1002,19 @@ namespace ObmeRel.Tools.Wrappers
                     dataCounter -= 2;
                 }
 
-                Array.Resize(ref vsResGridPoints.sData, dataCounter + 1);
+                Array.Resize(ref recordingResult.sData, dataCounter + 1);
 
-                vsResGridPoints.Xpos = tRect.dCenter[0];
-                vsResGridPoints.Ypos = tRect.dCenter[1];
-                vsResGridPoints.Theta = Angle;
-                vsResGridPoints.ObjectErrorCode = iRet;
+                recordingResult.Xpos = tRect.dCenter[0];
+                recordingResult.Ypos = tRect.dCenter[1];
+                recordingResult.Theta = Angle;
+                recordingResult.ObjectErrorCode = iRet;
 
 
 
 
                 // The entry is added even when acquisition failed, with ObjectErrorCode carrying
                 // the failure code.
-                Result.Results.Add(vsResGridPoints);
+                Result.Results.Add(recordingResult);
                 FirstTool?.Dispose();
                 Console.WriteLine("Returning From Sense");
                 return iRet;

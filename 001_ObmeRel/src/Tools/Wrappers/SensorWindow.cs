@@ -462,7 +462,7 @@ namespace ObmeRel.Tools.Wrappers
                 // MaximumTimeout is in seconds, so 5 gives 5000 ms. With zero or less, the loop
                 // body still runs once.
                 float timeOut = this.MaximumTimeout * 1000.0f;
-                bool motionDetected = false;
+                bool senseConditionMet = false;
                 int pixelDifference = 0;
 
                 double extractImageX, extractImageY;
@@ -512,7 +512,7 @@ namespace ObmeRel.Tools.Wrappers
                                 if (pixelDifference > this.PixelChangeAmount)
                                 {
                                     this.Log("Motion detected!");
-                                    motionDetected = true;
+                                    senseConditionMet = true;
                                 }
 
                                 break;
@@ -524,18 +524,18 @@ namespace ObmeRel.Tools.Wrappers
                                 if (pixelDifference < this.PixelChangeAmount)
                                 {
                                     this.Log("No Motion");
-                                    motionDetected = true;
+                                    senseConditionMet = true;
                                 }
 
                                 break;
                             }
                     }
                 }
-                while (stopWatch.ElapsedMilliseconds < timeOut & !motionDetected);
+                while (stopWatch.ElapsedMilliseconds < timeOut & !senseConditionMet);
 
                 // A timeout is reported by throwing rather than as a result, so the caller sees it
                 // as a tool failure.
-                if (!motionDetected)
+                if (!senseConditionMet)
                 {
                     int status = -4019;
                     throw new InvalidOperationException(

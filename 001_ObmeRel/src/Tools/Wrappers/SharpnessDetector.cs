@@ -303,7 +303,7 @@ namespace ObmeRel.Tools.Wrappers
 
                 // Count the difference in neighboring pixels
                 double intensitySum = 0;
-                int offsetIndex = 0;
+                int comparisonCount = 0;
                 // Border rows and columns are skipped so every 3x3 neighbour index stays inside
                 // the image.
                 for (int row = 1; row < edgeMat.Rows - 1; row++)
@@ -317,7 +317,7 @@ namespace ObmeRel.Tools.Wrappers
                                 for (int cOffset = -1; cOffset <= 1; cOffset++)
                                 {
                                     // The centre pixel is excluded, so each edge pixel adds
-                                    // exactly 8 comparisons to offsetIndex.
+                                    // exactly 8 comparisons to comparisonCount.
                                     if (rOffset != 0 || cOffset != 0)
                                     {
                                         byte intensity1 = (byte)originalData.GetValue(row, col);
@@ -327,7 +327,7 @@ namespace ObmeRel.Tools.Wrappers
                                         // neighbours at 150 adds 400 to the sum and 8 to the
                                         // count, giving 50.
                                         intensitySum += Math.Abs(intensity1 - intensity2);
-                                        offsetIndex++;
+                                        comparisonCount++;
                                     }
                                 }
 
@@ -337,7 +337,7 @@ namespace ObmeRel.Tools.Wrappers
                 }
 
                 // Dividing the intensity find sum of differences by the number of pixel comparisons made
-                float curSharpness = offsetIndex > 0 ? (float)(intensitySum / offsetIndex) : 0;
+                float curSharpness = comparisonCount > 0 ? (float)(intensitySum / comparisonCount) : 0;
 
                 VisionResult visionResult = new VisionResult();
                 // The result keeps the requested location, not the bounds-adjusted ROI position.
