@@ -71,8 +71,8 @@ namespace ObmeRel.DirectShowProvider
                 var resolutions = camera.Resolutions.Select(r => $"{Ralvenia.Common.Core.Util.StringUtils.ToString(r.Width)}x{Ralvenia.Common.Core.Util.StringUtils.ToString(r.Height)}").ToArray();
                 // Yields the default value if a camera reports no resolutions, as the sequence is
                 // then empty.
-                var largesWidth = camera.Resolutions.OrderByDescending(r => r.Width).FirstOrDefault();
-                var largestResolutionIndex = camera.Resolutions.ToList().IndexOf(largesWidth);
+                var widestResolution = camera.Resolutions.OrderByDescending(r => r.Width).FirstOrDefault();
+                var largestResolutionIndex = camera.Resolutions.ToList().IndexOf(widestResolution);
                 var cameraInformation = new CameraInformation(this, camera.FriendlyName, camera.DevicePath);
                 foreach (var resolution in camera.Resolutions)
                 {

@@ -383,14 +383,14 @@ namespace ObmeRel.System
         {
             var visionProcesses = new Dictionary<VisionProcess, string>();
 
-            foreach (var toolFile in DirectoryNet.EnumerateFiles(projectDirectory, "*.process"))
+            foreach (var processFile in DirectoryNet.EnumerateFiles(projectDirectory, "*.process"))
             {
-                if (!VisionProcess.Load(visionSystem, toolFile, out var process))
+                if (!VisionProcess.Load(visionSystem, processFile, out var process))
                 {
                     continue;
                 }
 
-                visionProcesses.Add(process, toolFile);
+                visionProcesses.Add(process, processFile);
             }
             return visionProcesses;
         }

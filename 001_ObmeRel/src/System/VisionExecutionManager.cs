@@ -170,14 +170,14 @@ namespace ObmeRel.System
                 }
                 finally
                 {
-                    foreach (var index in imageExtractors.Values)
+                    foreach (var imageExtractor in imageExtractors.Values)
                     {
-                        OnCameraImageUpdated(index);
+                        OnCameraImageUpdated(imageExtractor);
                     }
 
-                    foreach (var index in tools)
+                    foreach (var executedTool in tools)
                     {
-                        NotifyVisionToolExecuted(index);
+                        NotifyVisionToolExecuted(executedTool);
                     }
                 }
 

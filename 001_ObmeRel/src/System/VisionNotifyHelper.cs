@@ -420,29 +420,29 @@ namespace ObmeRel.System
             stringBuilder.AppendLineWithUniformEnding(string.Format("ExecutionTime {0}", visionTool.LastExecutionTime));
             stringBuilder.AppendLineWithUniformEnding("ResultCount " + StringUtils.ToString(result.Results.Count));
 
-            foreach (Tools.Wrappers.VisionResult index in result.Results)
+            foreach (Tools.Wrappers.VisionResult visionResult in result.Results)
             {
-                var sDataLength = index.sData?.Length ?? 0;
+                var sDataLength = visionResult.sData?.Length ?? 0;
 
-                stringBuilder.AppendLineWithUniformEnding("ObjectID " + StringUtils.ToString(index.ObjectID));
+                stringBuilder.AppendLineWithUniformEnding("ObjectID " + StringUtils.ToString(visionResult.ObjectID));
                 // ObjectIndex is sent 1-based; an internal index of 0 is reported as 1.
-                stringBuilder.AppendLineWithUniformEnding("ObjectIndex " + StringUtils.ToString(index.ObjectIndex+1));
-                stringBuilder.AppendLineWithUniformEnding("XPos " + StringUtils.ToString(index.Xpos));
-                stringBuilder.AppendLineWithUniformEnding("YPos " + StringUtils.ToString(index.Ypos));
-                stringBuilder.AppendLineWithUniformEnding("Theta " + StringUtils.ToString(index.Theta));
-                stringBuilder.AppendLineWithUniformEnding("RobXPos " + StringUtils.ToString(index.RobXPos));
-                stringBuilder.AppendLineWithUniformEnding("RobYPos " + StringUtils.ToString(index.RobYPos));
-                stringBuilder.AppendLineWithUniformEnding("RobRollPos " + StringUtils.ToString(index.RobRollPos));
-                stringBuilder.AppendLineWithUniformEnding("InspectStatus " + StringUtils.ToString(index.InspectStatus));
-                stringBuilder.AppendLineWithUniformEnding("InspectActual " + StringUtils.ToString(index.InspectActual));
-                stringBuilder.AppendLineWithUniformEnding("ObjectErrorCodeString " + index.ObjectErrorCodeString);
+                stringBuilder.AppendLineWithUniformEnding("ObjectIndex " + StringUtils.ToString(visionResult.ObjectIndex+1));
+                stringBuilder.AppendLineWithUniformEnding("XPos " + StringUtils.ToString(visionResult.Xpos));
+                stringBuilder.AppendLineWithUniformEnding("YPos " + StringUtils.ToString(visionResult.Ypos));
+                stringBuilder.AppendLineWithUniformEnding("Theta " + StringUtils.ToString(visionResult.Theta));
+                stringBuilder.AppendLineWithUniformEnding("RobXPos " + StringUtils.ToString(visionResult.RobXPos));
+                stringBuilder.AppendLineWithUniformEnding("RobYPos " + StringUtils.ToString(visionResult.RobYPos));
+                stringBuilder.AppendLineWithUniformEnding("RobRollPos " + StringUtils.ToString(visionResult.RobRollPos));
+                stringBuilder.AppendLineWithUniformEnding("InspectStatus " + StringUtils.ToString(visionResult.InspectStatus));
+                stringBuilder.AppendLineWithUniformEnding("InspectActual " + StringUtils.ToString(visionResult.InspectActual));
+                stringBuilder.AppendLineWithUniformEnding("ObjectErrorCodeString " + visionResult.ObjectErrorCodeString);
                 // sDataCount is 0 when sData is null, so the sData_N loop is skipped instead of
                 // throwing.
                 stringBuilder.AppendLineWithUniformEnding("sDataCount " + StringUtils.ToString(sDataLength));
 
                 for (int i = 0; i < sDataLength; i++)
                 {
-                    stringBuilder.AppendLineWithUniformEnding("sData_" + StringUtils.ToString(i) + " " + StringUtils.ToString(index.sData[i]));
+                    stringBuilder.AppendLineWithUniformEnding("sData_" + StringUtils.ToString(i) + " " + StringUtils.ToString(visionResult.sData[i]));
                 }
             }
 

@@ -219,10 +219,10 @@ namespace ObmeRel.Utils
             int frameWidth = image.Camera.Information.FrameWidth;
             // This is a scale factor, and it is used both to resize the frame and to scale every
             // pixel measure below.
-            double unusedPercent = ImageScalePercent / 100.0;
+            double scaleFactor = ImageScalePercent / 100.0;
 
-            yResize = (int)(frameHeight * unusedPercent);
-            xResize = (int)(frameWidth * unusedPercent);
+            yResize = (int)(frameHeight * scaleFactor);
+            xResize = (int)(frameWidth * scaleFactor);
 
 
             double roiCenterXPix;
@@ -253,10 +253,10 @@ namespace ObmeRel.Utils
             double pixWidth = Math.Abs(pixBottomRightX - pixTopLeftX);
             double pixHeight = Math.Abs(pixTopLeftY - pixBottomRightY);
 
-            roiCenterXPix *= unusedPercent;
-            roiCenterYPix *= unusedPercent;
-            pixWidth *= unusedPercent;
-            pixHeight *= unusedPercent;
+            roiCenterXPix *= scaleFactor;
+            roiCenterYPix *= scaleFactor;
+            pixWidth *= scaleFactor;
+            pixHeight *= scaleFactor;
 
             rowCropStart = (int)(roiCenterYPix - (pixHeight / 2));
             rowCropEnd = (int)(roiCenterYPix + (pixHeight / 2));

@@ -520,11 +520,11 @@ namespace ObmeRel.Utils
             int pStride = bmd.Stride;
             // A continuous copy is taken first because the gray Mat is read as packed width*height
             // bytes, and the rows are then spread to the bitmap's padded stride.
-            var fuckingCrapDataWithNoCopyOption = new byte[grayMat.Width * grayMat.Height];
-            Marshal.Copy(grayMat.DataPointer, fuckingCrapDataWithNoCopyOption, 0, fuckingCrapDataWithNoCopyOption.Length);
+            var packedGrayBytes = new byte[grayMat.Width * grayMat.Height];
+            Marshal.Copy(grayMat.DataPointer, packedGrayBytes, 0, packedGrayBytes.Length);
             for (int y1 = 0; y1 < grayMat.Height; y1++)
             {
-                Marshal.Copy(fuckingCrapDataWithNoCopyOption, y1 * grayMat.Width, origin + y1 * pStride, grayMat.Width);
+                Marshal.Copy(packedGrayBytes, y1 * grayMat.Width, origin + y1 * pStride, grayMat.Width);
             }
             grayMat.Dispose();
 

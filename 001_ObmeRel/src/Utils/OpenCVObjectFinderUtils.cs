@@ -192,7 +192,7 @@ namespace ObmeRel.Utils
                         candidateHog = ConvertFloatArrayToMat(ComputeHogFeatures(candidatePatch, hog, useColor));
                     }
                     // Sweep rotations
-                    double minDiffAngle = 1e3;
+                    double lastScoredAngle = 1e3;
                     foreach (double angle in tplAngles)
                     {
                         if (checkForCancelHelper != null)
@@ -216,9 +216,9 @@ namespace ObmeRel.Utils
 
                         // This thins the sweep. An angle within angleStep of the last angle that
                         // was scored is skipped, so with tplAngles in ascending order at most
-                        // about one angle per angleStep is evaluated. minDiffAngle starts at 1e3
+                        // about one angle per angleStep is evaluated. lastScoredAngle starts at 1e3
                         // so that the first angle is never skipped.
-                        if (Math.Abs(angle - minDiffAngle) < angleStep)
+                        if (Math.Abs(angle - lastScoredAngle) < angleStep)
                             continue;
                         // Array.IndexOf returns the first match. If tplAngles contains duplicates,
                         // they all map to the same HOG entry.
@@ -242,10 +242,10 @@ namespace ObmeRel.Utils
                         }
                         double sim = tempHog.Dot(candidateHog) / denom;
                         tempHog.Dispose();
-                        // minDiffAngle is only advanced after an angle has actually been scored.
+                        // lastScoredAngle is only advanced after an angle has actually been scored.
                         // An angle skipped for a low norm or a shape mismatch therefore does not
                         // suppress its neighbours.
-                        minDiffAngle = angle;
+                        lastScoredAngle = angle;
                         if (sim > bestSimilarity)
                         {
                             bestSimilarity = sim;
