@@ -236,7 +236,7 @@ namespace ObmeRel.Tools.Wrappers
             // Get current offset
             GetLocationsToExecute(oMode, isRemote, relativeVisionTool
                 , out double[] centerXs, out double[] centerYs, out double[] thetas
-                , out int[] indices, out int[] ids, out bool relativeToolInRemote);
+                , out int[] objectIds, out int[] resultIndices, out bool relativeToolInRemote);
 
             // The location arrays are indexed together, so they are assumed to have the same
             // length as centerXs.
@@ -245,10 +245,10 @@ namespace ObmeRel.Tools.Wrappers
                 double x = centerXs[i];
                 double y = centerYs[i];
                 double angle = thetas[i];
-                int index = indices[i];
-                int objectId = ids[i];
+                int objectId = objectIds[i];
+                int resultIndex = resultIndices[i];
 
-                DoItInternal(index, objectId, x, y, angle);
+                DoItInternal(objectId, resultIndex, x, y, angle);
             }
 
             IsComplete = true;

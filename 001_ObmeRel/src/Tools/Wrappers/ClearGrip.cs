@@ -251,26 +251,24 @@ namespace ObmeRel.Tools.Wrappers
             double[] xpos;
             double[] ypos;
             double[] angles;
-            int[] resultIndexes;
-            int[] relativeObjectIndexes;
+            int[] objectIds;
+            int[] resultIndices;
             bool isRelative;
 
             // The arrays are read by the same index below, so all of them must have the same
             // length as xpos.
             GetLocationsToExecute(oMode, isRemote, this.relativeVisionTool, out xpos, out ypos, out angles, 
-                out resultIndexes, out relativeObjectIndexes, out isRelative);
+                out objectIds, out resultIndices, out isRelative);
 
             for (int index = 0; index < xpos.Length; index++)
             {
                 var x = xpos[index];
                 var y = ypos[index];
                 var angle = angles[index];
-                var resultIndex = resultIndexes[index];
-                var relIndex = relativeObjectIndexes[index];
+                var objectId = objectIds[index];
+                var resultIndex = resultIndices[index];
 
-                // resultIndex goes to the objectID parameter and relIndex goes to the resultIndex
-                // parameter, so each role follows the parameter order of DoItInternal.
-                DoItInternal(resultIndex, relIndex, isRelative, x, y, angle);
+                DoItInternal(objectId, resultIndex, isRelative, x, y, angle);
             }
 
             // This is set even when no location produced a result.

@@ -470,12 +470,12 @@ namespace ObmeRel.Tools.Wrappers
                 
                 double[] xArray, yArray, angleArray;
                 int[] resultArrayIndices;
-                int[] relativeIndices;
+                int[] objectIds;
                 bool isRelative;
 
                 GetLocationsToExecute(
                     oMode, isRemote, relativeVisionTool, 
-                    out xArray, out yArray, out angleArray, out relativeIndices, out resultArrayIndices, out isRelative);
+                    out xArray, out yArray, out angleArray, out objectIds, out resultArrayIndices, out isRelative);
 
                 // If its a relative tool and repeat multiple has triggered multiple vision executes
                 // the result on the tool would already be occupied. This is fine because we don't use
@@ -485,7 +485,7 @@ namespace ObmeRel.Tools.Wrappers
                     double x = xArray[i];
                     double y = yArray[i];
                     double angle = angleArray[i];
-                    int objectID = relativeIndices[i];
+                    int objectID = objectIds[i];
                     int resultIndex = resultArrayIndices[i];
                     try
                     {
