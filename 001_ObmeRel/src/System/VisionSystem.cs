@@ -43,7 +43,7 @@ namespace ObmeRel.System
 
     public string CalibrationsDirectory { get; }
 
-    public string[] AvailableProjects => this.projectHelper.GetAvailableProjects().Keys.ToArray<string>();
+    public string[] AvailableProjects => this.projectHelper.GetAvailableProjects().Keys.ToArray();
 
     public string ActiveProject { get; private set; }
 
@@ -116,7 +116,7 @@ namespace ObmeRel.System
 
     public void Initialize()
     {
-      Action action = (Action) (() =>
+      Action action = () =>
       {
         ObmeRel.VisionEnviron.minitialize();
         // If camera initialization throws, the default project and communications are still set up
@@ -131,7 +131,7 @@ namespace ObmeRel.System
           this.InitializeDefaultProject();
           this.commandHelper.InitializeCommunications();
         }
-      });
+      };
       // int.MaxValue is passed to every Invoke here as the wait limit, so callers block until the
       // action has run.
       this.ExecutionManager.Invoke(action, int.MaxValue);
@@ -147,7 +147,7 @@ namespace ObmeRel.System
       this.Clear();
       // Cameras are disposed on the execution thread, and that thread is stopped only afterwards;
       // stopping first would leave this Invoke with no thread to run it.
-      this.ExecutionManager.Invoke((Action) (() => this.Dispose(true)), int.MaxValue);
+      this.ExecutionManager.Invoke(() => this.Dispose(true), int.MaxValue);
       this.ExecutionManager.Stop();
       this.commandHelper.ShutdownCommunications();
       GC.SuppressFinalize((object) this);
@@ -167,7 +167,7 @@ namespace ObmeRel.System
       // ActiveProject is set before the load runs so that code reached from
       // ProjectHelper.LoadProject already sees the new name.
       this.ActiveProject = projectName;
-      this.ExecutionManager.Invoke((Action) (() =>
+      this.ExecutionManager.Invoke(() =>
       {
         try
         {
@@ -181,25 +181,25 @@ namespace ObmeRel.System
           this.ClearInternal();
           throw;
         }
-      }), int.MaxValue);
+      }, int.MaxValue);
     }
 
     public void SaveProject()
     {
       this.CheckConfiguration();
-      this.ExecutionManager.Invoke((Action) (() => this.projectHelper.SaveActiveProject()), int.MaxValue);
+      this.ExecutionManager.Invoke(() => this.projectHelper.SaveActiveProject(), int.MaxValue);
     }
 
     public void ImportProject(string projectDirectory)
     {
       this.CheckConfiguration();
-      this.ExecutionManager.Invoke((Action) (() => this.projectHelper.ImportProject(projectDirectory)), int.MaxValue);
+      this.ExecutionManager.Invoke(() => this.projectHelper.ImportProject(projectDirectory), int.MaxValue);
     }
 
     public void ExportProject(string destinationDirectory)
     {
       this.CheckConfiguration();
-      this.ExecutionManager.Invoke((Action) (() => this.projectHelper.ExportActiveProject(destinationDirectory)), int.MaxValue);
+      this.ExecutionManager.Invoke(() => this.projectHelper.ExportActiveProject(destinationDirectory), int.MaxValue);
     }
 
     public void SaveProjectAs(string newProjectName)
@@ -208,26 +208,26 @@ namespace ObmeRel.System
       // The new name is set before saving so the helper's active-project operations target it.
       // Unlike LoadProject, a failure here does not restore the previous name.
       this.ActiveProject = newProjectName;
-      this.ExecutionManager.Invoke((Action) (() =>
+      this.ExecutionManager.Invoke(() =>
       {
         this.projectHelper.SaveActiveProjectAs(newProjectName);
         this.visionNotifyHelper.SendProjectLoaded(newProjectName);
-      }), int.MaxValue);
+      }, int.MaxValue);
     }
 
     public void DeleteProject(string projectName)
     {
       this.CheckConfiguration();
-      this.ExecutionManager.Invoke((Action) (() => this.projectHelper.DeleteProject(projectName)), int.MaxValue);
+      this.ExecutionManager.Invoke(() => this.projectHelper.DeleteProject(projectName), int.MaxValue);
     }
 
     public void Clear()
     {
-      this.ExecutionManager.Invoke((Action) (() =>
+      this.ExecutionManager.Invoke(() =>
       {
         lock (this.lockObject)
           this.ClearInternal();
-      }), int.MaxValue);
+      }, int.MaxValue);
       // Reset again after the execution thread returns, on the calling thread, even though
       // ClearInternal also clears it.
       this.ActiveProject = string.Empty;
@@ -237,7 +237,7 @@ namespace ObmeRel.System
     {
       this.CheckConfiguration();
       T visionTool = default (T);
-      this.ExecutionManager.Invoke((Action) (() =>
+      this.ExecutionManager.Invoke(() =>
       {
         int cameraNumber = this.cameraManager.GetCameraNumber(camera);
                 visionTool = Activator.CreateInstance<T>();
@@ -252,7 +252,7 @@ namespace ObmeRel.System
           return;
         lock (this.lockObject)
                     this.visionTools.Add((IVisionTool) visionTool);
-      }), int.MaxValue);
+      }, int.MaxValue);
       return visionTool;
     }
 
@@ -271,11 +271,11 @@ namespace ObmeRel.System
       this.CheckConfiguration();
       // The duplicate-name check runs on the calling thread, before the Invoke. Two calls with the
       // same name that overlap can both pass it.
-      if (((IEnumerable<IVisionTool>) this.VisionTools).Any<IVisionTool>((Func<IVisionTool, bool>) (tool => tool.Name == visionToolName)))
+      if (this.VisionTools.Any(tool => tool.Name == visionToolName))
         throw new CommunicationException(ErrorCodes.ECProjectVisionToolAlreadyExists);
       if (!this.CameraManager.IsCameraValid(cameraNumber))
         throw new CommunicationException(ErrorCodes.ECProjectVisionToolInvalidCamera);
-      this.ExecutionManager.Invoke((Action) (() =>
+      this.ExecutionManager.Invoke(() =>
       {
         // visionToolType must be a type name Type.GetType can resolve; otherwise the creation step
         // fails on the execution thread.
@@ -284,26 +284,26 @@ namespace ObmeRel.System
                 visionTool.InitToolProperties();
                 visionTool.Name = visionToolName;
         this.AddVisionTool(visionTool);
-      }), int.MaxValue);
+      }, int.MaxValue);
     }
 
     public void CopyVisionTool(IVisionTool visionTool, string newName)
     {
       this.CheckConfiguration();
-      if (((IEnumerable<IVisionTool>) this.VisionTools).Any<IVisionTool>((Func<IVisionTool, bool>) (tool => tool.Name == newName)))
+      if (this.VisionTools.Any(tool => tool.Name == newName))
         throw new CommunicationException(ErrorCodes.ECProjectVisionToolAlreadyExists);
-      this.ExecutionManager.Invoke((Action) (() =>
+      this.ExecutionManager.Invoke(() =>
       {
-        IVisionTool visionTool1 = visionTool.Clone();
-        visionTool1.Name = newName;
-        this.AddVisionTool(visionTool1);
-      }), int.MaxValue);
+        IVisionTool copy = visionTool.Clone();
+        copy.Name = newName;
+        this.AddVisionTool(copy);
+      }, int.MaxValue);
     }
 
     public void RemoveVisionTool(IVisionTool visionTool, bool disposeTool = true)
     {
       this.CheckConfiguration();
-      this.ExecutionManager.Invoke((Action) (() =>
+      this.ExecutionManager.Invoke(() =>
       {
         lock (this.lockObject)
         {
@@ -312,17 +312,17 @@ namespace ObmeRel.System
             process.VisionTools.Remove(visionTool);
           // Takes a snapshot with ToArray, then detaches every relative tool that pointed at the
           // removed tool by name, so none is left referring to a tool that no longer exists.
-          foreach (IRelativeVisionTool visionTool1 in ((IEnumerable<IVisionTool>) this.visionTools).Where<IVisionTool>((Func<IVisionTool, bool>) (vt => vt is IRelativeVisionTool)).Cast<IRelativeVisionTool>().ToArray<IRelativeVisionTool>())
+          foreach (IRelativeVisionTool relativeTool in this.visionTools.Where(vt => vt is IRelativeVisionTool).Cast<IRelativeVisionTool>().ToArray())
           {
-            if (visionTool1.RelativeToolName == visionTool.Name)
-              visionTool1.RelativeToolName = string.Empty;
+            if (relativeTool.RelativeToolName == visionTool.Name)
+              relativeTool.RelativeToolName = string.Empty;
           }
         }
         // With disposeTool false the caller keeps ownership of the tool and must dispose it.
         if (!disposeTool)
           return;
         visionTool.Dispose();
-      }), int.MaxValue);
+      }, int.MaxValue);
     }
 
     /// <summary>
@@ -345,7 +345,7 @@ namespace ObmeRel.System
 
     public void UpdateCameraConfiguration(Dictionary<int, CameraInformation> cameraDetails)
     {
-      this.ExecutionManager.Invoke((Action) (() => this.OnUpdateCameraConfiguration(cameraDetails)), int.MaxValue);
+      this.ExecutionManager.Invoke(() => this.OnUpdateCameraConfiguration(cameraDetails), int.MaxValue);
     }
 
     protected virtual void OnUpdateCameraConfiguration(Dictionary<int, CameraInformation> cameraDetails)
@@ -409,7 +409,7 @@ namespace ObmeRel.System
 
     private string GenerateUniqueToolName<T>() where T : IVisionTool
     {
-      Func<string, bool> isInUse = (Func<string, bool>) (text => ((IEnumerable<IVisionTool>) this.VisionTools).Any<IVisionTool>((Func<IVisionTool, bool>) (tool => tool.Name == text)));
+      Func<string, bool> isInUse = text => this.VisionTools.Any(tool => tool.Name == text);
       return NameGeneratorUtil.Generate(typeof (T).Name, "_", "", isInUse, false);
     }
 
