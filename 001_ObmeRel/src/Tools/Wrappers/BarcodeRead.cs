@@ -415,17 +415,17 @@ namespace ObmeRel.Tools.Wrappers
 			Mat mat = null;
 			try
 			{
-				double num = x;
-				double num2 = y;
+				double roiX = x;
+				double roiY = y;
 				double width = Width;
 				double height = Height;
 				// The region may be shifted or shrunk in place to fit the camera image; when it
 				// cannot fit, this location adds no results.
-				if (VisionToolUtils.CheckRectangularRoiBounds(HardwareCamera, ref num, ref num2, angle, ref width, ref height))
+				if (VisionToolUtils.CheckRectangularRoiBounds(HardwareCamera, ref roiX, ref roiY, angle, ref width, ref height))
 				{
 					// x2 and y2 are the pixel origin of the extracted patch, which is added back
 					// below to map patch points into full-image pixels.
-					image = CameraImage.ExtractGrayscaleImage(num, num2, width, height, out var x2, out var y2);
+					image = CameraImage.ExtractGrayscaleImage(roiX, roiY, width, height, out var x2, out var y2);
 					BarcodeReader barcodeReader = new BarcodeReader();
 					barcodeReader.AutoRotate = true;
 					barcodeReader.Options.TryInverted = false;
@@ -433,19 +433,19 @@ namespace ObmeRel.Tools.Wrappers
 					barcodeReader.Options.PureBarcode = false;
 					barcodeReader.Options.UseCode39ExtendedMode = true;
 					barcodeReader.Options.PossibleFormats = GetFormats();
-					Result[] array = new Result[0];
+					Result[] decoded = new Result[0];
 					// With every format unticked, no decode is tried and the empty array leads to
 					// no results rather than a search for any format.
 					if (barcodeReader.Options.PossibleFormats.Any())
 					{
 						if (FindAll)
 						{
-							array = barcodeReader.DecodeMultiple(image);
+							decoded = barcodeReader.DecodeMultiple(image);
 							// DecodeMultiple returns null when nothing is found, so it is replaced
 							// with an empty array for the loop below.
-							if (array == null)
+							if (decoded == null)
 							{
-								array = new Result[0];
+								decoded = new Result[0];
 							}
 						}
 						else
@@ -453,31 +453,30 @@ namespace ObmeRel.Tools.Wrappers
 							Result result = barcodeReader.Decode(image);
 							if (result != null)
 							{
-								array = new Result[1]
+								decoded = new Result[1]
 								{
 									result
 								};
 							}
 							else
 							{
-								array = new Result[0];
+								decoded = new Result[0];
 							}
 						}
 					}
 					List<VisionResult> list = new List<VisionResult>();
-					Result[] array2 = array;
-					foreach (Result result2 in array2)
+					foreach (Result barcode in decoded)
 					{
 						VisionResult visionResult = new VisionResult();
 						visionResult.sData = new float[1];
 						visionResult.iData = new int[1];
 						// sData slot 0 (specialData_BarcodeFormat) holds the format enum as a
 						// float.
-						visionResult.sData[0] = (int)result2.BarcodeFormat;
+						visionResult.sData[0] = (int)barcode.BarcodeFormat;
 						visionResult.InspectStatus = 0;
 						visionResult.ObjectErrorCode = 0;
-						visionResult.ObjectErrorCodeString = result2.Text;
-						visionResult.vsStringData = result2.Text;
+						visionResult.ObjectErrorCodeString = barcode.Text;
+						visionResult.vsStringData = barcode.Text;
 						visionResult.ObjectIndex = resultIndex;
 						visionResult.ObjectID = objectID;
 						// Two result points come from one-dimensional codes at both ends of a scan
@@ -485,19 +484,19 @@ namespace ObmeRel.Tools.Wrappers
 						// 50 in x give 30, and a patch origin of 200 gives pixel 230 before
 						// conversion to millimetres. The patch rows run down from its top row y2,
 						// so the row is turned into the image's y, which runs up.
-						if (result2.ResultPoints.Length == 2)
+						if (barcode.ResultPoints.Length == 2)
 						{
-							float num3 = (result2.ResultPoints[0].X + result2.ResultPoints[1].X) / 2f;
-							float num4 = (result2.ResultPoints[0].Y + result2.ResultPoints[1].Y) / 2f;
-							double[] array3 = new double[2]
+							float midX = (barcode.ResultPoints[0].X + barcode.ResultPoints[1].X) / 2f;
+							float midY = (barcode.ResultPoints[0].Y + barcode.ResultPoints[1].Y) / 2f;
+							double[] pixelCentre = new double[2]
 							{
-								(double)num3 + x2,
-								HardwareCamera.Information.FrameHeight - 1 - ((double)num4 + y2)
+								midX + x2,
+								HardwareCamera.Information.FrameHeight - 1 - (midY + y2)
 							};
-							double[] array4 = new double[2];
-							CameraImage.ImageHandle.PixelToMM(array3, ref array4);
-							visionResult.Xpos = array4[0];
-							visionResult.Ypos = array4[1];
+							double[] mmCentre = new double[2];
+							CameraImage.ImageHandle.PixelToMM(pixelCentre, ref mmCentre);
+							visionResult.Xpos = mmCentre[0];
+							visionResult.Ypos = mmCentre[1];
 							visionResult.Theta = 0.0;
 						}
 						else
@@ -512,8 +511,8 @@ namespace ObmeRel.Tools.Wrappers
 					{
 						// Results of one location are ordered by Y, highest first, before being
 						// added; results of later locations follow in run order.
-						VisionResult[] array5 = list.OrderByDescending((VisionResult r) => r.Ypos).ToArray();
-						Result.Results.AddRange(array5);
+						VisionResult[] sortedResults = list.OrderByDescending((VisionResult r) => r.Ypos).ToArray();
+						Result.Results.AddRange(sortedResults);
 					}
 				}
 			}

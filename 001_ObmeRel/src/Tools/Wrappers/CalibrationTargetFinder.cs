@@ -270,10 +270,10 @@ namespace ObmeRel.Tools.Wrappers
 		/// </summary>
 		public int InitTool()
 		{
-			double num = this.sqSize;
-			double num2 = this.sqPitch;
-			int num3 = this.sqPixelArea;
-			bool flag = false;
+			double savedSize = this.sqSize;
+			double savedPitch = this.sqPitch;
+			int savedPixelArea = this.sqPixelArea;
+			bool presetMatched = false;
 			foreach (CalibrationTargetFinder.TargetType targetType in new CalibrationTargetFinder.TargetType[]
 			{
 				CalibrationTargetFinder.TargetType.Large,
@@ -282,20 +282,20 @@ namespace ObmeRel.Tools.Wrappers
 			})
 			{
 				this.TargetSize = targetType;
-				if (num == this.SquareSize && num2 == this.SquarePitch && num3 == this.SquarePixelArea)
+				if (savedSize == this.SquareSize && savedPitch == this.SquarePitch && savedPixelArea == this.SquarePixelArea)
 				{
 					this.calType = targetType;
-					flag = true;
+					presetMatched = true;
 					break;
 				}
 			}
-			if (!flag)
+			if (!presetMatched)
 			{
 				// These go through the public setters so the restored values also set the type to
 				// Custom.
-				this.SquareSize = num;
-				this.SquarePitch = num2;
-				this.SquarePixelArea = num3;
+				this.SquareSize = savedSize;
+				this.SquarePitch = savedPitch;
+				this.SquarePixelArea = savedPixelArea;
 			}
 			return 0;
 		}

@@ -2002,52 +2002,52 @@ namespace ObmeRel.Tools.Wrappers
         /// </summary>
         public IVisionTool Clone()
 		{
-			FindBlob gotoole = new FindBlob();
+			FindBlob clone = new FindBlob();
 
-			gotoole.InitializeHandles(this.VisionSystem, this.LogService, this.CameraNumber );
+			clone.InitializeHandles(this.VisionSystem, this.LogService, this.CameraNumber );
 
-			gotoole.InitTool();
+			clone.InitTool();
 
-			gotoole.Background = Background;
-			gotoole.BlobFindMode = (ReturnType)BlobFindMode;
-			gotoole.IgnoreClipped = IgnoreClipped;
+			clone.Background = Background;
+			clone.BlobFindMode = (ReturnType)BlobFindMode;
+			clone.IgnoreClipped = IgnoreClipped;
 			// The ResultMode setter also resets ShowResults, which is copied again further down.
-			gotoole.ResultMode = (ResultModeType)ResultMode;
-			gotoole.MaxRadiusLength = MaxRadiusLength;
-			gotoole.MaxResults = MaxResults;
-			gotoole.MinRadiusLength = MinRadiusLength;
-			gotoole.ResultSort = (ResultSortType)ResultSort;
-			gotoole.WhiteToBlack = WhiteToBlack;
-			gotoole.Name = Name;
-			gotoole.Angle = Angle;
-			gotoole.CameraNumber = CameraNumber;
+			clone.ResultMode = (ResultModeType)ResultMode;
+			clone.MaxRadiusLength = MaxRadiusLength;
+			clone.MaxResults = MaxResults;
+			clone.MinRadiusLength = MinRadiusLength;
+			clone.ResultSort = (ResultSortType)ResultSort;
+			clone.WhiteToBlack = WhiteToBlack;
+			clone.Name = Name;
+			clone.Angle = Angle;
+			clone.CameraNumber = CameraNumber;
 			// The ObjectColor setter overwrites WhiteToBlack with 255 and Background with 0 or
 			// 255, so the values copied above do not survive.
-			gotoole.ObjectColor = (ObjectType)ObjectColor;
-			gotoole.Threshold = Threshold;
-			gotoole.MinArea = MinArea;
-			gotoole.MaxArea = MaxArea;
-			gotoole.MinHoleArea = MinHoleArea;
-			gotoole.MaxHoleArea = MaxHoleArea;
-			gotoole.Height = Height;
-			gotoole.InspectLabel = (InspectLabelType)InspectLabel;
-			gotoole.InspectType = (ToolInspectType)InspectType;
-			gotoole.InspectMax = InspectMax;
-			gotoole.InspectMin = InspectMin;
-			gotoole.OffsetAngle = OffsetAngle;
-			gotoole.OffsetX = OffsetX;
-			gotoole.OffsetY = OffsetY;
-			gotoole.RelativeToolName = RelativeToolName;
-			gotoole.ShowResults = ShowResults;
-			gotoole.ToolShape = ToolShape;
-			gotoole.Width = Width;
-			gotoole.XPos = XPos;
-			gotoole.YPos = YPos;
-			gotoole.SampleRate = SampleRate;
-            gotoole.ResultDisplayColor = ResultDisplayColor;
-            gotoole.ResultDisplayScale = ResultDisplayScale;
+			clone.ObjectColor = (ObjectType)ObjectColor;
+			clone.Threshold = Threshold;
+			clone.MinArea = MinArea;
+			clone.MaxArea = MaxArea;
+			clone.MinHoleArea = MinHoleArea;
+			clone.MaxHoleArea = MaxHoleArea;
+			clone.Height = Height;
+			clone.InspectLabel = (InspectLabelType)InspectLabel;
+			clone.InspectType = (ToolInspectType)InspectType;
+			clone.InspectMax = InspectMax;
+			clone.InspectMin = InspectMin;
+			clone.OffsetAngle = OffsetAngle;
+			clone.OffsetX = OffsetX;
+			clone.OffsetY = OffsetY;
+			clone.RelativeToolName = RelativeToolName;
+			clone.ShowResults = ShowResults;
+			clone.ToolShape = ToolShape;
+			clone.Width = Width;
+			clone.XPos = XPos;
+			clone.YPos = YPos;
+			clone.SampleRate = SampleRate;
+            clone.ResultDisplayColor = ResultDisplayColor;
+            clone.ResultDisplayScale = ResultDisplayScale;
 
-			return gotoole;
+			return clone;
 
 		}
 
