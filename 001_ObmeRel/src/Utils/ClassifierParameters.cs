@@ -171,14 +171,14 @@ namespace ObmeRel.Utils
             CalculateSamplingParameters(image, out yResize, out xResize, out effectiveHeight, out effectiveWidth, out rowCropStart, out rowCropEnd, out columnCropStart, out columnCropEnd);
 
             // winsize
-            int modWinSize = 4; // do not modify
-            int docCropDim = Math.Min(effectiveWidth, effectiveHeight) / 8;
+            int minCellDimension = 4; // do not modify
+            int cellDimension = Math.Min(effectiveWidth, effectiveHeight) / 8;
             // The cell is never smaller than 4 pixels, so small crops still give a nonzero block
             // and stride.
-            docCropDim = Math.Max(docCropDim, modWinSize);
-            var cellSize = new global::System.Drawing.Size(docCropDim, docCropDim);
-            var blockSize = new global::System.Drawing.Size(cellPerBlock * docCropDim, cellPerBlock * docCropDim);
-            int blockDimension = cellPerBlock * docCropDim;
+            cellDimension = Math.Max(cellDimension, minCellDimension);
+            var cellSize = new global::System.Drawing.Size(cellDimension, cellDimension);
+            var blockSize = new global::System.Drawing.Size(cellPerBlock * cellDimension, cellPerBlock * cellDimension);
+            int blockDimension = cellPerBlock * cellDimension;
             var blockStride = new global::System.Drawing.Size(blockDimension / 2, blockDimension / 2);
             // Height and width go into Size's width and height slots in swapped order.
             var winSize = new global::System.Drawing.Size((int)(effectiveHeight), (int)(effectiveWidth));

@@ -367,27 +367,26 @@ namespace ObmeRel.Tools.Wrappers
 
                 // Calculate sampling parameters
                 parameters.CalculateSamplingParameters(HardwareCamera.PrimaryImage,
-                    out int minWidthOffset, out int maxWidthOffset, out int minHeightOffset, out int maxHeightOffset,
-                    out int minWidth, out int maxWidth, out int minHeight, out int maxHeight);
+                    out int yResize, out int xResize, out int objectRowSize, out int objectColumnSize,
+                    out int rowCropStart, out int rowCropEnd, out int columnCropStart, out int columnCropEnd);
 
                 // The resize target is the span between the max and min sampled sizes. For
                 // example, min 40 and max 104 give 64. This must match the size used in training
                 // so the feature length agrees with the model.
-                int columnResize = Math.Abs(maxWidth - minWidth);
-                int rowResize = Math.Abs(maxHeight - minHeight);
+                int rowResize = Math.Abs(rowCropEnd - rowCropStart);
+                int columnResize = Math.Abs(columnCropEnd - columnCropStart);
 
-                double width, height;
                 // Colour gives one HOG block per channel, so a colour model's features are three
                 // times as long as a grayscale one's.
                 if (parameters.UseColor)
                 {
-                    mat = CameraImage.ExtractColorMatImage(roiX, roiY, roiWidth, roiHeight, out width, out height);
+                    mat = CameraImage.ExtractColorMatImage(roiX, roiY, roiWidth, roiHeight, out _, out _);
                 }
                 else
                 {
-                    mat = CameraImage.ExtractGrayscaleMatImage(roiX, roiY, roiWidth, roiHeight, out height, out width);
+                    mat = CameraImage.ExtractGrayscaleMatImage(roiX, roiY, roiWidth, roiHeight, out _, out _);
                 }
-                float[] features = ProcessImage(mat, rowResize, columnResize);
+                float[] features = ProcessImage(mat, columnResize, rowResize);
 
                 DetectObject(features, out float prediction, out float confidence);
 
@@ -424,7 +423,7 @@ namespace ObmeRel.Tools.Wrappers
         /// </summary>
         private float[] ProcessImage(Mat openCvImage, int columnResize, int rowResize)
         {
-            List<float> hoggy = new List<float>();
+            List<float> allFeatures = new List<float>();
             using (Mat resize = new Mat())
             {
                 CvInvoke.Resize(openCvImage, resize, new Size(columnResize, rowResize), 0, 0, Inter.Linear);
@@ -437,11 +436,11 @@ namespace ObmeRel.Tools.Wrappers
                     {
                         features = CalculateSift(channel, features);
                     }
-                    hoggy.AddRange(features);
+                    allFeatures.AddRange(features);
                     channel.Dispose();
                 }
             }
-            return hoggy.ToArray();
+            return allFeatures.ToArray();
         }
 
         /// <summary>
