@@ -155,14 +155,13 @@ namespace ObmeRel.DirectShowProvider
             // pixels would overrun the planes.
             for (Int32 j = 0; j < frameImage.Length; j += 3)
             {
-                var red = frameImage[j];
+                var blue = frameImage[j];
                 var green = frameImage[j + 1];
-                var blue = frameImage[j + 2];
-                // The first and third bytes are stored swapped: the first byte goes to the blue
-                // plane and the third to the red plane.
-                redComponent[i] = blue;
+                var red = frameImage[j + 2];
+                // The first byte goes to the blue plane and the third to the red plane.
+                redComponent[i] = red;
                 greenComponent[i] = green;
-                blueComponent[i] = red;
+                blueComponent[i] = blue;
                 // Grey is the plain mean of the three bytes, truncated; for 10, 20, 31 it is 61 /
                 // 3 = 20.33, stored as 20.
                 var grayscale = (red + green + blue) / 3.0;

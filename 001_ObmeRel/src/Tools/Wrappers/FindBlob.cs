@@ -433,7 +433,7 @@ namespace ObmeRel.Tools.Wrappers
 			iOpr[(int)iOperate.oResultOnNotFound] = NumberUtils.ConvertToInteger(VisionConstants.vsResultOnNotFound);
 			
 
-			var Tmp = new PointF();
+			var worldCenter = new PointF();
 
 			// NEW VISION SET-UP BEFORE YOU DO ANYTHING
 
@@ -517,10 +517,10 @@ namespace ObmeRel.Tools.Wrappers
                         
                         // The tool's own XPos/YPos are mapped through the selected parent result,
                         // so the search rectangle follows each parent hit.
-                        Tmp = CoordinateUtils.vsGetWorldPosition(oRelTool,XPos, YPos);
+                        worldCenter = CoordinateUtils.vsGetWorldPosition(oRelTool,XPos, YPos);
 
-                        blobFinder.tToolRect.dCenter[0] = Tmp.X;
-                        blobFinder.tToolRect.dCenter[1] = Tmp.Y;
+                        blobFinder.tToolRect.dCenter[0] = worldCenter.X;
+                        blobFinder.tToolRect.dCenter[1] = worldCenter.Y;
                         blobFinder.tToolRect.dWidth = Width;
                         blobFinder.tToolRect.dHeight = Height;
 
@@ -1626,7 +1626,7 @@ namespace ObmeRel.Tools.Wrappers
         /// </summary>
         public void AutoThreshImage()
 		{
-			var Method = new ObmeRel.CamImage.AutoThreshold();
+			var autoThreshold = new ObmeRel.CamImage.AutoThreshold();
 			
 			// APPLY TOOL RECTANGLE
 			ObmeRel.vbVsToolRect toolRect = new ObmeRel.vbVsToolRect();
@@ -1637,13 +1637,13 @@ namespace ObmeRel.Tools.Wrappers
 			toolRect.dWidth = Width;
 			toolRect.dHeight = Height;
 
-			Method.oCamImage = CameraImage.ImageHandle.oCamImage;
-			Method.tToolRect = toolRect;
+			autoThreshold.oCamImage = CameraImage.ImageHandle.oCamImage;
+			autoThreshold.tToolRect = toolRect;
 
-			int result = Method.DoIt();
+			int result = autoThreshold.DoIt();
 			if (result >= 0)
 			{
-				Threshold = Method.iThresholds[0];
+				Threshold = autoThreshold.iThresholds[0];
 			}
 		}
 
@@ -2053,7 +2053,7 @@ namespace ObmeRel.Tools.Wrappers
 
         public override ErrorCodes PropertyQuery(PropertyAccess Mode, string PropertyName, ref string Value)
         {
-            ErrorCodes PropertyQuery = ErrorCodes.VS_OK;
+            ErrorCodes status = ErrorCodes.VS_OK;
 
             switch (PropertyName ?? "")
             {
@@ -2075,11 +2075,11 @@ namespace ObmeRel.Tools.Wrappers
 
                     break;
                 default:
-                    PropertyQuery = base.PropertyQuery(Mode, PropertyName, ref Value);
+                    status = base.PropertyQuery(Mode, PropertyName, ref Value);
                     break;
 
             }
-            return PropertyQuery;
+            return status;
 
         }
         #endregion

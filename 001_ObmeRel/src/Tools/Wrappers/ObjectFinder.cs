@@ -1090,7 +1090,7 @@ namespace ObmeRel.Tools.Wrappers
         
 
         private bool RefineTemplate(Mat fineImage, Mat maskFine, ObjectFinderTemplate template,
-            int templateIndex, double courseX, double courseY, double courseAngle,
+            int templateIndex, double coarseX, double coarseY, double coarseAngle,
             out Point topLeftFine, out int bestX, out int bestY)
         {
             bestX = 0;
@@ -1114,7 +1114,7 @@ namespace ObmeRel.Tools.Wrappers
                 (int)(template.TemplateImageFine.Height/2.0));
             // The fine template is rotated about its own centre by the coarse angle, so the offset
             // search below only needs to find a translation.
-            Mat rotated = OpenCVObjectFinderUtils.RotateImage(template.TemplateImageFine, courseAngle,
+            Mat rotated = OpenCVObjectFinderUtils.RotateImage(template.TemplateImageFine, coarseAngle,
                 rotationCenter, Inter.Lanczos4, BorderType.Replicate, new MCvScalar());
 
             if (GenerateDebugImages)
@@ -1128,14 +1128,14 @@ namespace ObmeRel.Tools.Wrappers
             double ratio = template.FineImageReductionRatio/template.CoarseImageReductionRatio;
             // For example, a fine ratio of 0.5 gives 50. With a border of 100 and a scaled coarse
             // X of 80, X is passed as 130 and 230.
-            int minSize = (int) (100*template.FineImageReductionRatio); // Artifically arbitrary smaller delta
+            int searchMargin = (int) (100*template.FineImageReductionRatio); // Artifically arbitrary smaller delta
 
-            // Convert the course centers back to the prefine start points
+            // Convert the coarse centers back to the prefine start points
             Rectangle searchRegion = new Rectangle(
-                (int) (courseX*ratio) + borderSize - minSize, // X min
-                (int) (courseY*ratio) + borderSize - minSize, // Y min
-                (int) (courseX*ratio) + borderSize + minSize, // X max
-                (int) (courseY*ratio) + borderSize + minSize); // Y max
+                (int) (coarseX*ratio) + borderSize - searchMargin, // X min
+                (int) (coarseY*ratio) + borderSize - searchMargin, // Y min
+                (int) (coarseX*ratio) + borderSize + searchMargin, // X max
+                (int) (coarseY*ratio) + borderSize + searchMargin); // Y max
 
             Point topLeft;
 

@@ -637,10 +637,10 @@ namespace ObmeRel.System.Commands.ObjectFinder
             selectedArea = 0;
             hsvArray = null;
 
-            bool coarseSizeFiltering = true;
+            bool useColor = true;
             OpenCVObjectFinderUtils.GetObjectMasks(colorImage, threshold1, threshold2, minSamples, sizeM, breakUpLargeBlobs: false,
                 new global::System.Collections.Generic.List<ObjectFinderTemplate>(), -1,
-                coarseSizeFiltering,
+                useColor,
                 this.CheckForCancel,
                 (Mat mat, string imageName) =>
                 {
