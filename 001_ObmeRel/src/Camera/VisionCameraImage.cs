@@ -470,8 +470,9 @@ namespace ObmeRel.Camera
 			ImageHandleMat = imageHelper.Vis4ToColorMat(ImageHandle, originX, originY, width, height, out temp1, out temp2);
 
 			// The old Mat is disposed only after the replacement exists, so ImageHandleMat never
-			// refers to a disposed object during the conversion.
-			oldMat.Dispose();
+			// refers to a disposed object during the conversion. It is null when the provider
+			// never made one.
+			oldMat?.Dispose();
 		}
 
 		/// <summary>
