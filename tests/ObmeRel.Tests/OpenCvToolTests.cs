@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
@@ -94,6 +95,15 @@ namespace ObmeRelTests
                 Assert.Equal(279.92, points[0].Xpos, 2);
                 Assert.Equal(359.08, points[1].Xpos, 2);
                 Assert.All(points, p => Assert.Equal(390, p.Ypos, 3));
+
+                // The first-to-last distance, 79.16, is inspected and shown on the tool.
+                edges.InspectType = EdgeFinder.EFInspectType.DISTANCE_FROM_FIRST_TO_LAST;
+                edges.InspectMax = 75;
+                engine.Run(edges);
+                Assert.Equal(79.16, TestEngine.Results(edges)[0].InspectActual, 2);
+                Assert.Equal("Fail", edges.InspectPassed);
+                Assert.Equal(79.16, double.Parse(edges.InspectActual, CultureInfo.InvariantCulture), 2);
+                edges.InspectType = EdgeFinder.EFInspectType.NONE;
 
                 // Along Y (Angle 90) the line from y 310 to 470 crosses the bar's lower and upper edges.
                 edges.Angle = 90;

@@ -423,6 +423,8 @@ namespace ObmeRel.Tools.Wrappers
                         double gAvg = (double)gLevel / grayValues.Length;
 
                         InspectionTest(ePoints, start, end, gAvg, gMin, gMax, out int iInspResult, out double iInspActual);
+                        iIns[(int)iInspect.oInsStt] = iInspResult;
+                        sIns[(int)sInspect.oInsActual] = (float)iInspActual;
 
                         ProcessResults(ePoints, gPts.ToArray(), x, y, angle, objectID, resultIndex, iInspResult, iInspActual);
                     }
@@ -521,9 +523,8 @@ namespace ObmeRel.Tools.Wrappers
         }
         private void InspectDistanceBetween(GplTransform p1, GplTransform p2, out int inspectionResult, out double inspectionActual)
         {
-            // The point-to-point distance is halved before it is compared with InspectMin and
-            // InspectMax; a distance of 10 gives an actual value of 5.
-            inspectionActual = GplTransform.DistanceBetween(p1, p2) / 2.0;
+            // The point-to-point distance is compared with InspectMin and InspectMax.
+            inspectionActual = GplTransform.DistanceBetween(p1, p2);
             // Both limits are inclusive. 0 means pass and -1 means fail, which InspectPassed reads
             // back as "Pass" when the status is 0.
             if (inspectionActual >= InspectMin && inspectionActual <= InspectMax) { inspectionResult = 0; } else { inspectionResult = -1; }
