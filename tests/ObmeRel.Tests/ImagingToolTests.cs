@@ -212,6 +212,7 @@ namespace ObmeRelTests
                     engine.Run(recorder);
                     var r = Assert.Single(TestEngine.Results(recorder));
                     Assert.Equal((0, grey), (r.ObjectErrorCode, r.sData[0]));
+                    Assert.Equal(0, r.sData.Length % 2); // value and duration pairs, the last duration kept
                 }
 
                 recorder.XPos = 2000; // a region outside the image
@@ -237,6 +238,11 @@ namespace ObmeRelTests
                     AssertAt(recordings[i], blobs[i].Xpos, blobs[i].Ypos);
                     Assert.Equal((0, 0f), (recordings[i].ObjectErrorCode, recordings[i].sData[0]));
                 }
+
+                // Offset off the image, each recording fails and no position entry follows it.
+                recorder.XPos = 2000;
+                engine.Run(recorder);
+                Assert.Equal(new[] { -4015, -4015 }, TestEngine.Results(recorder).Select(r => r.ObjectErrorCode));
             }
         }
 

@@ -614,14 +614,12 @@ namespace ObmeRel.Tools.Wrappers
                             // PerformOperation adds its own recording entry to Result.Results. The
                             // vsRes2 entry added further down is separate, so each successful
                             // result yields two entries.
-                            PerformOperation();
-                            oLastResult = (int)pixelWindow.iResultFlags;
+                            oLastResult = PerformOperation();
                             //// Call Inspection Test
                             iIns[(int)iInspect.oInsStt] = 0;
                             InspectionTest(ref iIns[(int)iInspect.oInsStt]);
-                            // The code is read from pixelWindow, which is not the object that
-                            // PerformOperation measures with, so this check follows that window's
-                            // flags.
+                            // A failed recording keeps its own entry, with the failure code, and
+                            // adds no position entry.
                             if ((oLastResult & 0xFFFF) != 0)
                             {
                                 continue;
@@ -691,8 +689,8 @@ namespace ObmeRel.Tools.Wrappers
                 pixelWindow.tToolRect.dWidth = sSize[(int)eAsize.oWidth];
                 pixelWindow.tToolRect.dHeight = sSize[(int)eAsize.oHeight];
                 this.Result.Results.Clear();
-                // Here the return value of PerformOperation becomes the tool result, unlike the
-                // relative branch, which uses the window flags.
+                // Here, as in the relative branch, the return value of PerformOperation becomes
+                // the tool result.
                 oLastResult = PerformOperation();
                 iIns[(int)iInspect.oInsStt] = 0;
             }
@@ -995,11 +993,12 @@ namespace ObmeRel.Tools.Wrappers
                 }
                 
                 // After the loop, dataCounter is twice the number of samples. For example, 3
-                // samples give 6, which becomes 4 here, and the array below is resized to 5
-                // entries. With no samples it stays 0 and the array keeps one entry.
+                // samples give 6, which becomes 5 here, and the array below is resized to 6
+                // entries, the last duration included. With no samples it stays 0 and the array
+                // keeps one entry.
                 if (dataCounter > 1)
                 {
-                    dataCounter -= 2;
+                    dataCounter -= 1;
                 }
 
                 Array.Resize(ref recordingResult.sData, dataCounter + 1);
