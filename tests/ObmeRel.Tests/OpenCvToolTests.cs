@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
-using System.Globalization;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using ObmeRel.Tools;
